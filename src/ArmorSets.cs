@@ -14,6 +14,11 @@ namespace Galdr
         public const float MageRegenPerPiece = 0.1f;
 
         const float HeavyForeignRegenCut = 0.05f;
+        // A full set also shortens its element's cooldowns; each mage piece turns a share of
+        // spell damage dealt into mana. Every piece wards against others' spells of its element
+        // by its own power share (WardMult).
+        public const float FullSetCooldownCut = 0.1f;
+        public const float MageManaPerDamage = 0.01f;
 
         private class Set
         {
@@ -59,7 +64,7 @@ namespace Galdr
             return null;
         }
 
-        static bool IsArmor(ItemDrop.ItemData.SharedData sh)
+        public static bool IsArmor(ItemDrop.ItemData.SharedData sh)
         {
             var t = sh.m_itemType;
             return t == ItemDrop.ItemData.ItemType.Helmet
@@ -225,20 +230,99 @@ namespace Galdr
                     effect = Lang.T("все стихии", "all elements") + " <color=orange>+"
                              + Mathf.RoundToInt(MagePowerPerPiece * 100f) + "%</color>" + Lang.T(" к силе, ", " power, ")
                              + Lang.T("восстановление маны", "mana regen") + " <color=orange>+"
-                             + Mathf.RoundToInt(MageRegenPerPiece * 100f) + "%</color>";
+                             + Mathf.RoundToInt(MageRegenPerPiece * 100f) + "%</color>"
+                             + Lang.T(", мана с урона заклинаний +", ", mana from spell damage +")
+                             + Mathf.RoundToInt(MageManaPerDamage * 100f) + "%" + Ward(MagePowerPerPiece, true);
                 else
                     effect = SpellDefs.ElementName(set.Element).ToLowerInvariant() + " <color=orange>+"
                              + Mathf.RoundToInt(PowerPerPiece * 100f) + "%</color>"
                              + Lang.T(" к силе. Три вещи набора: заклинания стихии на ",
                                  " power. Three pieces of the set: the element's spells cost ")
                              + Mathf.RoundToInt(FullSetManaCut * 100f) + Lang.T("% дешевле",
-                                 "% less");
+                                 "% less") + Lang.T(", перезарядка −", ", cooldown −")
+                             + Mathf.RoundToInt(FullSetCooldownCut * 100f) + "%" + Ward(PowerPerPiece);
                 if (heavyForeign)
                     effect = effect + Lang.T("\nТяжёлая: если стихия не ваша, восстановление маны",
                                  "\nHeavy: unless it is your native element, mana regen") + " <color=#d06050>−"
                              + Mathf.RoundToInt(HeavyForeignRegenCut * 100f) + "%</color>";
                 sh.m_description = sh.m_description + "\n\n" + Mark + " " + effect;
             }
+        }
+
+        static string Ward(float share, bool all = false)
+        {
+            return (all ? Lang.T("\nЧужие заклинания слабее на ", "\nOthers' spells −")
+                        : Lang.T("\nЧужие заклинания этой стихии слабее на ", "\nOthers' spells of this element −"))
+                   + Mathf.RoundToInt(share * 100f) + Lang.T("% за вещь", "% per piece");
+        }
+
+        // After a language change: cut the old bonus text and write it again.
+        public static void Relocalize()
+        {
+            var db = ObjectDB.instance;
+            if (db == null || db.m_items == null)
+                return;
+            foreach (var go in db.m_items)
+            {
+                var drop = go != null ? go.GetComponent<ItemDrop>() : null;
+                var sh = drop != null && drop.m_itemData != null ? drop.m_itemData.m_shared : null;
+                if (sh == null || sh.m_description == null)
+                    continue;
+                int i = sh.m_description.IndexOf("\n\n" + MarkRu);
+                if (i < 0)
+                    i = sh.m_description.IndexOf("\n\n" + MarkEn);
+                if (i >= 0)
+                    sh.m_description = sh.m_description.Substring(0, i);
+            }
+            Describe(db);
+        }
+
+        // The set a prefab belongs to, for the galdrscan dump.
+        public static string Describe(string prefab)
+        {
+            var s = Match(prefab);
+            return s == null ? "-" : s.Mage ? "mage (all elements, regen)" : s.Element + " set";
+        }
+
+        // The element of a full set worn (-1 if none); mage = the mage pieces worn.
+        public static int FullSetElement(Player p, out int mage)
+        {
+            Count(p);
+            mage = _magePieces;
+            // Four armour slots hold one full set at most.
+            for (int i = 0; i < Pieces.Length; i++)
+                if (Pieces[i] >= FullSet)
+                    return i;
+            return -1;
+        }
+
+        public static float CooldownMult(SpellDef d)
+        {
+            Count(Player.m_localPlayer);
+            return PiecesFor(d) >= FullSet ? 1f - FullSetCooldownCut : 1f;
+        }
+
+        // Another caster's spell against p: each piece of the set of the hit's element takes its
+        // power share off, each mage piece its share off any spell, typed or not.
+        public static float WardMult(Player p, DmgType? t)
+        {
+            Count(p);
+            int n = 0;
+            if (t.HasValue)
+                n = Pieces[(int)(t.Value == DmgType.Fire ? Element.Fire : t.Value == DmgType.Frost ? Element.Ice
+                    : t.Value == DmgType.Lightning ? Element.Lightning : Element.Dark)];
+            return 1f - n * PowerPerPiece - _magePieces * MagePowerPerPiece;
+        }
+
+        // The local caster's spell hit an enemy: mage pieces turn a share of it into mana.
+        public static void OnSpellDamage(CastContext c, float amount)
+        {
+            var mc = MagicController.Instance;
+            if (c == null || c.P == null || c.P != Player.m_localPlayer || mc == null || amount <= 0f)
+                return;
+            Count(c.P);
+            if (_magePieces > 0)
+                mc.Mana = Mathf.Min(mc.MaxMana(), mc.Mana + amount * _magePieces * MageManaPerDamage);
         }
 
         // Одна строка для статистики заклинания

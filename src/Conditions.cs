@@ -70,15 +70,15 @@ public static class Conditions
         // A storm replaces the rain bonus, so the two never stack.
         if (stormy) Add((int)Element.Lightning, +0.25f, Lang.T("conditions.thunderstorm"), reasons);
         else if (rain) Add((int)Element.Lightning, +0.1f, Lang.T("conditions.rain"), reasons);
-        if (biome == Heightmap.Biome.Mountain || biome == Heightmap.Biome.DeepNorth) Add((int)Element.Frost, +0.2f, Lang.T("conditions.cold_land"), reasons);
-        if (biome == Heightmap.Biome.AshLands) Add((int)Element.Frost, -0.3f, Lang.T("conditions.heat"), reasons);
-        if (night) Add((int)Element.Frost, +0.1f, Lang.T("conditions.night"), reasons);
-        if (night) Add((int)Element.Shadow, +0.2f, Lang.T("conditions.night"), reasons);
-        else if (day) Add((int)Element.Shadow, -0.1f, Lang.T("conditions.day"), reasons);
-        if (biome == Heightmap.Biome.Swamp) Add((int)Element.Shadow, +0.1f, Lang.T("conditions.swamp"), reasons);
-        if (day) Add((int)Element.Haelegjord, +0.1f, Lang.T("conditions.day"), reasons);
-        else if (night) Add((int)Element.Haelegjord, -0.1f, Lang.T("conditions.night"), reasons);
-        if (biome == Heightmap.Biome.Meadows || biome == Heightmap.Biome.BlackForest) Add((int)Element.Haelegjord, +0.1f, Lang.T("conditions.home_woods"), reasons);
+        if (biome == Heightmap.Biome.Mountain || biome == Heightmap.Biome.DeepNorth) Add((int)Element.Ice, +0.2f, Lang.T("conditions.cold_land"), reasons);
+        if (biome == Heightmap.Biome.AshLands) Add((int)Element.Ice, -0.3f, Lang.T("conditions.heat"), reasons);
+        if (night) Add((int)Element.Ice, +0.1f, Lang.T("conditions.night"), reasons);
+        if (night) Add((int)Element.Dark, +0.2f, Lang.T("conditions.night"), reasons);
+        else if (day) Add((int)Element.Dark, -0.1f, Lang.T("conditions.day"), reasons);
+        if (biome == Heightmap.Biome.Swamp) Add((int)Element.Dark, +0.1f, Lang.T("conditions.swamp"), reasons);
+        if (day) Add((int)Element.Life, +0.1f, Lang.T("conditions.day"), reasons);
+        else if (night) Add((int)Element.Life, -0.1f, Lang.T("conditions.night"), reasons);
+        if (biome == Heightmap.Biome.Meadows || biome == Heightmap.Biome.BlackForest) Add((int)Element.Life, +0.1f, Lang.T("conditions.home_woods"), reasons);
 
         // An element with no reasons keeps a null summary, which Summary skips.
         for (int i = 0; i < 5; i++) if (reasons[i].Count > 0) Why[i] = string.Join(", ", reasons[i].ToArray());

@@ -164,6 +164,14 @@ namespace Galdr
             UnityEngine.Object.Destroy(g, time + 0.05f);
         }
 
+        // A small flash in the spell's colour at the hand, at launch and on a fizzle.
+        public static void Muzzle(SpellDef def, Vector3 at)
+        {
+            Color c = def != null ? def.Color : Color.white;
+            Flash(at, c, 3f, 2f, 0.2f);
+            Particles(at, Color.Lerp(c, Color.white, 0.5f), c, 12, 3f, 0.1f, 0.3f, 0f, true);
+        }
+
         // Гибрид показывает обе свои стихии, вторую чуть меньше.
         public static void Impact(SpellDef def, Vector3 at, float scale = 1f)
         {
@@ -449,6 +457,7 @@ namespace Galdr
 
         private float _slowFactor = 1f, _slowUntil;
         private float _rootUntil;
+        public float RootImmuneUntil;   // PvP: a root before this time only slows (Net.OnEffect)
         public float CurseUntil, CurseBonus;
         public float Shield, ShieldUntil;
         public bool ShieldSlowsAttackers;

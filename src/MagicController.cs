@@ -757,7 +757,7 @@ namespace Galdr
             int n = 0;
             // At most 16 events are handled per frame; the rest wait in the queue for later
             // frames.
-            while (v.TryDequeue(out ev) && n++ < 16)
+            while (n++ < 16 && v.TryDequeue(out ev))
             {
                 // Right after a key cast, speech is ignored unless a word is being bound.
                 if (Time.time < _ignoreVoiceUntil && Bind == null) continue;

@@ -127,7 +127,7 @@ public static class Net
             var status = GaldrStatus.Of(target);
 
             // Control magic aimed at another player lasts only as long as the server allows.
-            if (target is Player victim && from != 0 && (type == EffectType.None || type == EffectType.Root || type == EffectType.Curse) &&
+            if (target is Player victim && from != 0 && (type == EffectType.Burn || type == EffectType.Root || type == EffectType.Curse) &&
                 from != victim.GetPlayerID()) duration *= Mathf.Clamp01(GaldrConfig.PvpControl.Value);
             if (target is Player pvp && from != 0 && pvp.GetPlayerID() != from && type == EffectType.Root)
             {
@@ -138,7 +138,7 @@ public static class Net
 
             status.Apply(type, duration, value);
             // Whoever is behind this effect gets a share of what the kill pays.
-            if (from != 0 && !target.IsPlayer() && (type == EffectType.Curse || type == EffectType.None || type == EffectType.Root)) status.AddAttacker(from, 1f);
+            if (from != 0 && !target.IsPlayer() && (type == EffectType.Curse || type == EffectType.Burn || type == EffectType.Root)) status.AddAttacker(from, 1f);
         }
         catch (System.Exception e) { Plugin.Log.LogWarning("Effect: " + e.Message); }
     }

@@ -70,8 +70,8 @@ namespace Galdr
         private void OnDestroy()
         {
             if (VoiceEngine.Instance != null) VoiceEngine.Instance.Shutdown();
-            // UnpatchSelf removes only the patches made under this plugin's Harmony id.
-            if (_harmony != null) _harmony.UnpatchSelf();
+            // UnpatchAll with this plugin's Harmony id removes only the patches made under it.
+            if (_harmony != null) _harmony.UnpatchAll(_harmony.Id);
         }
     }
 }

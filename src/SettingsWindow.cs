@@ -189,7 +189,7 @@ namespace Galdr
             rowY += 18;
 
             // --- The microphone test ----------------------------------------
-            UiKit.Header(_win, Lang.T("settingswindow.microphone_test"), Pad, rowY, 500, 34, 24);
+            UiKit.Header(_win, Lang.T("settingswindow.microphone_test"), Pad, rowY, 500, 34, 24, UiKit.Gold);
             _state = UiKit.Text(_win, "", Pad, rowY + 38, inner, 26, 16, UiKit.TextDim, UiKit.Align.TopLeft);
             rowY += 74;
 
@@ -267,7 +267,7 @@ namespace Galdr
             float y = 128;
 
             // --- Listening mode ---------------------------------------------
-            UiKit.Header(_win, Lang.T("settingswindow.listen_title"), RX, y, w, 34, 24);
+            UiKit.Header(_win, Lang.T("settingswindow.listen_title"), RX, y, w, 34, 24, UiKit.Gold);
             y += 48;
             UiKit.Button(_win, "‹", RX, y - 4, 48, 44, 24, () => StepMode(-1));
             _mode = UiKit.Text(_win, "", RX + 54, y + 4, w - 108, 30, 18, UiKit.TextLight);
@@ -283,7 +283,7 @@ namespace Galdr
 
             // --- Things to try ----------------------------------------------
             // Read from VoiceHelp: a word heard close to a spell more than once.
-            UiKit.Header(_win, Lang.T("settingswindow.suggest_title"), RX, y, w, 34, 24);
+            UiKit.Header(_win, Lang.T("settingswindow.suggest_title"), RX, y, w, 34, 24, UiKit.Gold);
             _suggestY = y + 40;
             // Four rows of 48, the same step each suggestion row uses.
             y += 4 * 48;   // room for four rows
@@ -291,7 +291,7 @@ namespace Galdr
             y += 20;
 
             // --- Recent casts -----------------------------------------------
-            UiKit.Header(_win, Lang.T("settingswindow.log_title"), RX, y, w, 34, 24);
+            UiKit.Header(_win, Lang.T("settingswindow.log_title"), RX, y, w, 34, 24, UiKit.Gold);
             _logHead = UiKit.Text(_win, "", RX, y + 38, w, 24, 14, UiKit.TextDim, UiKit.Align.TopLeft);
             y += 72;
             for (int i = 0; i < 6; i++)
@@ -318,13 +318,13 @@ namespace Galdr
 
         // --- Mode and calibration ------------------------------------------
 
-        private static readonly string[] Modes = { "toggle", "hold", "always" };
+        private static readonly string[] Modes = { "hold", "toggle", "staff" };
 
         private void StepMode(int dir)
         {
             int i = MagicController.ListenMode();
             // The double modulo keeps the index within 0..2 for negative steps as well. From
-            // "toggle" (0), stepping -1 gives (-1 % 3 + 3) % 3 = 2, "always".
+            // "hold" (0), stepping -1 gives (-1 % 3 + 3) % 3 = 2, "staff".
             i = ((i + dir) % Modes.Length + Modes.Length) % Modes.Length;
             GaldrConfig.ListenMode.Value = Modes[i];
             Refresh();

@@ -484,7 +484,7 @@ namespace Galdr
                 {
                     Net.Effect(x, EffectType.Root, CurseDot, 0f);
                     MarkRooted(x, CurseDot);
-                    Reactions.SetMark(x, Element.Frost, 2.5f);
+                    Reactions.SetMark(x, Reactions.Frozen, 2.5f);
                 }
             }
             Net.Fx(FxType.Burst, c.Id, o + Vector3.up + fwd * 3f, Vector3.zero, 3f, 0.5f);
@@ -499,7 +499,7 @@ namespace Galdr
             if (t.IsBoss()) Net.Effect(t, EffectType.Slow, c.Power, 0.5f);
             else { Net.Effect(t, EffectType.Root, c.Power, 0f); MarkRooted(t, c.Power); }
             // The marks last 1 s longer than the root or slow.
-            Reactions.SetMark(t, Element.Frost, c.Power + 1f);
+            Reactions.SetMark(t, Reactions.Frozen, c.Power + 1f);
             Reactions.SetMark(t, Element.Ice, c.Power + 1f);
             if (Tricks.Has(SpellKind.Freeze))
             {

@@ -224,8 +224,8 @@ namespace Galdr
         private static int CastCount()
         {
             int n = 0;
-            // Only slots 0 and 1 are summed, so slot 2 does not show in the console counter line.
-            foreach (KeyValuePair<string, int[]> kv in Casts) n += kv.Value[0] + kv.Value[1];
+            // Voice, key and pad casts (slots 0, 1, 2) all count.
+            foreach (KeyValuePair<string, int[]> kv in Casts) n += kv.Value[0] + kv.Value[1] + kv.Value[2];
             return n;
         }
 

@@ -211,7 +211,7 @@ namespace Galdr
                     ElementFx.Muzzle(def, a);
                     break;
                 case FxType.Cast:
-                    DarkFx.CastSigil(a, def != null ? def.Color : c, def);
+                    DarkFx.CastSigil(a, def != null ? def.Color : c);
                     // CastSound runs only when a spell's own cast sound could not play. Otherwise
                     // Echo runs, and it also runs when def is null.
                     if (def != null && !Sfx.ForCast(def, a + Vector3.up))

@@ -1,0 +1,427 @@
+// The start: lays out a game folder, has BepInEx's chain loader start the plug-in, and plays Valheim's part.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using UnityEngine;
+
+namespace Example
+{
+    public class Host
+    {
+        public const float Frame = 1f / 30f;
+        static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+
+        public string GameDir { get; }
+        public string PlayerName { get; }
+        public bool Quit { get; private set; }
+
+        readonly StringBuilder _out = new StringBuilder();
+        readonly Dictionary<string, object> _seen = new Dictionary<string, object>();
+        readonly Dictionary<string, Func<string[], string>> _commands;
+
+        Host(string gameDir, string playerName)
+        {
+            GameDir = Path.GetFullPath(gameDir);
+            PlayerName = playerName;
+            _commands = new Dictionary<string, Func<string[], string>>(StringComparer.OrdinalIgnoreCase)
+            {
+                ["key"] = a => Press(Enum.Parse<KeyCode>(a[1], true), a.Length > 2 ? a[2] : "tap"),
+                ["mouse"] = a => Press(KeyCode.Mouse0 + MouseButton(a[1]), a.Length > 2 ? a[2] : "click"),
+                ["pointer"] = a => { StandIn.SetMouse(new Vector3(F(a[1]), F(a[2]), 0f)); Step(); return ""; },
+                ["click"] = a => Click(Rest(a, 1)),
+                ["pad"] = a => Press(PadKey(a[1]), a.Length > 2 ? a[2] : "tap"),
+                ["stick"] = a => Stick(a[1], F(a[2]), F(a[3])),
+                ["say"] = a => Say(Rest(a, 1)),
+                ["console"] = a => ConsoleLine(Rest(a, 1)),
+                ["wait"] = a => { Wait(F(a[1])); return ""; },
+                ["screen"] = a => Screen(),
+                ["world"] = a => StartWorld(),
+                ["give"] = a => Give(a[1], a.Length > 2 ? int.Parse(a[2], Inv) : 1),
+                ["use"] = a => UseItem(Rest(a, 1), false),
+                ["equip"] = a => UseItem(Rest(a, 1), true),
+                ["attack"] = a => Attack(a.Length > 1 ? Rest(a, 1) : null),
+                ["interact"] = a => Interact(a.Length > 1 && a[1] == "alt", a.Length > 1 ? Rest(a, a[1] == "alt" ? 2 : 1) : ""),
+                ["build"] = a => Build(a[1]),
+                ["read"] = a => Interact(false, "RuneStone"),
+                ["kill"] = a => Kill(Rest(a, 1)),
+                ["move"] = a => Move(new Vector3(F(a[1]), F(a[2]), F(a[3]))),
+                ["spawn"] = a => Spawn(a[1]),
+                ["quit"] = a => Stop(),
+                ["help"] = a => "commands: " + string.Join(", ", _commands.Keys),
+            };
+        }
+
+        /// <summary>Installs BepInEx and the plug-in in gameDir, starts them, shows the menu and (if asked) a world.</summary>
+        public static Host Start(string gameDir, string playerName, bool world = true)
+        {
+            var h = new Host(gameDir, playerName);
+            h.Install();
+            Chainloader.Start(h.GameDir);
+            GameHost.Boot();
+            h.Wait(0.5f);
+            if (world) h.StartWorld();
+            return h;
+        }
+
+        // BepInEx/plugins/Galdr: the plug-in, its native/ files and the language pack beside it.
+        void Install()
+        {
+            string from = AppContext.BaseDirectory, plugins = Path.Combine(GameDir, "BepInEx", "plugins");
+            Directory.CreateDirectory(Path.Combine(GameDir, "BepInEx", "config"));
+            Directory.CreateDirectory(Path.Combine(plugins, "Galdr"));
+            File.Copy(Path.Combine(from, "Galdr.dll"), Path.Combine(plugins, "Galdr", "Galdr.dll"), true);
+            CopyDir(Path.Combine(from, "native"), Path.Combine(plugins, "Galdr", "native"), "*.dll");
+            CopyDir(Path.Combine(from, "Galdr_VoiceEN"), Path.Combine(plugins, "Galdr_VoiceEN"), "*");
+        }
+
+        static void CopyDir(string from, string to, string pattern)
+        {
+            if (!Directory.Exists(from)) return;
+            foreach (string f in Directory.GetFiles(from, pattern, SearchOption.AllDirectories))
+            {
+                string dest = Path.Combine(to, Path.GetRelativePath(from, f));
+                Directory.CreateDirectory(Path.GetDirectoryName(dest));
+                File.Copy(f, dest, true);
+            }
+        }
+
+        /// <summary>Runs one command line and returns what it printed, then what the game said meanwhile.</summary>
+        public string Run(string line)
+        {
+            _out.Clear();
+            var a = (line ?? "").Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (a.Length == 0 || a[0].StartsWith("#")) return "";
+            try
+            {
+                if (!_commands.TryGetValue(a[0], out var cmd)) Print("unknown command: " + a[0] + " (try help)");
+                else Print(cmd(a));
+            }
+            catch (IndexOutOfRangeException) { Print("missing arguments: " + line); }
+            catch (Exception e) when (e is FormatException || e is ArgumentException) { Print("bad arguments: " + e.Message); }
+            if (!Quit) News();
+            return _out.ToString().TrimEnd('\n');
+        }
+
+        void Print(string s)
+        {
+            if (!string.IsNullOrEmpty(s)) _out.Append(s).Append('\n');
+        }
+
+        public void Step(int frames = 1)
+        {
+            for (int i = 0; i < frames; i++) StandIn.Step(Frame);
+        }
+
+        public void Wait(float seconds) => Step(Mathf.Max(1, Mathf.RoundToInt(seconds / Frame)));
+
+        static float F(string s) => float.Parse(s, Inv);
+        static string Rest(string[] a, int from) => string.Join(" ", a.Skip(from));
+
+        // ---- input ----
+
+        string Press(KeyCode k, string how)
+        {
+            how = how.ToLowerInvariant();
+            if (how != "up") { StandIn.SetKey(k, true); Step(); }
+            if (how == "tap" || how == "click" || how == "up") { StandIn.SetKey(k, false); Step(); }
+            return "";
+        }
+
+        static int MouseButton(string b) => b.ToLowerInvariant() switch
+        {
+            "left" => 0, "right" => 1, "middle" => 2, _ => int.Parse(b, Inv)
+        };
+
+        // A pad button by the game's name (JoyButtonA, JoyLBumper ...) or short (A, LBumper, DPadUp ...), or its number.
+        static KeyCode PadKey(string b)
+        {
+            var def = ZInput.instance.GetButtonDef(b) ?? ZInput.instance.GetButtonDef("JoyButton" + b) ?? ZInput.instance.GetButtonDef("Joy" + b);
+            if (def != null) return def.m_key;
+            return KeyCode.JoystickButton0 + int.Parse(b, Inv);
+        }
+
+        string Stick(string which, float x, float y)
+        {
+            string n = which.ToLowerInvariant().StartsWith("l") ? "JoyLStick" : "JoyRStick";
+            StandIn.SetAxis(n + "X", x);
+            StandIn.SetAxis(n + "Y", y);
+            Step();
+            return "";
+        }
+
+        string Click(string label)
+        {
+            if (!StandIn.Click(label)) return "no button \"" + label + "\"";
+            Step();
+            return "clicked " + label;
+        }
+
+        // ---- voice: speech made with festival, resampled to 16 kHz mono by sox, fed to the winmm stand-in ----
+
+        [DllImport("winmm")] static extern void mic_feed(byte[] pcm, int bytes);
+        [DllImport("winmm")] static extern int mic_pending();
+
+        string Say(string text)
+        {
+            byte[] pcm;
+            try { pcm = Speech(text); }
+            catch (Exception e) { return "no speech: " + e.Message; }
+            try { mic_feed(pcm, pcm.Length); }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) { return "no microphone: " + e.Message; }
+            // Real time while it plays, and a second of silence after it so the utterance ends.
+            var until = DateTime.UtcNow.AddSeconds(pcm.Length / 32000.0 + 1.0);
+            while (DateTime.UtcNow < until || mic_pending() > 0)
+            {
+                Step();
+                System.Threading.Thread.Sleep((int)(Frame * 1000));
+            }
+            return "said \"" + text + "\"";
+        }
+
+        static byte[] Speech(string text)
+        {
+            string tmp = Path.Combine(Path.GetTempPath(), "galdr-say-" + Environment.ProcessId);
+            File.WriteAllText(tmp + ".txt", text);
+            Exec("text2wave", "-eval \"(voice_cmu_us_slt_arctic_hts)\" -o \"" + tmp + ".wav\" \"" + tmp + ".txt\"");
+            Exec("sox", "\"" + tmp + ".wav\" -r 16000 -c 1 -b 16 -e signed-integer -t raw \"" + tmp + ".raw\"");
+            var pcm = File.ReadAllBytes(tmp + ".raw");
+            foreach (var ext in new[] { ".txt", ".wav", ".raw" }) File.Delete(tmp + ext);
+            return pcm;
+        }
+
+        static void Exec(string file, string args)
+        {
+            var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file, args)
+            {
+                RedirectStandardError = true, UseShellExecute = false
+            });
+            string err = p.StandardError.ReadToEnd();
+            p.WaitForExit();
+            if (p.ExitCode != 0) throw new InvalidOperationException(file + ": " + err.Trim());
+        }
+
+        // ---- the game ----
+
+        string StartWorld()
+        {
+            if (Player.m_localPlayer != null) return "already in a world";
+            GameHost.StartWorld(PlayerName);
+            Wait(1f);
+            return "world started: " + Status();
+        }
+
+        static Player Me => Player.m_localPlayer ?? throw new ArgumentException("no world yet (world)");
+
+        public string Status()
+        {
+            var p = Player.m_localPlayer;
+            if (p == null) return Menu.IsVisible() ? "main menu" : "no world";
+            var pos = p.transform.position;
+            return string.Format(Inv, "{0} hp {1:0}/{2:0} stamina {3:0}/{4:0} eitr {5:0}/{6:0} at {7:0.#} {8:0.#} {9:0.#}{10}",
+                p.GetPlayerName(), p.GetHealth(), p.GetMaxHealth(), p.GetStamina(), p.GetMaxStamina(), p.GetEitr(), p.GetMaxEitr(),
+                pos.x, pos.y, pos.z, p.IsDead() ? " (dead)" : "");
+        }
+
+        string ConsoleLine(string line)
+        {
+            var c = global::Console.instance ?? throw new ArgumentException("no console");
+            object last = c.m_chatBuffer.LastOrDefault();
+            c.TryRunCommand(line);
+            Step();
+            return string.Join("\n", Since(c.m_chatBuffer, last).Skip(1));
+        }
+
+        static bool Named(GameObject go, string name)
+        {
+            if (string.IsNullOrEmpty(name)) return true;
+            if (Utils.GetPrefabName(go).Equals(name, StringComparison.OrdinalIgnoreCase)) return true;
+            var c = go.GetComponent<Character>();
+            return c != null && Localization.instance.Localize(c.m_name).Equals(name, StringComparison.OrdinalIgnoreCase);
+        }
+
+        static ItemDrop.ItemData FindItem(string name)
+        {
+            foreach (var i in Me.GetInventory().GetAllItems())
+                if ((i.m_dropPrefab != null && i.m_dropPrefab.name.Equals(name, StringComparison.OrdinalIgnoreCase))
+                    || i.m_shared.m_name.Equals(name, StringComparison.OrdinalIgnoreCase)
+                    || Localization.instance.Localize(i.m_shared.m_name).Equals(name, StringComparison.OrdinalIgnoreCase))
+                    return i;
+            return null;
+        }
+
+        string Give(string prefab, int n)
+        {
+            var go = ObjectDB.instance.GetItemPrefab(prefab);
+            if (go == null) return "no item " + prefab;
+            var item = Me.GetInventory().AddItem(go, n);
+            return item == null ? "no room for " + prefab : "got " + n + " " + prefab;
+        }
+
+        string UseItem(string name, bool equip)
+        {
+            var item = FindItem(name);
+            if (item == null) return "no " + name + " in the inventory";
+            if (equip) Me.EquipItem(item);
+            else Me.UseItem(null, item, true);
+            Step();
+            return (equip ? (Me.IsItemEquiped(item) ? "equipped " : "not equipped ") : "used ") + name;
+        }
+
+        // The nearest object of that name (and component) within reach, or anywhere when reach is 0.
+        static T Nearest<T>(string name, float reach) where T : Component
+        {
+            T best = null;
+            float d = reach > 0 ? reach : float.MaxValue;
+            foreach (var c in UnityEngine.Object.FindObjectsOfType<T>())
+            {
+                if (c == null || c.gameObject == Me.gameObject || !Named(c.gameObject, name)) continue;
+                float cd = Vector3.Distance(c.transform.position, Me.transform.position);
+                if (cd < d) { d = cd; best = c; }
+            }
+            return best;
+        }
+
+        // Turns the player's view onto a point with the mouse, as a player would.
+        void Aim(Vector3 at)
+        {
+            var p = Me;
+            var eye = p.GetHeadPoint();
+            var want = (at - eye).normalized;
+            var now = p.GetLookDir();
+            float yaw = Mathf.DeltaAngle(Mathf.Atan2(now.x, now.z) * Mathf.Rad2Deg, Mathf.Atan2(want.x, want.z) * Mathf.Rad2Deg);
+            float pitch = Mathf.Asin(Mathf.Clamp(want.y, -1f, 1f)) * Mathf.Rad2Deg - Mathf.Asin(Mathf.Clamp(now.y, -1f, 1f)) * Mathf.Rad2Deg;
+            var pc = p.GetComponent<PlayerController>();
+            float sens = pc != null ? pc.m_mouseSens : 1f;
+            StandIn.SetAxis("Mouse X", yaw / sens);
+            StandIn.SetAxis("Mouse Y", pitch / sens);
+            Step();
+            StandIn.SetAxis("Mouse X", 0f);
+            StandIn.SetAxis("Mouse Y", 0f);
+            Step();
+        }
+
+        string Attack(string name)
+        {
+            var target = name != null ? Nearest<Character>(name, 0f) : null;
+            if (name != null && target == null) return "no " + name + " here";
+            if (target != null) Aim(target.GetCenterPoint());
+            Press(KeyCode.Mouse0, "click");
+            Wait(1f);
+            return target != null ? Localization.instance.Localize(target.m_name) + ": " + (target.IsDead() ? "dead" : "hp " + target.GetHealth().ToString("0", Inv)) : "attacked";
+        }
+
+        // Looks at the nearest thing of that name that can be used (or picked up) and presses E (Shift+E for alt).
+        string Interact(bool alt, string name)
+        {
+            Component target = null;
+            float best = float.MaxValue;
+            foreach (var mb in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>())
+            {
+                bool usable = mb is Interactable || mb is ItemDrop;
+                bool match = Named(mb.gameObject, name) || mb.GetType().Name.Equals(name, StringComparison.OrdinalIgnoreCase);
+                if (!usable || !match || mb.gameObject == Me.gameObject) continue;
+                float d = Vector3.Distance(mb.transform.position, Me.transform.position);
+                if (d < best) { best = d; target = mb; }
+            }
+            if (target == null) return "nothing to use" + (name.Length > 0 ? ": " + name : "");
+            if (best > Me.m_maxInteractDistance)
+                Move(target.transform.position - (target.transform.position - Me.transform.position).normalized * 1.5f);
+            var col = target.GetComponentInChildren<Collider>();
+            Aim(col != null ? col.bounds.center : target.transform.position + Vector3.up * 0.5f);
+            var hover = Me.GetHoverObject();
+            if (alt) StandIn.SetKey(KeyCode.LeftShift, true);
+            Press(KeyCode.E, "tap");
+            if (alt) { StandIn.SetKey(KeyCode.LeftShift, false); Step(); }
+            return "used " + (hover != null ? Utils.GetPrefabName(hover.transform.root.gameObject) : "nothing (not in view)");
+        }
+
+        string Build(string piece)
+        {
+            var prefab = ZNetScene.instance.GetPrefab(piece);
+            var pc = prefab != null ? prefab.GetComponent<Piece>() : null;
+            if (pc == null) return "no piece " + piece;
+            var p = Me;
+            var at = p.transform.position + p.transform.forward * 2f;
+            bool ok = p.PlacePiece(pc, at, p.transform.rotation);
+            Step();
+            return ok ? "built " + piece : "could not build " + piece;
+        }
+
+        string Kill(string name)
+        {
+            var c = Nearest<Character>(name, 0f);
+            if (c == null) return "no " + name + " here";
+            GameHost.Kill(c);
+            Wait(0.5f);
+            return "killed " + Utils.GetPrefabName(c.gameObject);
+        }
+
+        string Move(Vector3 to)
+        {
+            Me.transform.position = to;
+            Step();
+            return "";
+        }
+
+        string Spawn(string prefab)
+        {
+            var p = Me;
+            var go = GameHost.SpawnObject(prefab, p.transform.position + p.transform.forward * 4f);
+            Step();
+            return go != null ? "spawned " + prefab : "no prefab " + prefab;
+        }
+
+        // As the game ends: OnApplicationQuit everywhere, then every object goes (the plug-in's OnDestroy).
+        string Stop()
+        {
+            Application.Quit();
+            Step();
+            StandIn.Reset();
+            Quit = true;
+            return "bye";
+        }
+
+        // ---- what a player sees ----
+
+        string Screen()
+        {
+            var sb = new StringBuilder();
+            sb.Append("status: ").Append(Status()).Append('\n');
+            foreach (var t in StandIn.Texts()) sb.Append("text: ").Append(t.Replace("\n", " | ")).Append('\n');
+            foreach (var b in StandIn.Buttons()) sb.Append("button: [").Append(b).Append("]\n");
+            if (MessageHud.instance != null)
+                foreach (var m in MessageHud.instance.m_log.Skip(Math.Max(0, MessageHud.instance.m_log.Count - 5))) sb.Append("message: ").Append(m).Append('\n');
+            return sb.ToString();
+        }
+
+        // What the game told the player since the last command.
+        void News()
+        {
+            if (MessageHud.instance != null) New("message", MessageHud.instance.m_log);
+            if (Chat.instance != null) New("chat", Chat.instance.m_chatBuffer);
+            if (TextViewer.instance != null) New("text", TextViewer.instance.m_log);
+            if (DamageText.instance != null) New("damage", DamageText.instance.m_log, t => t.m_text);
+            if (Tutorial.instance != null) New("hugin", Tutorial.instance.m_shown, t => Localization.instance.Localize(t.m_topic + ": " + t.m_text));
+        }
+
+        void New<T>(string kind, List<T> log, Func<T, string> text = null)
+        {
+            _seen.TryGetValue(kind, out object last);
+            foreach (var s in Since(log, last)) Print(kind + ": " + (text != null ? text(s) : s.ToString()).Replace("\n", " | "));
+            _seen[kind] = log.LastOrDefault();
+        }
+
+        // The entries after the one seen last (logs drop their oldest entries, so counting won't do).
+        static IEnumerable<T> Since<T>(List<T> log, object last)
+        {
+            int i = last == null ? -1 : log.FindLastIndex(x => typeof(T).IsValueType ? Equals(x, last) : ReferenceEquals(x, last));
+            return log.Skip(i + 1);
+        }
+    }
+}

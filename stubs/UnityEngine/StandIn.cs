@@ -1,0 +1,114 @@
+// Stand-in API for the example and tests: steps frames, sets input, reads and clicks the UI.
+using System;
+using System.Collections.Generic;
+using TMPro;
+using UnityEngine.UI;
+
+namespace UnityEngine
+{
+    public static partial class StandIn
+    {
+        // No graphics device: Application.isBatchMode and SystemInfo.graphicsDeviceType say so.
+        public static bool Headless { get; set; }
+        // Set by Application.Quit.
+        public static bool Quit { get; set; }
+
+        // One frame: time, input edges, Start, FixedUpdate, Update, invokes, coroutines, LateUpdate, OnGUI, end of frame, destroys.
+        public static void Step(float dt)
+        {
+            Time._frame++;
+            Time._udt = dt;
+            Time._unscaled += dt;
+            Time._dt = dt * Time.timeScale;
+            Time._time += Time._dt;
+            Input.BeginFrame();
+            Starts();
+            Phase("FixedUpdate");
+            Phase("Update");
+            RunInvokes();
+            RunRoutines(false);
+            Phase("LateUpdate");
+            GUI.Labels.Clear();
+            GUI.Begin();
+            Phase("OnGUI");
+            RunRoutines(true);
+            EndFrame();
+            Input.EndFrame();
+        }
+
+        public static void SetKey(KeyCode k, bool down)
+        {
+            if (down == Input.Held.Contains(k)) return;
+            if (down) { Input.Held.Add(k); Input.NextDown.Add(k); }
+            else { Input.Held.Remove(k); Input.NextUp.Add(k); }
+        }
+        public static void SetMouse(Vector3 pos) => Input.mousePosition = pos;
+        public static void SetAxis(string name, float v) => Input.Axes[name] = v;
+        public static void SetScroll(float v) => Input.NextScroll = new Vector2(0f, v);
+        public static void Type(string chars) => Input.NextTyped += chars;
+        public static void SetJoysticks(params string[] names) => Input.Joysticks = names ?? new string[0];
+
+        static bool Shown(Component c) => c && c.gameObject.activeInHierarchy && (!(c is Behaviour b) || b.enabled) && Visible(c.transform);
+
+        // Hidden behind a CanvasGroup with alpha 0 or under a disabled Canvas.
+        static bool Visible(Transform t)
+        {
+            for (; t != null; t = t.parent)
+            {
+                var g = t.GetComponent<CanvasGroup>();
+                if (g && g.alpha <= 0f) return false;
+                var cv = t.GetComponent<Canvas>();
+                if (cv && !cv.enabled) return false;
+            }
+            return true;
+        }
+
+        static string Label(Button b)
+        {
+            var parts = new List<string>();
+            foreach (var t in b.GetComponentsInChildren<Text>()) if (!string.IsNullOrEmpty(t.text)) parts.Add(t.text);
+            foreach (var t in b.GetComponentsInChildren<TMP_Text>()) if (!string.IsNullOrEmpty(t.text)) parts.Add(t.text);
+            return parts.Count > 0 ? string.Join(" ", parts) : "[" + b.name + "]";
+        }
+
+        public static bool Click(string label)
+        {
+            foreach (var b in Object.FindObjectsOfType<Button>())
+                if (Shown(b) && b.IsInteractable() && Label(b).IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0)
+                {
+                    try { b.onClick.Invoke(); }
+                    catch (Exception e) { Debug.LogException(e); }
+                    return true;
+                }
+            return false;
+        }
+
+        public static List<string> Buttons()
+        {
+            var r = new List<string>();
+            foreach (var b in Object.FindObjectsOfType<Button>()) if (Shown(b)) r.Add(Label(b));
+            return r;
+        }
+
+        // Texts on the UI outside buttons, then what OnGUI drew last frame.
+        public static List<string> Texts()
+        {
+            var r = new List<string>();
+            foreach (var t in Object.FindObjectsOfType<Text>()) if (Shown(t) && !t.GetComponentInParent<Button>() && !string.IsNullOrEmpty(t.text)) r.Add(t.text);
+            foreach (var t in Object.FindObjectsOfType<TMP_Text>()) if (Shown(t) && !t.GetComponentInParent<Button>() && !string.IsNullOrEmpty(t.text)) r.Add(t.text);
+            r.AddRange(GUI.Labels);
+            return r;
+        }
+
+        public static void Reset()
+        {
+            Clear();
+            Time._time = Time._dt = Time._unscaled = Time._udt = 0f;
+            Time._frame = 0;
+            Time.timeScale = 1f;
+            Input.Reset();
+            GUI.Labels.Clear();
+            Quit = false;
+        }
+    }
+}

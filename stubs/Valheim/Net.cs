@@ -1,0 +1,512 @@
+// Stand-in for Valheim's network layer (ZPackage, ZDO, ZDOMan, ZNetView, ZNet, ZRoutedRpc, ZNetScene) in one process.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using UnityEngine;
+
+public static class StringExtensionMethods
+{
+    public static int GetStableHashCode(this string str)
+    {
+        unchecked
+        {
+            int a = 5381, b = a;
+            for (int i = 0; i < str.Length && str[i] != '\0'; i += 2)
+            {
+                a = ((a << 5) + a) ^ str[i];
+                if (i == str.Length - 1 || str[i + 1] == '\0') break;
+                b = ((b << 5) + b) ^ str[i + 1];
+            }
+            return a + b * 1566083941;
+        }
+    }
+}
+
+public class ZPackage
+{
+    MemoryStream m_stream = new MemoryStream();
+    BinaryWriter m_writer;
+    BinaryReader m_reader;
+
+    public ZPackage() { m_writer = new BinaryWriter(m_stream); m_reader = new BinaryReader(m_stream); }
+    public ZPackage(byte[] data) : this() { Load(data); }
+    public ZPackage(string base64) : this() { if (!string.IsNullOrEmpty(base64)) Load(Convert.FromBase64String(base64)); }
+
+    public void Load(byte[] data) { Clear(); m_stream.Write(data, 0, data.Length); m_stream.Position = 0; }
+    public void Clear() { m_writer.Flush(); m_stream.SetLength(0); m_stream.Position = 0; }
+    public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
+    public string GetBase64() { return Convert.ToBase64String(GetArray()); }
+    public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
+    public int GetPos() { return (int)m_stream.Position; }
+    public void SetPos(int pos) { m_writer.Flush(); m_stream.Position = pos; }
+
+    public void Write(int v) { m_writer.Write(v); }
+    public void Write(uint v) { m_writer.Write(v); }
+    public void Write(long v) { m_writer.Write(v); }
+    public void Write(ulong v) { m_writer.Write(v); }
+    public void Write(float v) { m_writer.Write(v); }
+    public void Write(double v) { m_writer.Write(v); }
+    public void Write(bool v) { m_writer.Write(v); }
+    public void Write(byte v) { m_writer.Write(v); }
+    public void Write(short v) { m_writer.Write(v); }
+    public void Write(string v) { m_writer.Write(v ?? ""); }
+    public void Write(byte[] v) { m_writer.Write(v.Length); m_writer.Write(v); }
+    public void Write(ZPackage p) { Write(p.GetArray()); }
+    public void Write(Vector3 v) { Write(v.x); Write(v.y); Write(v.z); }
+    public void Write(Quaternion v) { Write(v.x); Write(v.y); Write(v.z); Write(v.w); }
+    public void Write(ZDOID id) { Write(id.UserID); Write(id.ID); }
+
+    public int ReadInt() { return m_reader.ReadInt32(); }
+    public uint ReadUInt() { return m_reader.ReadUInt32(); }
+    public long ReadLong() { return m_reader.ReadInt64(); }
+    public ulong ReadULong() { return m_reader.ReadUInt64(); }
+    public float ReadSingle() { return m_reader.ReadSingle(); }
+    public double ReadDouble() { return m_reader.ReadDouble(); }
+    public bool ReadBool() { return m_reader.ReadBoolean(); }
+    public byte ReadByte() { return m_reader.ReadByte(); }
+    public short ReadShort() { return m_reader.ReadInt16(); }
+    public string ReadString() { return m_reader.ReadString(); }
+    public byte[] ReadByteArray() { return m_reader.ReadBytes(m_reader.ReadInt32()); }
+    public ZPackage ReadPackage() { return new ZPackage(ReadByteArray()); }
+    public Vector3 ReadVector3() { return new Vector3(ReadSingle(), ReadSingle(), ReadSingle()); }
+    public Quaternion ReadQuaternion() { return new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle()); }
+    public ZDOID ReadZDOID() { return new ZDOID(ReadLong(), ReadUInt()); }
+
+    // RPC parameters, written and read back by type (ZRpc's serialisation).
+    public void WriteObject(object o)
+    {
+        switch (o)
+        {
+            case int v: Write(v); break;
+            case uint v: Write(v); break;
+            case long v: Write(v); break;
+            case float v: Write(v); break;
+            case double v: Write(v); break;
+            case bool v: Write(v); break;
+            case string v: Write(v); break;
+            case byte[] v: Write(v); break;
+            case ZPackage v: Write(v); break;
+            case Vector3 v: Write(v); break;
+            case Quaternion v: Write(v); break;
+            case ZDOID v: Write(v); break;
+            case HitData v: v.Serialize(this); break;
+            default: throw new ArgumentException("ZPackage: can't write " + (o == null ? "null" : o.GetType().Name));
+        }
+    }
+
+    public object ReadObject(Type t)
+    {
+        if (t == typeof(int)) return ReadInt();
+        if (t == typeof(uint)) return ReadUInt();
+        if (t == typeof(long)) return ReadLong();
+        if (t == typeof(float)) return ReadSingle();
+        if (t == typeof(double)) return ReadDouble();
+        if (t == typeof(bool)) return ReadBool();
+        if (t == typeof(string)) return ReadString();
+        if (t == typeof(byte[])) return ReadByteArray();
+        if (t == typeof(ZPackage)) return ReadPackage();
+        if (t == typeof(Vector3)) return ReadVector3();
+        if (t == typeof(Quaternion)) return ReadQuaternion();
+        if (t == typeof(ZDOID)) return ReadZDOID();
+        if (t == typeof(HitData)) { var h = new HitData(); h.Deserialize(this); return h; }
+        throw new ArgumentException("ZPackage: can't read " + t.Name);
+    }
+}
+
+public struct ZDOID : IEquatable<ZDOID>
+{
+    public static readonly ZDOID None = new ZDOID(0L, 0u);
+    public long UserID;
+    public uint ID;
+
+    public ZDOID(long user, uint id) { UserID = user; ID = id; }
+    public bool IsNone() { return UserID == 0L && ID == 0u; }
+    public bool Equals(ZDOID o) { return o.UserID == UserID && o.ID == ID; }
+    public override bool Equals(object o) { return o is ZDOID z && Equals(z); }
+    public override int GetHashCode() { return UserID.GetHashCode() ^ ID.GetHashCode(); }
+    public override string ToString() { return UserID + ":" + ID; }
+    public static bool operator ==(ZDOID a, ZDOID b) { return a.Equals(b); }
+    public static bool operator !=(ZDOID a, ZDOID b) { return !a.Equals(b); }
+}
+
+public class ZDO
+{
+    public enum ObjectType { Default, Prioritized, Solid, Terrain }
+
+    public ZDOID m_uid;
+    public ObjectType Type;
+    public bool Persistent;
+    public bool Valid = true;
+    readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
+    int m_prefab;
+    long m_owner;
+    Vector3 m_position;
+    Quaternion m_rotation = Quaternion.identity;
+    public uint DataRevision;
+
+    public ZDO(ZDOID id, Vector3 pos) { m_uid = id; m_position = pos; }
+
+    public bool IsValid() { return Valid; }
+    public int GetPrefab() { return m_prefab; }
+    public void SetPrefab(int hash) { m_prefab = hash; }
+    public Vector3 GetPosition() { return m_position; }
+    public void SetPosition(Vector3 p) { m_position = p; }
+    public Quaternion GetRotation() { return m_rotation; }
+    public void SetRotation(Quaternion r) { m_rotation = r; }
+    public long GetOwner() { return m_owner; }
+    public bool HasOwner() { return m_owner != 0L; }
+    public void SetOwner(long uid) { m_owner = uid; }
+    public bool IsOwner() { return m_owner == ZDOMan.GetSessionID(); }
+
+    void Put(int key, object v) { m_values[key] = v; DataRevision++; }
+    T Take<T>(int key, T def) { return m_values.TryGetValue(key, out object v) && v is T t ? t : def; }
+
+    public void Set(string name, int v) { Put(name.GetStableHashCode(), v); }
+    public void Set(string name, float v) { Put(name.GetStableHashCode(), v); }
+    public void Set(string name, long v) { Put(name.GetStableHashCode(), v); }
+    public void Set(string name, bool v) { Put(name.GetStableHashCode(), v ? 1 : 0); }
+    public void Set(string name, string v) { Put(name.GetStableHashCode(), v); }
+    public void Set(string name, Vector3 v) { Put(name.GetStableHashCode(), v); }
+    public void Set(string name, Quaternion v) { Put(name.GetStableHashCode(), v); }
+    public void Set(string name, byte[] v) { Put(name.GetStableHashCode(), v); }
+    public void Set(string name, ZDOID v) { Put(name.GetStableHashCode(), v); }
+    public void Set(int hash, int v) { Put(hash, v); }
+    public void Set(int hash, float v) { Put(hash, v); }
+    public void Set(int hash, long v) { Put(hash, v); }
+    public void Set(int hash, string v) { Put(hash, v); }
+    public int GetInt(string name, int def = 0) { return Take(name.GetStableHashCode(), def); }
+    public float GetFloat(string name, float def = 0f) { return Take(name.GetStableHashCode(), def); }
+    public long GetLong(string name, long def = 0L) { return Take(name.GetStableHashCode(), def); }
+    public bool GetBool(string name, bool def = false) { return Take(name.GetStableHashCode(), def ? 1 : 0) != 0; }
+    public string GetString(string name, string def = "") { return Take(name.GetStableHashCode(), def); }
+    public Vector3 GetVec3(string name, Vector3 def) { return Take(name.GetStableHashCode(), def); }
+    public Quaternion GetQuaternion(string name, Quaternion def) { return Take(name.GetStableHashCode(), def); }
+    public byte[] GetByteArray(string name, byte[] def = null) { return Take(name.GetStableHashCode(), def); }
+    public ZDOID GetZDOID(string name) { return Take(name.GetStableHashCode(), ZDOID.None); }
+    public int GetInt(int hash, int def = 0) { return Take(hash, def); }
+    public float GetFloat(int hash, float def = 0f) { return Take(hash, def); }
+    public long GetLong(int hash, long def = 0L) { return Take(hash, def); }
+    public string GetString(int hash, string def = "") { return Take(hash, def); }
+    public bool RemoveInt(string name) { return m_values.Remove(name.GetStableHashCode()); }
+}
+
+public class ZDOMan
+{
+    public static ZDOMan instance;
+    static long s_sessionID;
+    uint m_nextUid = 1;
+    readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
+    public Action<ZDO> m_onZDODestroyed;
+
+    public ZDOMan(long sessionID) { instance = this; s_sessionID = sessionID; }
+    public static long GetSessionID() { return s_sessionID; }
+
+    public ZDO CreateNewZDO(Vector3 position, int prefabHash)
+    {
+        var zdo = new ZDO(new ZDOID(s_sessionID, m_nextUid++), position);
+        zdo.SetOwner(s_sessionID);
+        zdo.SetPrefab(prefabHash);
+        m_objectsByID[zdo.m_uid] = zdo;
+        return zdo;
+    }
+
+    public ZDO GetZDO(ZDOID id) { return id != ZDOID.None && m_objectsByID.TryGetValue(id, out ZDO z) ? z : null; }
+    public IEnumerable<ZDO> GetAllZDOs() { return m_objectsByID.Values; }
+
+    public void DestroyZDO(ZDO zdo)
+    {
+        if (zdo == null || !zdo.IsOwner() || !m_objectsByID.Remove(zdo.m_uid)) return;
+        zdo.Valid = false;
+        m_onZDODestroyed?.Invoke(zdo);
+        ZNetScene.instance?.OnZDODestroyed(zdo);
+    }
+
+    // Collects every ZDO of the prefab; true once the walk is complete.
+    public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
+    {
+        int hash = prefab.GetStableHashCode();
+        if (index == 0)
+            foreach (var z in m_objectsByID.Values) if (z.GetPrefab() == hash) zdos.Add(z);
+        index = 1;
+        return true;
+    }
+}
+
+public class ZNetPeer
+{
+    public long m_uid;
+    public string m_playerName = "";
+    public ZDOID m_characterID;
+    public Vector3 m_refPos;
+    public bool m_server;
+    public Action<ZPackage> m_send;   // the transport that carries routed RPCs to this peer
+}
+
+public class ZNet : MonoBehaviour
+{
+    public struct PlayerInfo
+    {
+        public string m_name;
+        public string m_host;
+        public ZDOID m_characterID;
+        public bool m_publicPosition;
+        public Vector3 m_position;
+    }
+
+    public static ZNet instance;
+    public static bool m_isServer = true;
+    public static string m_worldName = "Midgard";
+    public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
+    public ZDOID m_characterID;
+    double m_netTime = 2040.0;
+    ZDOMan m_zdoMan;
+    ZRoutedRpc m_routedRpc;
+
+    void Awake()
+    {
+        instance = this;
+        long uid = (long)(UnityEngine.Random.value * int.MaxValue) + 1;
+        m_zdoMan = new ZDOMan(uid);
+        m_routedRpc = new ZRoutedRpc(m_isServer);
+        m_routedRpc.SetUID(uid);
+    }
+
+    void Update() { m_netTime += Time.deltaTime; }
+    void OnDestroy() { if (instance == this) instance = null; }
+
+    public bool IsServer() { return m_isServer; }
+    public bool IsDedicated() { return false; }
+    public static long GetUID() { return ZDOMan.GetSessionID(); }
+    public string GetWorldName() { return m_worldName; }
+    public DateTime GetTime() { return new DateTime(2040, 1, 1).AddSeconds(m_netTime); }
+    public double GetTimeSeconds() { return m_netTime; }
+    public List<ZNetPeer> GetPeers() { return m_peers; }
+    public ZNetPeer GetServerPeer() { return m_isServer ? null : m_peers.Find(p => p.m_server); }
+    public ZNetPeer GetPeer(long uid) { return m_peers.Find(p => p.m_uid == uid); }
+    public int GetNrOfPlayers() { return GetPlayerList().Count; }
+    public void SetCharacterID(ZDOID id) { m_characterID = id; }
+
+    public List<PlayerInfo> GetPlayerList()
+    {
+        var list = new List<PlayerInfo>();
+        var me = Player.m_localPlayer;
+        if (me != null)
+            list.Add(new PlayerInfo { m_name = me.GetPlayerName(), m_characterID = m_characterID, m_position = me.transform.position, m_host = "local" });
+        foreach (var p in m_peers)
+            if (!p.m_characterID.IsNone()) list.Add(new PlayerInfo { m_name = p.m_playerName, m_characterID = p.m_characterID, m_position = p.m_refPos, m_host = "peer" });
+        return list;
+    }
+}
+
+// Routed RPCs: each call is written to a package and read back by the handler's parameter types.
+// A call for this peer (or everybody) is handled here; others go to the peers' transports.
+public class ZRoutedRpc
+{
+    public const long Everybody = 0L;
+    public static ZRoutedRpc instance;
+    readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+    readonly bool m_server;
+    long m_id;
+
+    public ZRoutedRpc(bool server) { instance = this; m_server = server; }
+    public void SetUID(long uid) { m_id = uid; }
+    public long GetServerPeerID()
+    {
+        if (m_server) return m_id;
+        var s = ZNet.instance != null ? ZNet.instance.GetServerPeer() : null;
+        return s != null ? s.m_uid : 0L;
+    }
+
+    public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = f; }
+    public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = f; }
+    public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = f; }
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = f; }
+    public void Unregister(string name) { m_functions.Remove(name.GetStableHashCode()); }
+
+    public void InvokeRoutedRPC(string methodName, params object[] parameters) { InvokeRoutedRPC(GetServerPeerID(), methodName, parameters); }
+    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) { InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters); }
+
+    public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
+    {
+        var pkg = new ZPackage();
+        pkg.Write(m_id);
+        pkg.Write(targetPeerID);
+        pkg.Write(targetZDO);
+        pkg.Write(methodName.GetStableHashCode());
+        var args = new ZPackage();
+        foreach (var o in parameters) args.WriteObject(o);
+        pkg.Write(args);
+        RouteRPC(pkg, 0L);
+    }
+
+    // Entry for packages that arrive from a peer's transport.
+    public void RouteRPC(ZPackage pkg, long fromPeer)
+    {
+        var data = new ZPackage(pkg.GetArray());
+        data.ReadLong();
+        long target = data.ReadLong();
+        if (ZNet.instance != null)
+            foreach (var peer in ZNet.instance.GetPeers())
+            {
+                if (peer.m_uid == fromPeer || peer.m_send == null) continue;
+                if (target == Everybody || target == peer.m_uid || (!m_server && peer.m_server && target != m_id)) peer.m_send(pkg);
+            }
+        if (target == m_id || target == Everybody) HandleRoutedRPC(new ZPackage(pkg.GetArray()));
+    }
+
+    void HandleRoutedRPC(ZPackage pkg)
+    {
+        long sender = pkg.ReadLong();
+        pkg.ReadLong();
+        ZDOID zdo = pkg.ReadZDOID();
+        int hash = pkg.ReadInt();
+        ZPackage args = pkg.ReadPackage();
+        if (zdo.IsNone())
+        {
+            if (m_functions.TryGetValue(hash, out Delegate f)) Call(f, sender, args);
+            return;
+        }
+        var view = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(ZDOMan.instance.GetZDO(zdo)) : null;
+        if (view != null) view.HandleRoutedRPC(hash, sender, args);
+    }
+
+    public static void Call(Delegate f, long sender, ZPackage args)
+    {
+        var types = f.GetType().GetGenericArguments();
+        var values = new object[types.Length];
+        values[0] = sender;
+        for (int i = 1; i < types.Length; i++) values[i] = args.ReadObject(types[i]);
+        f.DynamicInvoke(values);
+    }
+}
+
+public class ZNetView : MonoBehaviour
+{
+    public static bool m_forceDisableInit;
+    public bool m_persistent = true;
+    public ZDO.ObjectType m_type;
+    public bool m_syncInitialScale;
+    ZDO m_zdo;
+    readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
+
+    void Awake()
+    {
+        if (m_forceDisableInit || ZDOMan.instance == null)
+        {
+            UnityEngine.Object.Destroy(this);
+            return;
+        }
+        var scene = ZNetScene.instance;
+        m_zdo = scene != null && scene.m_initZDO != null ? scene.m_initZDO : ZDOMan.instance.CreateNewZDO(transform.position, GetPrefabName().GetStableHashCode());
+        if (scene != null) scene.m_initZDO = null;
+        m_zdo.Persistent = m_persistent;
+        m_zdo.Type = m_type;
+        m_zdo.SetPosition(transform.position);
+        m_zdo.SetRotation(transform.rotation);
+        scene?.AddInstance(m_zdo, this);
+    }
+
+    void LateUpdate()
+    {
+        if (m_zdo != null && m_zdo.IsOwner()) { m_zdo.SetPosition(transform.position); m_zdo.SetRotation(transform.rotation); }
+    }
+
+    void OnDestroy() { if (m_zdo != null) ZNetScene.instance?.RemoveInstance(m_zdo); }
+
+    public string GetPrefabName() { return Utils.GetPrefabName(gameObject); }
+    public ZDO GetZDO() { return m_zdo; }
+    public bool IsValid() { return m_zdo != null && m_zdo.IsValid(); }
+    public bool IsOwner() { return IsValid() && m_zdo.IsOwner(); }
+    public bool HasOwner() { return IsValid() && m_zdo.HasOwner(); }
+    public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
+    public void ResetZDO() { m_zdo = null; }
+    public void Destroy() { ZNetScene.instance.Destroy(gameObject); }
+
+    public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = f; }
+    public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = f; }
+    public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = f; }
+    public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = f; }
+    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) { m_functions[name.GetStableHashCode()] = f; }
+
+    // Sent to the owner of the object, as the game does.
+    public void InvokeRPC(string method, params object[] parameters)
+    {
+        if (IsValid()) ZRoutedRpc.instance.InvokeRoutedRPC(m_zdo.GetOwner(), m_zdo.m_uid, method, parameters);
+    }
+
+    public void InvokeRPC(long target, string method, params object[] parameters)
+    {
+        if (IsValid()) ZRoutedRpc.instance.InvokeRoutedRPC(target, m_zdo.m_uid, method, parameters);
+    }
+
+    public void HandleRoutedRPC(int hash, long sender, ZPackage args)
+    {
+        if (m_functions.TryGetValue(hash, out Delegate f)) ZRoutedRpc.Call(f, sender, args);
+    }
+}
+
+public class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+    public List<GameObject> m_prefabs = new List<GameObject>();
+    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
+    public ZDO m_initZDO;
+    Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+    readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    void Awake()
+    {
+        instance = this;
+        foreach (var p in m_prefabs) if (p != null) m_namedPrefabs[p.name.GetStableHashCode()] = p;
+        foreach (var p in m_nonNetViewPrefabs) if (p != null) m_namedPrefabs[p.name.GetStableHashCode()] = p;
+    }
+
+    void OnDestroy() { if (instance == this) instance = null; }
+
+    public GameObject GetPrefab(string name) { return GetPrefab(name.GetStableHashCode()); }
+    public GameObject GetPrefab(int hash) { return m_namedPrefabs.TryGetValue(hash, out GameObject g) ? g : null; }
+    public void AddInstance(ZDO zdo, ZNetView view) { m_instances[zdo] = view; }
+    public void RemoveInstance(ZDO zdo) { m_instances.Remove(zdo); }
+    public ZNetView FindInstance(ZDO zdo) { return zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) ? v : null; }
+    public IEnumerable<ZNetView> GetInstances() { return m_instances.Values; }
+
+    public GameObject FindInstance(ZDOID id)
+    {
+        var view = ZDOMan.instance != null ? FindInstance(ZDOMan.instance.GetZDO(id)) : null;
+        return view != null ? view.gameObject : null;
+    }
+
+    // Makes the object for a ZDO that has none here (a ZDO created without its object).
+    public GameObject CreateObject(ZDO zdo)
+    {
+        var prefab = GetPrefab(zdo.GetPrefab());
+        if (prefab == null) return null;
+        m_initZDO = zdo;
+        var go = UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
+        m_initZDO = null;
+        return go;
+    }
+
+    public void Destroy(GameObject go)
+    {
+        var view = go != null ? go.GetComponent<ZNetView>() : null;
+        if (view != null && view.GetZDO() != null)
+        {
+            var zdo = view.GetZDO();
+            view.ResetZDO();
+            m_instances.Remove(zdo);
+            if (zdo.IsOwner()) ZDOMan.instance.DestroyZDO(zdo);
+        }
+        UnityEngine.Object.Destroy(go);
+    }
+
+    public void OnZDODestroyed(ZDO zdo)
+    {
+        if (!m_instances.TryGetValue(zdo, out ZNetView view)) return;
+        m_instances.Remove(zdo);
+        view.ResetZDO();
+        UnityEngine.Object.Destroy(view.gameObject);
+    }
+}
