@@ -7,7 +7,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using BepInEx.Bootstrap;
-using BepInEx.Logging;
 using UnityEngine;
 
 namespace Example
@@ -43,6 +42,7 @@ namespace Example
                 ["screen"] = a => Screen(),
                 ["world"] = a => StartWorld(),
                 ["give"] = a => Give(a[1], a.Length > 2 ? int.Parse(a[2], Inv) : 1),
+                ["inventory"] = a => Inventory(),
                 ["use"] = a => UseItem(Rest(a, 1), false),
                 ["equip"] = a => UseItem(Rest(a, 1), true),
                 ["attack"] = a => Attack(a.Length > 1 ? Rest(a, 1) : null),
@@ -57,11 +57,25 @@ namespace Example
             };
         }
 
-        /// <summary>Installs BepInEx and the plug-in in gameDir, starts them, shows the menu and (if asked) a world.</summary>
-        public static Host Start(string gameDir, string playerName, bool world = true)
+        static bool _natives;
+
+        /// <summary>Installs BepInEx and the plug-in in gameDir, starts them, shows the menu and (if asked) a world.
+        /// Statistics go to statsUrl, a local receiver (never the plug-in's own address).</summary>
+        public static Host Start(string gameDir, string playerName, bool world = true, string statsUrl = "http://127.0.0.1:8765/stats")
         {
             var h = new Host(gameDir, playerName);
             h.Install();
+            h.SetConfig("9. Debug", "StatsUrl", statsUrl);
+            // Windows' own libraries (kernel32, winmm) are stand-ins beside the example: found there by any assembly.
+            if (!_natives)
+            {
+                _natives = true;
+                System.Runtime.Loader.AssemblyLoadContext.Default.ResolvingUnmanagedDll += (asm, name) =>
+                {
+                    string so = Path.Combine(AppContext.BaseDirectory, "lib" + Path.GetFileNameWithoutExtension(name) + ".so");
+                    return File.Exists(so) ? NativeLibrary.Load(so) : IntPtr.Zero;
+                };
+            }
             Chainloader.Start(h.GameDir);
             GameHost.Boot();
             h.Wait(0.5f);
@@ -78,6 +92,24 @@ namespace Example
             File.Copy(Path.Combine(from, "Galdr.dll"), Path.Combine(plugins, "Galdr", "Galdr.dll"), true);
             CopyDir(Path.Combine(from, "native"), Path.Combine(plugins, "Galdr", "native"), "*.dll");
             CopyDir(Path.Combine(from, "Galdr_VoiceEN"), Path.Combine(plugins, "Galdr_VoiceEN"), "*");
+        }
+
+        // Sets one value in the plug-in's config file before it starts, as a person editing the file would.
+        public void SetConfig(string section, string key, string value)
+        {
+            string path = Path.Combine(GameDir, "BepInEx", "config", "com.galdr.voicemagic.cfg");
+            var lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
+            int sec = lines.IndexOf("[" + section + "]");
+            if (sec < 0)
+            {
+                lines.Add("[" + section + "]");
+                sec = lines.Count - 1;
+            }
+            int end = lines.FindIndex(sec + 1, l => l.StartsWith("["));
+            int at = lines.FindIndex(sec + 1, (end < 0 ? lines.Count : end) - sec - 1, l => l.Split('=')[0].Trim() == key);
+            if (at >= 0) lines[at] = key + " = " + value;
+            else lines.Insert(sec + 1, key + " = " + value);
+            File.WriteAllLines(path, lines);
         }
 
         static void CopyDir(string from, string to, string pattern)
@@ -263,6 +295,12 @@ namespace Example
             return item == null ? "no room for " + prefab : "got " + n + " " + prefab;
         }
 
+        string Inventory()
+        {
+            return string.Join("\n", Me.GetInventory().GetAllItems().Select(i => (i.m_dropPrefab != null ? i.m_dropPrefab.name : i.m_shared.m_name)
+                + " (" + Localization.instance.Localize(i.m_shared.m_name) + ") x" + i.m_stack + (i.m_equipped ? " equipped" : "")));
+        }
+
         string UseItem(string name, bool equip)
         {
             var item = FindItem(name);
@@ -285,6 +323,13 @@ namespace Example
                 if (cd < d) { d = cd; best = c; }
             }
             return best;
+        }
+
+        // Steps up to a thing that is out of reach (the walk itself is skipped).
+        void Approach(Vector3 to, float reach)
+        {
+            var from = Me.transform.position;
+            if (Vector3.Distance(from, to) > reach) Move(to + (from - to).normalized * Mathf.Min(1.5f, reach * 0.8f));
         }
 
         // Turns the player's view onto a point with the mouse, as a player would.
@@ -310,7 +355,11 @@ namespace Example
         {
             var target = name != null ? Nearest<Character>(name, 0f) : null;
             if (name != null && target == null) return "no " + name + " here";
-            if (target != null) Aim(target.GetCenterPoint());
+            if (target != null)
+            {
+                Approach(target.transform.position, 1.8f);
+                Aim(target.GetCenterPoint());
+            }
             Press(KeyCode.Mouse0, "click");
             Wait(1f);
             return target != null ? Localization.instance.Localize(target.m_name) + ": " + (target.IsDead() ? "dead" : "hp " + target.GetHealth().ToString("0", Inv)) : "attacked";
@@ -330,8 +379,7 @@ namespace Example
                 if (d < best) { best = d; target = mb; }
             }
             if (target == null) return "nothing to use" + (name.Length > 0 ? ": " + name : "");
-            if (best > Me.m_maxInteractDistance)
-                Move(target.transform.position - (target.transform.position - Me.transform.position).normalized * 1.5f);
+            Approach(target.transform.position, Me.m_maxInteractDistance);
             var col = target.GetComponentInChildren<Collider>();
             Aim(col != null ? col.bounds.center : target.transform.position + Vector3.up * 0.5f);
             var hover = Me.GetHoverObject();
@@ -377,11 +425,9 @@ namespace Example
             return go != null ? "spawned " + prefab : "no prefab " + prefab;
         }
 
-        // As the game ends: OnApplicationQuit everywhere, then every object goes (the plug-in's OnDestroy).
+        // As the game ends: every object goes (the plug-in's OnDestroy).
         string Stop()
         {
-            Application.Quit();
-            Step();
             StandIn.Reset();
             Quit = true;
             return "bye";

@@ -127,7 +127,7 @@ public static class Net
             var status = GaldrStatus.Of(target);
 
             // Control magic aimed at another player lasts only as long as the server allows.
-            if (target is Player victim && from != 0 && (type == EffectType.Burn || type == EffectType.Root || type == EffectType.Curse) &&
+            if (target is Player victim && from != 0 && (type == EffectType.Slow || type == EffectType.Root || type == EffectType.Curse) &&
                 from != victim.GetPlayerID()) duration *= Mathf.Clamp01(GaldrConfig.PvpControl.Value);
             if (target is Player pvp && from != 0 && pvp.GetPlayerID() != from && type == EffectType.Root)
             {

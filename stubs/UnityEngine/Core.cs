@@ -6,10 +6,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
     public enum Space { World, Self }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public class Object
     {
@@ -17,7 +15,6 @@ namespace UnityEngine
         internal int _id = ++_next;
         internal bool _gone;
         string _name = "";
-        public HideFlags hideFlags;
 
         public string name
         {
@@ -40,7 +37,6 @@ namespace UnityEngine
         public static void Destroy(Object obj) => Destroy(obj, 0f);
         public static void Destroy(Object obj, float t) { if (obj) StandIn.Doom(obj, t); }
         public static void DestroyImmediate(Object obj) { if (obj) StandIn.Kill(obj); }
-        public static void DestroyImmediate(Object obj, bool allowAssets) => DestroyImmediate(obj);
         // One scene that is never unloaded: everything stays anyway.
         public static void DontDestroyOnLoad(Object obj) { }
 
@@ -69,7 +65,6 @@ namespace UnityEngine
             }
             return r.ToArray();
         }
-        public static Object FindObjectOfType(Type t) { foreach (var o in FindObjectsOfType<Object>()) if (t.IsInstanceOfType(o)) return o; return null; }
     }
 
     public sealed class GameObject : Object
@@ -99,7 +94,6 @@ namespace UnityEngine
         public bool CompareTag(string t) => _tag == t;
         public bool activeSelf => _active;
         public bool activeInHierarchy { get { for (var t = transform; t != null; t = t._parent) if (!t.gameObject._active) return false; return !_gone; } }
-        public bool isStatic { get; set; }
 
         public void SetActive(bool value)
         {
@@ -115,7 +109,7 @@ namespace UnityEngine
             if (type == typeof(Transform)) return transform;
             if (type == typeof(RectTransform)) return Upgrade();
             foreach (RequireComponent rq in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var need in new[] { rq.m_Type0, rq.m_Type1, rq.m_Type2 })
+                foreach (var need in new[] { rq.m_Type0, rq.m_Type1 })
                     if (need != null && GetComponent(need) == null) AddComponent(need);
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
@@ -140,11 +134,8 @@ namespace UnityEngine
 
         public T GetComponent<T>() { foreach (var c in _comps) if (c is T t && !c._gone) return t; return default; }
         public Component GetComponent(Type type) { foreach (var c in _comps) if (type.IsInstanceOfType(c) && !c._gone) return c; return null; }
-        public Component GetComponent(string type) { foreach (var c in _comps) if (c.GetType().Name == type && !c._gone) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() { var r = new List<T>(); GetComponents(r); return r.ToArray(); }
         public void GetComponents<T>(List<T> results) { results.Clear(); foreach (var c in _comps) if (c is T t && !c._gone) results.Add(t); }
-        public Component[] GetComponents(Type type) { var r = new List<Component>(); foreach (var c in _comps) if (type.IsInstanceOfType(c) && !c._gone) r.Add(c); return r.ToArray(); }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
@@ -181,18 +172,6 @@ namespace UnityEngine
             }
             return default;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var r = new List<T>();
-            for (var tr = transform; tr != null; tr = tr._parent)
-                if (includeInactive || tr.gameObject.activeInHierarchy) r.AddRange(tr.gameObject.GetComponents<T>());
-            return r.ToArray();
-        }
-
-        public void SendMessage(string method, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var c in _comps.ToArray()) if (c is MonoBehaviour) StandIn.Call(c, method, value);
-        }
 
         public static GameObject Find(string name)
         {
@@ -204,9 +183,6 @@ namespace UnityEngine
             }
             return null;
         }
-        public static GameObject FindWithTag(string tag) { foreach (var go in StandIn.Objects) if (go.activeInHierarchy && go._tag == tag) return go; return null; }
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => StandIn.Objects.FindAll(g => g.activeInHierarchy && g._tag == tag).ToArray();
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -236,7 +212,6 @@ namespace UnityEngine
         public bool CompareTag(string t) => _go.CompareTag(t);
         public T GetComponent<T>() => _go.GetComponent<T>();
         public Component GetComponent(Type type) => _go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => _go.TryGetComponent(out component);
         public T[] GetComponents<T>() => _go.GetComponents<T>();
         public void GetComponents<T>(List<T> results) => _go.GetComponents(results);
         public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>(false);
@@ -249,8 +224,6 @@ namespace UnityEngine
         public Component GetComponentInChildren(Type type, bool includeInactive = false) => _go.GetComponentInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => _go.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => _go.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => _go.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string method, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => _go.SendMessage(method, value, options);
     }
 
     public class Behaviour : Component
@@ -267,28 +240,12 @@ namespace UnityEngine
                 if (value) StandIn.Wake(this); else StandIn.Sleep(this);
             }
         }
-        public bool isActiveAndEnabled => _live && _enabled && !_gone;
     }
 
     public class YieldInstruction { }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
     public sealed class WaitForSeconds : YieldInstruction { internal float _s; public WaitForSeconds(float seconds) { _s = seconds; } }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        readonly float _until;
-        public WaitForSecondsRealtime(float time) { _until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < _until;
-    }
+    public sealed class WaitForSecondsRealtime : YieldInstruction { internal float _s; public WaitForSecondsRealtime(float time) { _s = time; } }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public sealed class WaitUntil : CustomYieldInstruction { readonly Func<bool> _f; public WaitUntil(Func<bool> f) { _f = f; } public override bool keepWaiting => !_f(); }
-    public sealed class WaitWhile : CustomYieldInstruction { readonly Func<bool> _f; public WaitWhile(Func<bool> f) { _f = f; } public override bool keepWaiting => _f(); }
 
     public sealed class Coroutine : YieldInstruction
     {
@@ -299,7 +256,7 @@ namespace UnityEngine
         internal float _until;
         internal bool _done;
 
-        // Runs the routine until it yields something that has to wait; false once it has finished.
+        // Runs the routine (and the routines it yields) until something has to wait, or it ends.
         internal void Advance()
         {
             while (!_done)
@@ -315,9 +272,10 @@ namespace UnityEngine
                     continue;
                 }
                 object y = top.Current;
-                if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { _stack.Push(nested); continue; }
+                if (y is IEnumerator nested) { _stack.Push(nested); continue; }
                 _wait = y;
                 if (y is WaitForSeconds w) _until = Time.time + w._s;
+                if (y is WaitForSecondsRealtime r) _until = Time.unscaledTime + r._s;
                 return;
             }
         }
@@ -329,7 +287,7 @@ namespace UnityEngine
                 case WaitForEndOfFrame _: return endOfFrame;
                 case WaitForSeconds _: return !endOfFrame && Time.time >= _until;
                 case Coroutine c: return c._done;
-                case CustomYieldInstruction cy: return !cy.keepWaiting;
+                case WaitForSecondsRealtime _: return !endOfFrame && Time.unscaledTime >= _until;
                 default: return !endOfFrame;
             }
         }
@@ -339,8 +297,6 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
@@ -355,18 +311,9 @@ namespace UnityEngine
             c.Advance();
             return c;
         }
-        public Coroutine StartCoroutine(string method) => StartCoroutine((IEnumerator)StandIn.Call(this, method, null, false));
         public void StopCoroutine(Coroutine routine) { routine?.Finish(); }
         public void StopCoroutine(IEnumerator routine) { foreach (var c in StandIn.Routines.ToArray()) if (c._owner == (object)this && c._root == routine) c.Finish(); }
         public void StopAllCoroutines() { foreach (var c in StandIn.Routines.ToArray()) if (c._owner == (object)this) c.Finish(); }
-
-        public void Invoke(string method, float time) => StandIn.Invokes.Add(new StandIn.Invocation { Owner = this, Method = method, At = Time.time + time, Every = -1 });
-        public void InvokeRepeating(string method, float time, float repeat) => StandIn.Invokes.Add(new StandIn.Invocation { Owner = this, Method = method, At = Time.time + time, Every = repeat });
-        public void CancelInvoke() => StandIn.Invokes.RemoveAll(i => i.Owner == (object)this);
-        public void CancelInvoke(string method) => StandIn.Invokes.RemoveAll(i => i.Owner == (object)this && i.Method == method);
-        public bool IsInvoking(string method) => StandIn.Invokes.Exists(i => i.Owner == (object)this && i.Method == method);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -374,8 +321,8 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
-            StandIn.Call(so, "Awake", null, false);
-            StandIn.Call(so, "OnEnable", null, false);
+            StandIn.Call(so, "Awake");
+            StandIn.Call(so, "OnEnable");
             return so;
         }
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
@@ -388,14 +335,12 @@ namespace UnityEngine
         internal Vector3 _lp, _ls = Vector3.one;
         internal Quaternion _lr = Quaternion.identity;
 
-        public bool hasChanged { get; set; } = true;
         // RectTransform works its local position and scale out from anchors and the canvas.
         internal virtual Vector3 LP { get => _lp; set => _lp = value; }
         internal virtual Vector3 LS => _ls;
-        public Vector3 localPosition { get => LP; set { LP = value; hasChanged = true; } }
-        public Quaternion localRotation { get => _lr; set { _lr = value.normalized; hasChanged = true; } }
-        public Vector3 localScale { get => LS; set { _ls = value; hasChanged = true; } }
-        public Vector3 localEulerAngles { get => _lr.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public Vector3 localPosition { get => LP; set => LP = value; }
+        public Quaternion localRotation { get => _lr; set => _lr = value.normalized; }
+        public Vector3 localScale { get => LS; set => _ls = value; }
         public Vector3 position
         {
             get => _parent == null ? LP : _parent.TransformPoint(LP);
@@ -411,7 +356,6 @@ namespace UnityEngine
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
@@ -425,16 +369,11 @@ namespace UnityEngine
             Vector3 w = LP + _lr * Vector3.Scale(LS, p);
             return _parent == null ? w : _parent.TransformPoint(w);
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             if (_parent != null) p = _parent.InverseTransformPoint(p);
             return Vector3.Scale(Inv(LS), Quaternion.Inverse(_lr) * (p - LP));
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-        public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v + position) - InverseTransformPoint(position);
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -455,36 +394,14 @@ namespace UnityEngine
             }
             StandIn.ActiveChanged(gameObject, was);
         }
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
-        public void Translate(Vector3 v) => Translate(v, Space.Self);
-        public void Translate(Vector3 v, Space space) => position += space == Space.Self ? TransformDirection(v) : v;
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
-        public void Rotate(Vector3 euler) => Rotate(euler, Space.Self);
-        public void Rotate(Vector3 euler, Space space)
+        public void Rotate(float x, float y, float z, Space space = Space.Self)
         {
-            var q = Quaternion.Euler(euler);
+            var q = Quaternion.Euler(x, y, z);
             if (space == Space.Self) localRotation = _lr * q;
             else rotation = q * rotation;
         }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void Rotate(float x, float y, float z, Space space) => Rotate(new Vector3(x, y, z), space);
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-        public void Rotate(Vector3 axis, float angle, Space space)
-        {
-            if (space == Space.Self) localRotation = _lr * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 up) => LookAt(target.position, up);
-        public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
-        public void LookAt(Vector3 target, Vector3 up) { var d = target - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, up); }
+        public void LookAt(Transform target) => LookAt(target.position);
+        public void LookAt(Vector3 target) { var d = target - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d); }
 
         public Transform Find(string n)
         {
@@ -498,8 +415,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
-        public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
         public int GetSiblingIndex() => _parent == null ? 0 : _parent._children.IndexOf(this);
         public void SetSiblingIndex(int i)
         {
@@ -509,6 +424,5 @@ namespace UnityEngine
         }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void DetachChildren() { foreach (var c in _children.ToArray()) c.SetParent(null); }
     }
 }

@@ -11,35 +11,29 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> Objects = new List<GameObject>();
         internal static readonly List<Coroutine> Routines = new List<Coroutine>();
-        internal static readonly List<Invocation> Invokes = new List<Invocation>();
         static readonly List<Object> Doomed = new List<Object>();
         static readonly List<KeyValuePair<float, Object>> Timed = new List<KeyValuePair<float, Object>>();
         static readonly Dictionary<(Type, string), MethodInfo> Methods = new Dictionary<(Type, string), MethodInfo>();
 
-        internal class Invocation { public MonoBehaviour Owner; public string Method; public float At, Every; }
-
-        // A message by name, private methods too: none or one argument (SendMessage, Invoke), none for Unity's own messages.
-        // Exceptions are logged, as Unity does.
-        internal static object Call(object target, string name, object arg, bool withArg = true)
+        // A message by name (Awake, Update ...), private methods too; exceptions are logged, as Unity does.
+        internal static object Call(object target, string name)
         {
             Type type = target.GetType();
-            if (!Methods.TryGetValue((type, name + withArg), out MethodInfo m))
+            if (!Methods.TryGetValue((type, name), out MethodInfo m))
             {
-                for (int want = 0; want < (withArg ? 2 : 1) && m == null; want++)
-                    for (var t = type; m == null && t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(object); t = t.BaseType)
-                        foreach (var mi in t.GetMethods(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                            if (mi.Name == name && !mi.IsGenericMethodDefinition && mi.GetParameters().Length == want) { m = mi; break; }
-                Methods[(type, name + withArg)] = m;
+                for (var t = type; m == null && t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(object); t = t.BaseType)
+                    m = t.GetMethod(name, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, System.Type.EmptyTypes, null);
+                Methods[(type, name)] = m;
             }
             if (m == null) return null;
-            try { return m.Invoke(target, m.GetParameters().Length == 0 ? null : new[] { arg }); }
+            try { return m.Invoke(target, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); return null; }
         }
 
         static void Life(Component c, string name)
         {
             if (!(c is MonoBehaviour mb)) return;
-            if (Call(c, name, null, false) is IEnumerator e && name == "Start" && mb._go.activeInHierarchy) mb.StartCoroutine(e);
+            if (Call(c, name) is IEnumerator e && name == "Start" && mb._go.activeInHierarchy) mb.StartCoroutine(e);
         }
 
         internal static void Wake(Component c)
@@ -109,7 +103,6 @@ namespace UnityEngine
             }
             else o._gone = true;
             Routines.RemoveAll(r => { if (r._owner._gone) r._done = true; return r._done; });
-            Invokes.RemoveAll(i => i.Owner._gone);
         }
 
         static void Gather(Transform t, List<GameObject> all)
@@ -152,16 +145,6 @@ namespace UnityEngine
             }
         }
 
-        static void RunInvokes()
-        {
-            foreach (var i in Invokes.ToArray())
-            {
-                if (i.At > Time.time || !Invokes.Contains(i)) continue;
-                if (i.Every > 0f) i.At += i.Every; else Invokes.Remove(i);
-                if (i.Owner && i.Owner._go.activeInHierarchy) Call(i.Owner, i.Method, null);
-            }
-        }
-
         static void EndFrame()
         {
             for (int i = Timed.Count - 1; i >= 0; i--)
@@ -180,7 +163,6 @@ namespace UnityEngine
             foreach (var go in Objects.ToArray()) Kill(go);
             Objects.Clear();
             Routines.Clear();
-            Invokes.Clear();
             Doomed.Clear();
             Timed.Clear();
         }

@@ -82,28 +82,15 @@ namespace UnityEngine
         public static Vector2 mouseScrollDelta => Scroll;
         public static string inputString => Typed;
         public static bool anyKey => Held.Count > 0;
-        public static bool anyKeyDown => Down.Count > 0;
-        public static bool mousePresent => true;
         public static bool GetKey(KeyCode k) => Held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => Down.Contains(k);
         public static bool GetKeyUp(KeyCode k) => Up.Contains(k);
-        public static bool GetKey(string name) => GetKey(Parse(name));
-        public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
-        public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
         public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonUp(int b) => GetKeyUp(KeyCode.Mouse0 + b);
-        public static bool GetButton(string name) => GetAxisRaw(name) != 0f;
         public static float GetAxis(string name) => GetAxisRaw(name);
         public static float GetAxisRaw(string name) => Axes.TryGetValue(name, out float v) ? v : 0f;
         public static string[] GetJoystickNames() => (string[])Joysticks.Clone();
-
-        static KeyCode Parse(string name)
-        {
-            name = name.Replace(" ", "");
-            if (name.Length == 1 && char.IsDigit(name[0])) return KeyCode.Alpha0 + (name[0] - '0');
-            return System.Enum.TryParse(name, true, out KeyCode k) ? k : throw new System.ArgumentException("Input Key named: " + name + " is unknown");
-        }
 
         internal static void BeginFrame()
         {

@@ -10,10 +10,8 @@ namespace UnityEngine
     {
         // No graphics device: Application.isBatchMode and SystemInfo.graphicsDeviceType say so.
         public static bool Headless { get; set; }
-        // Set by Application.Quit.
-        public static bool Quit { get; set; }
 
-        // One frame: time, input edges, Start, FixedUpdate, Update, invokes, coroutines, LateUpdate, OnGUI, end of frame, destroys.
+        // One frame: time, input edges, Start, FixedUpdate, Update, coroutines, LateUpdate, OnGUI, end of frame, destroys.
         public static void Step(float dt)
         {
             Time._frame++;
@@ -25,10 +23,8 @@ namespace UnityEngine
             Starts();
             Phase("FixedUpdate");
             Phase("Update");
-            RunInvokes();
             RunRoutines(false);
             Phase("LateUpdate");
-            GUI.Labels.Clear();
             GUI.Begin();
             Phase("OnGUI");
             RunRoutines(true);
@@ -71,16 +67,21 @@ namespace UnityEngine
             return parts.Count > 0 ? string.Join(" ", parts) : "[" + b.name + "]";
         }
 
+        // The shown, interactable button whose label is the given text (any case), else the first that contains it.
         public static bool Click(string label)
         {
+            Button hit = null;
             foreach (var b in Object.FindObjectsOfType<Button>())
-                if (Shown(b) && b.IsInteractable() && Label(b).IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0)
-                {
-                    try { b.onClick.Invoke(); }
-                    catch (Exception e) { Debug.LogException(e); }
-                    return true;
-                }
-            return false;
+            {
+                if (!Shown(b) || !b.IsInteractable()) continue;
+                string l = Label(b);
+                if (string.Equals(l, label, StringComparison.OrdinalIgnoreCase)) { hit = b; break; }
+                if (hit == null && l.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0) hit = b;
+            }
+            if (hit == null) return false;
+            try { hit.onClick.Invoke(); }
+            catch (Exception e) { Debug.LogException(e); }
+            return true;
         }
 
         public static List<string> Buttons()
@@ -100,6 +101,7 @@ namespace UnityEngine
             return r;
         }
 
+        // For tests: no objects, time and input back to the start, the same random numbers again.
         public static void Reset()
         {
             Clear();
@@ -107,8 +109,8 @@ namespace UnityEngine
             Time._frame = 0;
             Time.timeScale = 1f;
             Input.Reset();
+            Random.Seed();
             GUI.Labels.Clear();
-            Quit = false;
         }
     }
 }

@@ -408,7 +408,8 @@ public class Character : MonoBehaviour, Hoverable
     {
         if (IsDead() || (this is Player p && p.InGodMode())) return;
         float total = hit.GetTotalDamage();
-        if (showDamageText && DamageText.instance != null) DamageText.instance.ShowText(mod, hit.m_point, total, IsPlayer());
+        if (showDamageText && DamageText.instance != null && (total > 0f || mod == HitData.DamageModifier.Immune))
+            DamageText.instance.ShowText(mod, hit.m_point, total, IsPlayer());
         if (total <= 0f) return;
         m_lastHit = hit;
         SetHealth(GetHealth() - total);

@@ -6,6 +6,7 @@ using UnityEngine.UI;
 public static class GameHost
 {
     public static GameObject Gui;
+    static GameObject s_hud;
 
     // The menu scene: prefabs in ObjectDB and ZNetScene, the console, the HUD parts and the main menu shown.
     public static void Boot()
@@ -39,6 +40,7 @@ public static class GameHost
 
         var hudRoot = GameUi.Rect("hudroot", canvas, Vector2.zero, new Vector2(1920f, 1080f));
         hudRoot.gameObject.SetActive(false);
+        s_hud = hudRoot.gameObject;
         var hud = hudRoot.gameObject.AddComponent<Hud>();
         var health = GameUi.Bar("healthbar", hudRoot, new Vector2(-800f, -450f), new Color(0.8f, 0.15f, 0.1f), out hud.m_healthText);
         hud.m_healthBarFast = health;
@@ -103,7 +105,7 @@ public static class GameHost
         new GameObject("_GameCamera").AddComponent<GameCamera>();
         var game = new GameObject("_Game").AddComponent<Game>();
         if (Menu.instance != null) Menu.instance.Hide();
-        Hud.instance?.gameObject.SetActive(true);
+        if (s_hud != null) s_hud.SetActive(true);
         var player = game.SpawnPlayer(Vector3.zero);
         foreach (var kv in new[] { "Club:1", "Hammer:1", "HelmetLeather:1", "ArmorLeatherChest:1", "StaffFireball:1", "Raspberry:5", "QueensJam:3",
             "MeadHealthMinor:2", "Wood:30", "Stone:30", "Flint:10", "Resin:20", "GreydwarfEye:6", "TrophyEikthyr:1", "TrophyGreydwarf:2" })

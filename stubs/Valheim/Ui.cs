@@ -9,6 +9,9 @@ using UnityEngine.UI;
 // Builds the plain UI objects the game's screens are made of.
 public static class GameUi
 {
+    // The frame a window closed on its key, so the same press does not open the menu too.
+    public static int m_closedFrame = -1;
+
     public static RectTransform Rect(string name, Transform parent, Vector2 pos, Vector2 size)
     {
         var go = new GameObject(name, typeof(RectTransform));
@@ -381,7 +384,11 @@ public class TextViewer : MonoBehaviour
 
     void Update()
     {
-        if (m_visible && Time.frameCount > m_openFrame && (Input.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("Use") || ZInput.GetButtonDown("JoyButtonB"))) Hide();
+        if (m_visible && Time.frameCount > m_openFrame && (ZInput.GetButtonDown("Menu") || ZInput.GetButtonDown("Use") || ZInput.GetButtonDown("JoyButtonB")))
+        {
+            Hide();
+            GameUi.m_closedFrame = Time.frameCount;
+        }
     }
 }
 
@@ -519,7 +526,11 @@ public class InventoryGui : MonoBehaviour
         if (m_visible)
         {
             Refresh();
-            if (Time.frameCount > m_openFrame && (Input.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("Inventory") || ZInput.GetButtonDown("JoyButtonB"))) Hide();
+            if (Time.frameCount > m_openFrame && (ZInput.GetButtonDown("Menu") || ZInput.GetButtonDown("Inventory") || ZInput.GetButtonDown("JoyButtonB")))
+            {
+                Hide();
+                GameUi.m_closedFrame = Time.frameCount;
+            }
         }
         else if (Player.m_localPlayer != null && !Menu.IsVisible() && !global::Console.IsVisible() && ZInput.GetButtonDown("Inventory")) Show(null);
     }
@@ -602,8 +613,8 @@ public class Menu : MonoBehaviour
 
     void Update()
     {
-        if (Input.GetKeyDown(KeyCode.Escape) && m_settingsInstance == null && Player.m_localPlayer != null && !InventoryGui.IsVisible()
-            && (TextViewer.instance == null || !TextViewer.instance.IsVisible()))
+        if (ZInput.GetButtonDown("Menu") && GameUi.m_closedFrame != Time.frameCount && m_settingsInstance == null && Player.m_localPlayer != null
+            && !InventoryGui.IsVisible() && (TextViewer.instance == null || !TextViewer.instance.IsVisible()))
         {
             if (IsVisible()) Hide();
             else Show();
