@@ -669,7 +669,7 @@ namespace Galdr
             VoiceEvent ev;
             int n = 0;
             // At most 16 events are handled per frame; the rest stay queued for later frames.
-            while (ve != null && ve.TryDequeue(out ev) && n++ < 16)
+            while (ve != null && n++ < 16 && ve.TryDequeue(out ev))
             {
                 if (ev.Texts == null || ev.Texts.Length == 0) continue;
                 // During calibration, events are still taken from the queue but not shown, so the

@@ -107,6 +107,8 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
+        public ICollection<ConfigDefinition> Keys { get { lock (_entries) return _entries.Keys.ToList(); } }
+        public ConfigEntryBase this[ConfigDefinition key] { get { lock (_entries) return _entries[key]; } }
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {

@@ -157,6 +157,13 @@ namespace UnityEngine
             }
         }
 
+        // Application.Quit: OnApplicationQuit to every live component, then every object goes.
+        internal static void Quit()
+        {
+            foreach (var mb in Live(true)) if (!mb._gone) Call(mb, "OnApplicationQuit");
+            Clear();
+        }
+
         static void Clear()
         {
             foreach (var go in Objects.ToArray()) if (!go._gone && go.transform._parent == null) Kill(go);

@@ -74,7 +74,7 @@ namespace UnityEngine
         internal static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>(), Down = new HashSet<KeyCode>(), Up = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> NextDown = new HashSet<KeyCode>(), NextUp = new HashSet<KeyCode>();
         internal static readonly Dictionary<string, float> Axes = new Dictionary<string, float>();
-        internal static Vector2 Scroll, NextScroll;
+        internal static Vector2 Scroll, NextScroll, Move, NextMove;
         internal static string Typed = "", NextTyped = "";
         internal static string[] Joysticks = new string[0];
 
@@ -89,7 +89,8 @@ namespace UnityEngine
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonUp(int b) => GetKeyUp(KeyCode.Mouse0 + b);
         public static float GetAxis(string name) => GetAxisRaw(name);
-        public static float GetAxisRaw(string name) => Axes.TryGetValue(name, out float v) ? v : 0f;
+        // "Mouse X"/"Mouse Y" also carry the pointer's movement this frame, 0.1 per pixel as Unity's axes have it.
+        public static float GetAxisRaw(string name) => (Axes.TryGetValue(name, out float v) ? v : 0f) + (name == "Mouse X" ? Move.x : name == "Mouse Y" ? Move.y : 0f);
         public static string[] GetJoystickNames() => (string[])Joysticks.Clone();
 
         internal static void BeginFrame()
@@ -97,19 +98,20 @@ namespace UnityEngine
             Down.Clear(); Down.UnionWith(NextDown); NextDown.Clear();
             Up.Clear(); Up.UnionWith(NextUp); NextUp.Clear();
             Scroll = NextScroll; NextScroll = Vector2.zero;
+            Move = NextMove; NextMove = Vector2.zero;
             Typed = NextTyped; NextTyped = "";
         }
 
         internal static void EndFrame()
         {
-            Down.Clear(); Up.Clear(); Scroll = Vector2.zero; Typed = "";
+            Down.Clear(); Up.Clear(); Scroll = Move = Vector2.zero; Typed = "";
         }
 
         internal static void Reset()
         {
             Held.Clear(); NextDown.Clear(); NextUp.Clear(); Axes.Clear();
             EndFrame();
-            NextScroll = Vector2.zero; NextTyped = ""; mousePosition = Vector3.zero;
+            NextScroll = NextMove = Vector2.zero; NextTyped = ""; mousePosition = Vector3.zero;
             Joysticks = new string[0];
             Cursor.visible = true; Cursor.lockState = CursorLockMode.None;
         }

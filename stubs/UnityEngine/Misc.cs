@@ -35,6 +35,8 @@ namespace UnityEngine
     public static class Application
     {
         public static bool isBatchMode => StandIn.Headless;
+        public static string persistentDataPath => StandIn.DataPath;
+        public static void Quit() => StandIn.Quit();
     }
 
     public static class Screen

@@ -10,6 +10,8 @@ namespace UnityEngine
     {
         // No graphics device: Application.isBatchMode and SystemInfo.graphicsDeviceType say so.
         public static bool Headless { get; set; }
+        // Where the game keeps its saves (Application.persistentDataPath).
+        public static string DataPath { get; set; } = System.IO.Path.GetFullPath("save");
 
         // One frame: time, input edges, Start, FixedUpdate, Update, coroutines, LateUpdate, OnGUI, end of frame, destroys.
         public static void Step(float dt)
@@ -38,7 +40,12 @@ namespace UnityEngine
             if (down) { Input.Held.Add(k); Input.NextDown.Add(k); }
             else { Input.Held.Remove(k); Input.NextUp.Add(k); }
         }
-        public static void SetMouse(Vector3 pos) => Input.mousePosition = pos;
+        // The pointer moves there; the next frame's "Mouse X"/"Mouse Y" tell the movement.
+        public static void SetMouse(Vector3 pos)
+        {
+            Input.NextMove += (Vector2)(pos - Input.mousePosition) * 0.1f;
+            Input.mousePosition = pos;
+        }
         public static void SetAxis(string name, float v) => Input.Axes[name] = v;
         public static void SetScroll(float v) => Input.NextScroll = new Vector2(0f, v);
         public static void Type(string chars) => Input.NextTyped += chars;
@@ -67,14 +74,46 @@ namespace UnityEngine
             return parts.Count > 0 ? string.Join(" ", parts) : "[" + b.name + "]";
         }
 
+        static Vector3 Centre(Component c)
+        {
+            var k = new Vector3[4];
+            ((RectTransform)c.transform).GetWorldCorners(k);
+            return (k[0] + k[2]) / 2f;
+        }
+
+        // A shown text (not a button's) that is the given words, else the first that contains them: where it is on the screen.
+        static Vector3? TextAt(string words)
+        {
+            Vector3? at = null;
+            foreach (var g in Object.FindObjectsOfType<MaskableGraphic>())
+            {
+                string t = g is Text x ? x.text : g is TMP_Text y ? y.text : null;
+                if (t == null || !Shown(g) || g.GetComponentInParent<Button>()) continue;
+                if (string.Equals(t, words, StringComparison.OrdinalIgnoreCase)) return Centre(g);
+                if (at == null && t.IndexOf(words, StringComparison.OrdinalIgnoreCase) >= 0) at = Centre(g);
+            }
+            return at;
+        }
+
         // The shown, interactable button whose label is the given text (any case), else the first that contains it.
-        public static bool Click(string label)
+        // With near: of the buttons so labelled, the one closest to the text that contains near (its own row first).
+        public static bool Click(string label, string near = null)
         {
             Button hit = null;
+            Vector3? at = near != null ? TextAt(near) : null;
+            if (near != null && at == null) return false;
+            float best = float.MaxValue;
             foreach (var b in Object.FindObjectsOfType<Button>())
             {
                 if (!Shown(b) || !b.IsInteractable()) continue;
                 string l = Label(b);
+                if (at != null)
+                {
+                    var d = Centre(b) - at.Value;
+                    float score = Mathf.Abs(d.y) * 4f + Mathf.Abs(d.x);
+                    if (string.Equals(l, label, StringComparison.OrdinalIgnoreCase) && score < best) { best = score; hit = b; }
+                    continue;
+                }
                 if (string.Equals(l, label, StringComparison.OrdinalIgnoreCase)) { hit = b; break; }
                 if (hit == null && l.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0) hit = b;
             }

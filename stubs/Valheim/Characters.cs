@@ -608,7 +608,19 @@ public class Humanoid : Character
         if (drop == null || !drop.CanPickup()) return false;
         if (!m_inventory.AddItem(drop.m_itemData)) return false;
         if (this is Player p) p.Message(MessageHud.MessageType.TopLeft, "$msg_added " + drop.m_itemData.m_shared.m_name, drop.m_itemData.m_stack, drop.m_itemData.GetIcon());
+        var view = go.GetComponent<ZNetView>();
+        if (view != null) view.ClaimOwnership();   // the item is taken over, so it goes for every peer
         ZNetScene.instance.Destroy(go);
+        return true;
+    }
+
+    // Drops an item on the ground before the character, as the inventory's drop does.
+    public bool DropItem(Inventory inventory, ItemDrop.ItemData item, int amount)
+    {
+        if (item == null || !inventory.ContainsItem(item)) return false;
+        if (item.m_equipped) UnequipItem(item);
+        ItemDrop.DropItem(item, amount, transform.position + transform.forward + Vector3.up, transform.rotation);
+        inventory.RemoveItem(item, amount);
         return true;
     }
 }
@@ -685,6 +697,26 @@ public class Player : Humanoid
     public bool HaveSeenTutorial(string name) { return m_shownTutorials.Contains(name); }
     public void AddUniqueKey(string name) { m_uniques.Add(name); }
     bool HaveUniqueKey(string name) { return m_uniques.Contains(name); }
+
+    // What the player profile keeps of the character: custom data, tutorials seen, skills.
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_customData.Count);
+        foreach (var kv in m_customData) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
+        pkg.Write(m_shownTutorials.Count);
+        foreach (string t in m_shownTutorials) pkg.Write(t);
+        var skills = m_skills != null ? m_skills.GetSkillList() : new List<Skills.Skill>();
+        pkg.Write(skills.Count);
+        foreach (var sk in skills) { pkg.Write((int)sk.m_type); pkg.Write(sk.m_level); }
+    }
+
+    public void Load(ZPackage pkg)
+    {
+        m_customData.Clear();
+        for (int i = pkg.ReadInt(); i > 0; i--) m_customData[pkg.ReadString()] = pkg.ReadString();
+        for (int i = pkg.ReadInt(); i > 0; i--) m_shownTutorials.Add(pkg.ReadString());
+        for (int i = pkg.ReadInt(); i > 0; i--) { var t = (Skills.SkillType)pkg.ReadInt(); float lv = pkg.ReadSingle(); m_skills?.CheatRaiseSkill(t, lv); }
+    }
 
     public void SetPlayerID(long id, string name)
     {

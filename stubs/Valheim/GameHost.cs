@@ -49,7 +49,8 @@ public static class GameHost
         hud.m_eitrBarFast = GameUi.Bar("eitrbar", hudRoot, new Vector2(-800f, -420f), new Color(0.6f, 0.3f, 1f, 0.6f), out hud.m_eitrText);
         hud.m_eitrBarRoot = hud.m_eitrBarFast.GetComponent<RectTransform>();
         hud.m_statusEffectTemplate = GameUi.Rect("StatusEffectTemplate", hudRoot, new Vector2(700f, 450f), new Vector2(48f, 48f));
-        hud.m_statusEffectTemplate.gameObject.AddComponent<Image>();
+        GameUi.Rect("Icon", hud.m_statusEffectTemplate, Vector2.zero, new Vector2(48f, 48f)).gameObject.AddComponent<Image>();
+        GameUi.Label("Name", hud.m_statusEffectTemplate, new Vector2(0f, 34f), new Vector2(120f, 20f), "", 14);
         GameUi.Label("TimeText", hud.m_statusEffectTemplate, new Vector2(0f, -30f), new Vector2(60f, 20f), "", 14);
         hud.m_statusEffectTemplate.gameObject.SetActive(false);
         hud.m_statusEffects = GameUi.Label("StatusEffects", hudRoot, new Vector2(600f, 400f), new Vector2(600f, 40f), "");
@@ -66,11 +67,35 @@ public static class GameHost
         inv.m_craftingStationName = GameUi.Label("StationName", invRoot, new Vector2(-300f, 300f), new Vector2(400f, 40f), "", 24);
         inv.m_craftButton = GameUi.Button("CraftButton", invRoot, new Vector2(300f, -200f), "Craft");
         inv.m_playerGrid = GameUi.Rect("PlayerGrid", invRoot, new Vector2(-300f, -100f), new Vector2(560f, 280f)).gameObject.AddComponent<InventoryGrid>();
-        inv.m_recipeRequirementList = new[] { GameUi.Rect("res_0", invRoot, new Vector2(300f, -140f), new Vector2(64f, 64f)).gameObject };
+        inv.m_playerGrid.m_elementPrefab = SlotPrefab();
+        var res = GameUi.Rect("res_0", invRoot, new Vector2(300f, -140f), new Vector2(64f, 64f));
+        GameUi.Rect("res_icon", res, new Vector2(0f, 8f), new Vector2(40f, 40f)).gameObject.AddComponent<Image>();
+        GameUi.Label("res_name", res, new Vector2(0f, -20f), new Vector2(64f, 16f), "", 12);
+        GameUi.Label("res_amount", res, new Vector2(0f, -34f), new Vector2(64f, 16f), "", 14);
+        inv.m_recipeRequirementList = new[] { res.gameObject };
 
         var viewer = GameUi.Rect("TextViewer", canvas, Vector2.zero, new Vector2(900f, 500f)).gameObject.AddComponent<TextViewer>();
         viewer.m_topic = GameUi.Label("Topic", viewer.transform, new Vector2(0f, 200f), new Vector2(800f, 50f), "", 28);
         viewer.m_text = GameUi.Label("Text", viewer.transform, Vector2.zero, new Vector2(800f, 300f), "");
+    }
+
+    // The inventory grid's slot: icon, amount and quality texts, selection frame, equipped mark, hover tooltip, button.
+    static GameObject SlotPrefab()
+    {
+        var holder = new GameObject("_GridPrefabs");
+        holder.SetActive(false);
+        var slot = GameUi.Rect("InventoryElement", holder.transform, Vector2.zero, new Vector2(64f, 64f));
+        slot.gameObject.AddComponent<Image>().color = new Color(0f, 0f, 0f, 0.5f);
+        var e = slot.gameObject.AddComponent<InventoryElement>();
+        e.m_button = slot.gameObject.AddComponent<Button>();
+        e.m_selected = GameUi.Rect("selected", slot, Vector2.zero, new Vector2(70f, 70f)).gameObject;
+        e.m_icon = GameUi.Rect("icon", slot, Vector2.zero, new Vector2(56f, 56f)).gameObject.AddComponent<Image>();
+        e.m_equiped = GameUi.Rect("equiped", slot, Vector2.zero, new Vector2(64f, 64f)).gameObject.AddComponent<Image>();
+        e.m_amount = GameUi.Label("amount", slot, new Vector2(0f, -22f), new Vector2(60f, 20f), "", 14);
+        e.m_quality = GameUi.Label("quality", slot, new Vector2(22f, 22f), new Vector2(20f, 20f), "", 14);
+        e.m_tooltip = slot.gameObject.AddComponent<UITooltip>();
+        e.m_tooltip.m_tooltipPrefab = GameUi.Rect("InventoryTooltip", holder.transform, Vector2.zero, new Vector2(300f, 200f)).gameObject;
+        return slot.gameObject;
     }
 
     static void BuildMenu()
@@ -115,6 +140,7 @@ public static class GameHost
         }
         player.EquipItem(player.GetInventory().GetItem("$item_club"));
         ZoneSystem.instance.AddLocation("WoodHouse1", new Vector3(60f, 0f, 40f));
+        if (!server) return player;   // a client gets the world's things from the server
         Spawn("piece_workbench", new Vector3(-4f, 0f, 0f));
         Spawn("RuneStone_Meadows", new Vector3(0f, 0f, 2.5f));
         Spawn("TreasureChest_meadows", new Vector3(3f, 0f, 1.5f));
@@ -160,7 +186,9 @@ public static class GameHost
         p.SetLookDir(at - from);
         var yaw = Quaternion.LookRotation(new Vector3(at.x - from.x, 0f, at.z - from.z)).eulerAngles.y;
         p.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
-        p.GetComponent<PlayerController>()?.SetYaw(yaw);
+        // The controller rebuilds the look from its yaw and pitch every frame, so both are set there.
+        float pitch = -Mathf.Asin(Mathf.Clamp((at - from).normalized.y, -1f, 1f)) * Mathf.Rad2Deg;
+        p.GetComponent<PlayerController>()?.SetLook(yaw, pitch);
     }
 
     public static GameObject Find(string prefab)

@@ -401,12 +401,31 @@ public class CraftingStation : MonoBehaviour
 
     void Awake() { s_all.Add(this); }
     void OnDestroy() { s_all.Remove(this); }
-    public int GetLevel() { return 1; }
+
+    // One level more for each kind of extension near enough (a chopping block, a tanning rack...).
+    public int GetLevel()
+    {
+        var kinds = new HashSet<string>();
+        foreach (var e in StationExtension.s_all)
+            if (e.m_craftingStation != null && e.m_craftingStation.m_name == m_name && Vector3.Distance(e.transform.position, transform.position) < e.m_maxStationDistance)
+                kinds.Add(Utils.GetPrefabName(e.gameObject));
+        return 1 + kinds.Count;
+    }
 
     public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
     {
         return s_all.Find(s => s.m_name == name && Vector3.Distance(s.transform.position, point) < s.m_rangeBuild);
     }
+}
+
+public class StationExtension : MonoBehaviour
+{
+    internal static readonly List<StationExtension> s_all = new List<StationExtension>();
+    public CraftingStation m_craftingStation;
+    public float m_maxStationDistance = 5f;
+
+    void Awake() { s_all.Add(this); }
+    void OnDestroy() { s_all.Remove(this); }
 }
 
 [Serializable]

@@ -151,9 +151,9 @@ public class ZDO
     public int GetPrefab() { return m_prefab; }
     public void SetPrefab(int hash) { m_prefab = hash; }
     public Vector3 GetPosition() { return m_position; }
-    public void SetPosition(Vector3 p) { m_position = p; }
+    public void SetPosition(Vector3 p) { if (p != m_position) { m_position = p; DataRevision++; } }
     public Quaternion GetRotation() { return m_rotation; }
-    public void SetRotation(Quaternion r) { m_rotation = r; }
+    public void SetRotation(Quaternion r) { if (r != m_rotation) { m_rotation = r; DataRevision++; } }
     public long GetOwner() { return m_owner; }
     public bool HasOwner() { return m_owner != 0L; }
     public void SetOwner(long uid) { m_owner = uid; }
@@ -189,6 +189,42 @@ public class ZDO
     public long GetLong(int hash, long def = 0L) { return Take(hash, def); }
     public string GetString(int hash, string def = "") { return Take(hash, def); }
     public bool RemoveInt(string name) { return m_values.Remove(name.GetStableHashCode()); }
+
+    // What crosses to the other peers: the object's header and every value with its type.
+    static readonly Type[] s_types = { typeof(int), typeof(float), typeof(long), typeof(string), typeof(Vector3), typeof(Quaternion), typeof(byte[]), typeof(ZDOID) };
+
+    public void Serialize(ZPackage pkg)
+    {
+        pkg.Write(m_prefab);
+        pkg.Write(m_owner);
+        pkg.Write(m_position);
+        pkg.Write(m_rotation);
+        pkg.Write(Persistent);
+        pkg.Write((int)Type);
+        pkg.Write(m_values.Count);
+        foreach (var kv in m_values)
+        {
+            pkg.Write(kv.Key);
+            pkg.Write(Array.IndexOf(s_types, kv.Value.GetType()));
+            pkg.WriteObject(kv.Value);
+        }
+    }
+
+    public void Deserialize(ZPackage pkg)
+    {
+        m_prefab = pkg.ReadInt();
+        m_owner = pkg.ReadLong();
+        m_position = pkg.ReadVector3();
+        m_rotation = pkg.ReadQuaternion();
+        Persistent = pkg.ReadBool();
+        Type = (ObjectType)pkg.ReadInt();
+        m_values.Clear();
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            int key = pkg.ReadInt();
+            m_values[key] = pkg.ReadObject(s_types[pkg.ReadInt()]);
+        }
+    }
 }
 
 public class ZDOMan
@@ -217,6 +253,66 @@ public class ZDOMan
     public void DestroyZDO(ZDO zdo)
     {
         if (zdo == null || !zdo.IsOwner() || !m_objectsByID.Remove(zdo.m_uid)) return;
+        m_deadZDOs.Add(zdo.m_uid);
+        m_destroySendList.Add(zdo.m_uid);
+        zdo.Valid = false;
+        m_onZDODestroyed?.Invoke(zdo);
+        ZNetScene.instance?.OnZDODestroyed(zdo);
+    }
+
+    // ---- sync with the peers: each sends the ZDOs it owns when they change, and those it destroyed ----
+    readonly HashSet<ZDOID> m_deadZDOs = new HashSet<ZDOID>();
+    readonly List<ZDOID> m_destroySendList = new List<ZDOID>();
+
+    public void SendZDOs(ZNetPeer peer)
+    {
+        var pkg = new ZPackage();
+        int n = 0;
+        foreach (var zdo in m_objectsByID.Values)
+        {
+            if (!zdo.IsOwner() || (peer.m_zdos.TryGetValue(zdo.m_uid, out uint rev) && rev == zdo.DataRevision)) continue;
+            peer.m_zdos[zdo.m_uid] = zdo.DataRevision;
+            pkg.Write(zdo.m_uid);
+            zdo.Serialize(pkg);
+            n++;
+        }
+        if (n > 0) peer.Send("ZDOData", n, pkg);
+    }
+
+    public void SendDestroyed(List<ZNetPeer> peers)
+    {
+        if (m_destroySendList.Count == 0) return;
+        var pkg = new ZPackage();
+        foreach (var id in m_destroySendList) pkg.Write(id);
+        foreach (var peer in peers) peer.Send("DestroyZDO", m_destroySendList.Count, pkg);
+        m_destroySendList.Clear();
+    }
+
+    // ZDOs from a peer: new ones are added (ZNetScene makes their objects), known ones take the owner's values.
+    public void RPC_ZDOData(ZPackage msg)
+    {
+        int n = msg.ReadInt();
+        for (var pkg = msg.ReadPackage(); n > 0; n--)
+        {
+            var id = pkg.ReadZDOID();
+            var zdo = GetZDO(id) ?? new ZDO(id, Vector3.zero);
+            if (zdo.IsOwner() || m_deadZDOs.Contains(id)) { new ZDO(id, Vector3.zero).Deserialize(pkg); continue; }
+            zdo.Deserialize(pkg);
+            m_objectsByID[id] = zdo;
+        }
+    }
+
+    public void RPC_DestroyZDO(ZPackage msg)
+    {
+        int n = msg.ReadInt();
+        for (var pkg = msg.ReadPackage(); n > 0; n--) HandleDestroyedZDO(pkg.ReadZDOID());
+    }
+
+    public void HandleDestroyedZDO(ZDOID id)
+    {
+        m_deadZDOs.Add(id);
+        if (!m_objectsByID.TryGetValue(id, out ZDO zdo)) return;
+        m_objectsByID.Remove(id);
         zdo.Valid = false;
         m_onZDODestroyed?.Invoke(zdo);
         ZNetScene.instance?.OnZDODestroyed(zdo);
@@ -241,6 +337,17 @@ public class ZNetPeer
     public Vector3 m_refPos;
     public bool m_server;
     public Action<ZPackage> m_send;   // the transport that carries routed RPCs to this peer
+    public ZSocket2 m_socket;
+    internal readonly Dictionary<ZDOID, uint> m_zdos = new Dictionary<ZDOID, uint>();   // each ZDO's revision last sent to it
+
+    // One message on the socket: the method's name, then its arguments.
+    public void Send(string method, params object[] args)
+    {
+        var pkg = new ZPackage();
+        pkg.Write(method);
+        foreach (var a in args) pkg.WriteObject(a);
+        m_socket?.Send(pkg);
+    }
 }
 
 public class ZNet : MonoBehaviour
@@ -257,6 +364,10 @@ public class ZNet : MonoBehaviour
     public static ZNet instance;
     public static bool m_isServer = true;
     public static string m_worldName = "Midgard";
+    public static int m_port;            // the server listens on this port of 127.0.0.1, a client connects to it
+    public static string m_serverHost;   // the server a client joins
+    System.Net.Sockets.TcpListener m_listener;
+    readonly List<ZNetPeer> m_connecting = new List<ZNetPeer>();
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     public ZDOID m_characterID;
     double m_netTime = 2040.0;
@@ -267,13 +378,103 @@ public class ZNet : MonoBehaviour
     {
         instance = this;
         long uid = (long)(UnityEngine.Random.value * int.MaxValue) + 1;
+        if (m_port > 0) uid += (long)System.Diagnostics.Process.GetCurrentProcess().Id << 32;   // two games on one machine: a session id each
         m_zdoMan = new ZDOMan(uid);
         m_routedRpc = new ZRoutedRpc(m_isServer);
         m_routedRpc.SetUID(uid);
+        if (m_isServer && m_port > 0)
+        {
+            m_listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, m_port);
+            m_listener.Start();
+            Debug.Log("ZNet: hosting on 127.0.0.1:" + m_port);
+        }
+        else if (!m_isServer && m_serverHost != null) Connect();
     }
 
-    void Update() { m_netTime += Time.deltaTime; }
-    void OnDestroy() { if (instance == this) instance = null; }
+    // As the game's loading screen: the world starts once the server has said who it is.
+    void Connect()
+    {
+        var socket = ZSocket2.Connect(m_serverHost, m_port, 20f);
+        if (socket == null) { Debug.LogWarning("ZNet: no server at " + m_serverHost + ":" + m_port); return; }
+        var server = new ZNetPeer { m_socket = socket };
+        m_connecting.Add(server);
+        SendPeerInfo(server);
+        for (var until = DateTime.UtcNow.AddSeconds(20); server.m_uid == 0L && socket.IsConnected() && DateTime.UtcNow < until;)
+        {
+            var pkg = socket.Recv();
+            if (pkg != null) Handle(server, pkg);
+            else System.Threading.Thread.Sleep(10);
+        }
+    }
+
+    void SendPeerInfo(ZNetPeer peer) { peer.Send("PeerInfo", GetUID(), Game.m_playerName ?? "", m_isServer, m_characterID); }
+
+    void Update()
+    {
+        m_netTime += Time.deltaTime;
+        while (m_listener != null && m_listener.Pending()) m_connecting.Add(new ZNetPeer { m_socket = new ZSocket2(m_listener.AcceptTcpClient()) });
+        foreach (var peer in m_connecting.ToArray()) Receive(peer);
+        foreach (var peer in m_peers.ToArray())
+        {
+            Receive(peer);
+            var zdo = m_zdoMan.GetZDO(peer.m_characterID);
+            if (zdo != null) peer.m_refPos = zdo.GetPosition();
+        }
+        foreach (var peer in m_peers) m_zdoMan.SendZDOs(peer);
+        m_zdoMan.SendDestroyed(m_peers);
+    }
+
+    void Receive(ZNetPeer peer)
+    {
+        if (peer.m_socket == null) return;
+        bool open = peer.m_socket.IsConnected();
+        for (ZPackage pkg; (pkg = peer.m_socket.Recv()) != null;) Handle(peer, pkg);
+        if (!open) Disconnect(peer);
+    }
+
+    void Handle(ZNetPeer peer, ZPackage pkg)
+    {
+        switch (pkg.ReadString())
+        {
+            case "PeerInfo":
+                peer.m_uid = pkg.ReadLong();
+                peer.m_playerName = pkg.ReadString();
+                peer.m_server = pkg.ReadBool();
+                peer.m_characterID = pkg.ReadZDOID();
+                peer.m_send = p => peer.Send("RoutedRPC", p);
+                m_connecting.Remove(peer);
+                m_peers.Add(peer);
+                if (m_isServer) SendPeerInfo(peer);
+                Debug.Log("ZNet: " + (peer.m_server ? "joined the server of " : "a player joined: ") + peer.m_playerName + " (" + peer.m_uid + ")");
+                break;
+            case "CharacterID": peer.m_characterID = pkg.ReadZDOID(); break;
+            case "RoutedRPC": m_routedRpc.RouteRPC(pkg.ReadPackage(), peer.m_uid); break;
+            case "ZDOData": m_zdoMan.RPC_ZDOData(pkg); break;
+            case "DestroyZDO": m_zdoMan.RPC_DestroyZDO(pkg); break;
+        }
+    }
+
+    // A peer that left: its player goes, what stays in the world is the server's now.
+    void Disconnect(ZNetPeer peer)
+    {
+        m_peers.Remove(peer);
+        m_connecting.Remove(peer);
+        peer.m_socket.Close();
+        Debug.Log("ZNet: " + peer.m_playerName + " left");
+        foreach (var zdo in new List<ZDO>(m_zdoMan.GetAllZDOs()))
+            if (zdo.GetOwner() == peer.m_uid)
+            {
+                if (zdo.Persistent) zdo.SetOwner(GetUID());
+                else m_zdoMan.HandleDestroyedZDO(zdo.m_uid);
+            }
+    }
+
+    void OnDestroy()
+    {
+        if (instance == this) instance = null;
+        m_listener?.Stop();
+        foreach (var peer in m_peers) peer.m_socket?.Close();
+    }
 
     public bool IsServer() { return m_isServer; }
     public bool IsDedicated() { return false; }
@@ -281,11 +482,16 @@ public class ZNet : MonoBehaviour
     public string GetWorldName() { return m_worldName; }
     public DateTime GetTime() { return new DateTime(2040, 1, 1).AddSeconds(m_netTime); }
     public double GetTimeSeconds() { return m_netTime; }
+    public void SetNetTime(double t) { m_netTime = t; }
     public List<ZNetPeer> GetPeers() { return m_peers; }
     public ZNetPeer GetServerPeer() { return m_isServer ? null : m_peers.Find(p => p.m_server); }
     public ZNetPeer GetPeer(long uid) { return m_peers.Find(p => p.m_uid == uid); }
     public int GetNrOfPlayers() { return GetPlayerList().Count; }
-    public void SetCharacterID(ZDOID id) { m_characterID = id; }
+    public void SetCharacterID(ZDOID id)
+    {
+        m_characterID = id;
+        foreach (var peer in m_peers) peer.Send("CharacterID", id);
+    }
 
     public List<PlayerInfo> GetPlayerList()
     {
@@ -410,6 +616,7 @@ public class ZNetView : MonoBehaviour
     void LateUpdate()
     {
         if (m_zdo != null && m_zdo.IsOwner()) { m_zdo.SetPosition(transform.position); m_zdo.SetRotation(transform.rotation); }
+        else if (m_zdo != null) { transform.position = m_zdo.GetPosition(); transform.rotation = m_zdo.GetRotation(); }   // another peer's object follows its owner
     }
 
     void OnDestroy() { if (m_zdo != null) ZNetScene.instance?.RemoveInstance(m_zdo); }
@@ -452,7 +659,7 @@ public class ZNetScene : MonoBehaviour
     public List<GameObject> m_prefabs = new List<GameObject>();
     public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     public ZDO m_initZDO;
-    Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+    public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -465,9 +672,24 @@ public class ZNetScene : MonoBehaviour
 
     void OnDestroy() { if (instance == this) instance = null; }
 
+    // As the game's CreateObjects: a ZDO in the zones around the local player that never had an object here
+    // (made without one, as the raven's book) gets its object.
+    readonly HashSet<ZDO> m_made = new HashSet<ZDO>();
+    void Update()
+    {
+        var p = Player.m_localPlayer;
+        if (p == null || ZDOMan.instance == null) return;
+        var at = p.transform.position;
+        foreach (var zdo in new List<ZDO>(ZDOMan.instance.GetAllZDOs()))
+        {
+            var d = zdo.GetPosition() - at;
+            if (Mathf.Abs(d.x) < 96f && Mathf.Abs(d.z) < 96f && m_made.Add(zdo)) CreateObject(zdo);
+        }
+    }
+
     public GameObject GetPrefab(string name) { return GetPrefab(name.GetStableHashCode()); }
     public GameObject GetPrefab(int hash) { return m_namedPrefabs.TryGetValue(hash, out GameObject g) ? g : null; }
-    public void AddInstance(ZDO zdo, ZNetView view) { m_instances[zdo] = view; }
+    public void AddInstance(ZDO zdo, ZNetView view) { m_instances[zdo] = view; m_made.Add(zdo); }
     public void RemoveInstance(ZDO zdo) { m_instances.Remove(zdo); }
     public ZNetView FindInstance(ZDO zdo) { return zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) ? v : null; }
     public IEnumerable<ZNetView> GetInstances() { return m_instances.Values; }

@@ -144,9 +144,23 @@ public class Terminal : MonoBehaviour
             EnvMan.instance.SetForceEnvironment(a.Length > 1 ? a[1] : "");
             a.Context.AddString("Environment: " + EnvMan.instance.GetCurrentEnvironment().m_name);
         }, true);
+        new ConsoleCommand("skiptime", "[seconds] moves the world's clock on (240 if none)", a =>
+        {
+            if (ZNet.instance == null) return;
+            double by = a.Length > 1 ? double.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture) : 240.0;
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + by);
+            a.Context.AddString("Skipping " + by + "s");
+        }, true);
         new ConsoleCommand("setkey", "[name] sets a global key", a =>
         {
             if (a.Length > 1 && ZoneSystem.instance != null) { ZoneSystem.instance.SetGlobalKey(a[1]); a.Context.AddString("Setting global key " + a[1]); }
+        }, true);
+        new ConsoleCommand("removedrops", "Removes the items lying on the ground", a =>
+        {
+            int n = 0;
+            foreach (var d in UnityEngine.Object.FindObjectsOfType<ItemDrop>())
+                if (d.GetComponent<ZNetView>() is ZNetView v && v.IsValid()) { ZNetScene.instance.Destroy(d.gameObject); n++; }
+            a.Context.AddString("Removed item drops: " + n);
         }, true);
     }
 

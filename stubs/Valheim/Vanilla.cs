@@ -51,6 +51,7 @@ public static class Vanilla
     {
         "Greyling ForestMonsters 20 slash:5 1 Resin:1:1",
         "Greydwarf ForestMonsters 40 slash:10 1.6 GreydwarfEye:1:1 Resin:1:0.5 TrophyGreydwarf:1:0.05 mods=fire:Weak",
+        "Greydwarf_Shaman ForestMonsters 60 poison:8 1.6 GreydwarfEye:1:1 Resin:1:0.5 mods=fire:Weak",
         "Troll ForestMonsters 600 blunt:50 4.5 TrollHide:5:1 TrophyTroll:1:0.5 mods=pierce:Resistant",
         "Neck ForestMonsters 10 slash:5 0.5 TrophyNeck:1:0.1",
         "Deer AnimalsVeg 10 - 1.4 DeerHide:1:1 TrophyDeer:1:0.5",
@@ -398,6 +399,9 @@ public static class Vanilla
             var go = Piece(s, s == "piece_workbench" ? null : "piece_workbench", s == "forge" ? "Stone:6 Wood:4 Copper:6" : "Wood:10", new Vector3(2f, 1f, 1f));
             go.AddComponent<CraftingStation>().m_name = go.GetComponent<global::Piece>().m_name;
         }
+        // The workbench's extensions (chopping block, tanning rack, adze): each kind near it is a level more.
+        for (int i = 1; i <= 3; i++)
+            Piece("piece_workbench_ext" + i, "piece_workbench", "Wood:5 Flint:2", Vector3.one).AddComponent<StationExtension>().m_craftingStation = Get("piece_workbench").GetComponent<CraftingStation>();
         var ward = Piece("guard_stone", "piece_workbench", "Wood:5 Stone:5 SurtlingCore:1", new Vector3(0.6f, 2f, 0.6f));
         ward.AddComponent<PrivateArea>();
         var chest = Piece("piece_chest_wood", "piece_workbench", "Wood:10", new Vector3(1.2f, 0.8f, 0.8f));
@@ -417,7 +421,8 @@ public static class Vanilla
         Localization.instance.AddWord("lore_meadows_text", "Here the first runes were carved, when the world tree was young.");
 
         var table = Make("_HammerPieceTable").AddComponent<PieceTable>();
-        foreach (var n in new[] { "piece_workbench", "forge", "piece_cauldron", "guard_stone", "piece_chest_wood" }) table.m_pieces.Add(Get(n));
+        foreach (var n in new[] { "piece_workbench", "piece_workbench_ext1", "piece_workbench_ext2", "piece_workbench_ext3", "forge", "piece_cauldron", "guard_stone", "piece_chest_wood" })
+            table.m_pieces.Add(Get(n));
         Get("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
 
         foreach (var it in new[] { "StaffFireball:forge", "StaffIceShards:forge", "StaffLightning:forge", "StaffClusterbomb:forge", "StaffGreenRoots:piece_workbench",

@@ -60,6 +60,36 @@ public class PlayerProfile
 
     public string GetName() { return m_playerName; }
     public long GetPlayerID() { return m_playerID; }
+
+    // The character file, characters/<name>.fch under the game's save folder: the player's data as a package.
+    byte[] m_playerData;
+    string FilePath() { return System.IO.Path.Combine(Application.persistentDataPath, "characters", m_playerName + ".fch"); }
+
+    public bool Load()
+    {
+        if (!System.IO.File.Exists(FilePath())) return false;
+        m_playerData = System.IO.File.ReadAllBytes(FilePath());
+        return true;
+    }
+
+    public void Save()
+    {
+        if (m_playerData == null) return;
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath()));
+        System.IO.File.WriteAllBytes(FilePath(), m_playerData);
+    }
+
+    public void SavePlayerData(Player player)
+    {
+        var pkg = new ZPackage();
+        player.Save(pkg);
+        m_playerData = pkg.GetArray();
+    }
+
+    public void LoadPlayerData(Player player)
+    {
+        if (m_playerData != null) player.Load(new ZPackage(m_playerData));
+    }
 }
 
 public class Game : MonoBehaviour
@@ -72,9 +102,19 @@ public class Game : MonoBehaviour
     {
         instance = this;
         m_playerProfile = new PlayerProfile(m_playerName);
+        m_playerProfile.Load();
     }
 
     void OnDestroy() { if (instance == this) instance = null; }
+
+    // Quitting saves the character into its profile file, as the game's shutdown does.
+    void OnApplicationQuit() { SavePlayerProfile(); }
+
+    public void SavePlayerProfile()
+    {
+        if (Player.m_localPlayer != null) m_playerProfile.SavePlayerData(Player.m_localPlayer);
+        m_playerProfile.Save();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Start()
@@ -89,6 +129,7 @@ public class Game : MonoBehaviour
         var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), pos, Quaternion.identity);
         var p = go.GetComponent<Player>();
         p.SetPlayerID(m_playerProfile.GetPlayerID(), m_playerProfile.GetName());
+        m_playerProfile.LoadPlayerData(p);
         Player.m_localPlayer = p;
         ZNet.instance.SetCharacterID(p.GetZDOID());
         return p;
@@ -412,7 +453,8 @@ public class PlayerController : MonoBehaviour
             m_character.Interact(m_character.GetHoverObject(), false, ZInput.GetButton("AltPlace") || ZInput.GetButton("JoyAltPlace"));
     }
 
-    public void SetYaw(float yaw) { m_yaw = yaw; }
+    // Turns the view as the mouse would: yaw about the up axis, pitch down (+) or up (-).
+    public void SetLook(float yaw, float pitch) { m_yaw = yaw; m_pitch = Mathf.Clamp(pitch, -80f, 80f); }
 }
 
 public enum GamepadType { None, Xbox, PS4, PS5, SteamDeck }
