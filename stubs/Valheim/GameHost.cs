@@ -11,6 +11,8 @@ public static class GameHost
     // The menu scene: prefabs in ObjectDB and ZNetScene, the console, the HUD parts and the main menu shown.
     public static void Boot()
     {
+        // A game that starts has its dev commands off.
+        Terminal.m_cheat = false;
         Vanilla.Build(Make<ObjectDB>("_ObjectDB", out GameObject dbGo), Make<ZNetScene>("_NetScene", out GameObject sceneGo));
         dbGo.SetActive(true);
         sceneGo.SetActive(true);
