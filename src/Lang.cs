@@ -233,11 +233,9 @@ namespace Galdr
         }
 
         /// <summary>The form of a plural entry ("one|many" or "one|few|many") for n.</summary>
-        public static string Plural(int n, string key) => Form(n, T(key));
-
-        public static string Form(int n, string forms)
+        public static string Plural(int n, string key)
         {
-            string[] f = forms.Split('|');
+            string[] f = T(key).Split('|');
             n = Math.Abs(n);
             int i;
             if (f.Length >= 3)

@@ -12,7 +12,6 @@ public class PadCursor : MonoBehaviour
     const int Order = 32700;        // above every window
     const int FirstWindow = 31000;  // the tree's canvas, the lowest of the windows
     const float Speed = 900f;       // screen pixels per second at full deflection
-    static PadCursor _inst;
     static RectTransform _dot;
     static Vector2 _pos;
     static int _frame = -10;
@@ -33,7 +32,7 @@ public class PadCursor : MonoBehaviour
             if (!_shown) return;
             // It appears where the mouse was left.
             if (!was) _pos = Input.mousePosition;
-            if (_inst == null) Make();
+            if (_dot == null) Make();
             Vector2 s = Pad.Stick(true);
             float m = s.magnitude;
             // The same dead zone as the tree's map: 0.2, the rest rescaled to 0..1.
@@ -57,7 +56,7 @@ public class PadCursor : MonoBehaviour
         var canvas = go.AddComponent<Canvas>();
         canvas.renderMode = RenderMode.ScreenSpaceOverlay;
         canvas.sortingOrder = Order;
-        _inst = go.AddComponent<PadCursor>();
+        go.AddComponent<PadCursor>();
         var dot = new GameObject("GaldrPadPointer");
         dot.transform.SetParent(go.transform, false);
         var img = dot.AddComponent<Image>();

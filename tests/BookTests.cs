@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using Example;
 using Xunit;
 
 namespace Galdr.Tests
@@ -105,7 +104,7 @@ namespace Galdr.Tests
         [Fact]
         public void PageOrderFollowsProgress()
         {
-            var h = Host.Start(Path.Combine(Play.NewGame(), "game"), "Bjorn");
+            var h = Play.Boot();
             try
             {
                 string Keys() => string.Join(" ", BookText.Pages().Select(p => p.Frontispiece ? "#" : p.Key?.Replace("booktext.", "") ?? "_"));

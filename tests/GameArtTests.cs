@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
@@ -75,7 +74,7 @@ namespace Galdr.Tests
         [Fact]
         public void TreeAndHudUseThem()
         {
-            var h = Example.Host.Start(Path.Combine(Play.NewGame(), "game"), "Bjorn");
+            var h = Play.Boot();
             try
             {
                 foreach (var c in new[] { "key K", "click Fire", "click Choose" }) h.Run(c);

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Example;
@@ -55,7 +54,7 @@ namespace Galdr.Tests
     {
         static Host World(params string[] commands)
         {
-            var h = Host.Start(Path.Combine(Play.NewGame(), "game"), "Bjorn");
+            var h = Play.Boot();
             _cheat = Terminal.m_cheat;
             foreach (var c in new[] { _cheat ? "" : "console devcommands", "console god", "key K", "click Fire", "click Choose", "key Escape" }.Concat(commands)) h.Run(c);
             return h;

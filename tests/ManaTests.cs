@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace Galdr.Tests
@@ -25,7 +24,7 @@ namespace Galdr.Tests
         [Fact]
         public void PoolAndRegenSources()
         {
-            var h = Example.Host.Start(Path.Combine(Play.NewGame(), "game"), "Bjorn");
+            var h = Play.Boot();
             try
             {
                 var mc = MagicController.Instance;

@@ -187,7 +187,7 @@ namespace Galdr.Tests
     {
         static void InWorld(Action<Host, Player> test)
         {
-            var h = Host.Start(Path.Combine(Play.NewGame(), "game"), "Bjorn");
+            var h = Play.Boot();
             try { test(h, Player.m_localPlayer); }
             finally { ZNet.m_isServer = true; h.Run("quit"); }
         }

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -46,7 +45,7 @@ namespace Galdr.Tests
         [Fact]
         public void PointerFollowsPadAndWindow()
         {
-            var h = Example.Host.Start(Path.Combine(Play.NewGame(), "game"), "Bjorn");
+            var h = Play.Boot();
             try
             {
                 foreach (var c in new[] { "key K", "click Fire", "click Choose", "pointer 702 746" }) h.Run(c);

@@ -12,6 +12,9 @@ namespace Galdr.Tests
 
         public static string NewGame() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "galdr-" + Guid.NewGuid().ToString("N"))).FullName;
 
+        // The example run in this process, in a new game folder.
+        public static Example.Host Boot() => Example.Host.Start(Path.Combine(NewGame(), "game"), "Bjorn");
+
         // Runs the example on the commands, in the given game folder (a new one by default).
         public static string Run(string commands, string game = null, string player = "Bjorn", string args = "")
         {

@@ -94,12 +94,10 @@ namespace Galdr.Tests
         static readonly SpellDef Fire1 = SpellDefs.Get(Element.Fire, 1), Fire2 = SpellDefs.Get(Element.Fire, 2),
             Fire3 = SpellDefs.Get(Element.Fire, 3), Spark = SpellDefs.Get(Element.Lightning, 1);
 
-        static Example.Host Boot() => Example.Host.Start(Path.Combine(Play.NewGame(), "game"), "Bjorn");
-
         [Fact]
         public void OpenCostsAndBlockers()
         {
-            var h = Boot();
+            var h = Play.Boot();
             try
             {
                 var d = MagicController.Instance.Data;
@@ -147,7 +145,7 @@ namespace Galdr.Tests
         [Fact]
         public void LoadoutAndCharmRules()
         {
-            var h = Boot();
+            var h = Play.Boot();
             try
             {
                 var d = MagicController.Instance.Data;

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text.RegularExpressions;
-using Example;
 using Xunit;
 
 namespace Galdr.Tests
@@ -72,7 +71,7 @@ namespace Galdr.Tests
         [Fact]
         public void MultipliersCompoundAndClamp()
         {
-            var h = Host.Start(System.IO.Path.Combine(Play.NewGame(), "game"), "Bjorn");
+            var h = Play.Boot();
             try
             {
                 float M(string id) => Conditions.EnvMult(SpellDefs.Get(id));

@@ -118,7 +118,7 @@ namespace Galdr.Tests
         {
             // The engine of an earlier game in this process shut down with it.
             VoiceEngine.Instance = null;
-            var h = Example.Host.Start(Path.Combine(Play.NewGame(), "game"), "Bjorn");
+            var h = Play.Boot();
             foreach (var c in new[] { "key K", "click Fire", "click Choose", "key K" }) h.Run(c);
             MagicController.Instance.Data.Get(Fire2.Id, true).unlocked = true;
             for (int i = 0; i < 100 && !VoiceEngine.Instance.Ready; i++) Thread.Sleep(100);

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Example;
@@ -97,7 +96,7 @@ namespace Galdr.Tests
         [Fact]
         public void AmountsAndBatching()
         {
-            var h = Host.Start(Path.Combine(Play.NewGame(), "game"), "Bjorn");
+            var h = Play.Boot();
             try
             {
                 var d = MagicController.Instance.Data;
@@ -129,7 +128,7 @@ namespace Galdr.Tests
         [Fact]
         public void HostilityAndExpiry()
         {
-            var h = Host.Start(Path.Combine(Play.NewGame(), "game"), "Bjorn");
+            var h = Play.Boot();
             try
             {
                 var me = Player.m_localPlayer;

@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -42,17 +41,11 @@ namespace UnityEngine
 
         public static Object Instantiate(Object original) => Clone.Make(original, null, false, null, null);
         public static Object Instantiate(Object original, Transform parent) => Clone.Make(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool worldSpace) => Clone.Make(original, parent, worldSpace, null, null);
         public static Object Instantiate(Object original, Vector3 pos, Quaternion rot) => Clone.Make(original, null, true, pos, rot);
-        public static Object Instantiate(Object original, Vector3 pos, Quaternion rot, Transform parent) => Clone.Make(original, parent, true, pos, rot);
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
-        public static T Instantiate<T>(T original, Transform parent, bool worldSpace) where T : Object => (T)Instantiate((Object)original, parent, worldSpace);
         public static T Instantiate<T>(T original, Vector3 pos, Quaternion rot) where T : Object => (T)Instantiate((Object)original, pos, rot);
-        public static T Instantiate<T>(T original, Vector3 pos, Quaternion rot, Transform parent) where T : Object => (T)Instantiate((Object)original, pos, rot, parent);
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object { var a = FindObjectsOfType<T>(includeInactive); return a.Length > 0 ? a[0] : null; }
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
         {
@@ -74,7 +67,6 @@ namespace UnityEngine
         string _tag = "Untagged";
         public int layer;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, null) { }
         public GameObject(string name, params Type[] components)
         {
@@ -89,7 +81,6 @@ namespace UnityEngine
         internal void Attach(Component c) { c._go = this; _comps.Add(c); }
 
         public Transform transform => (Transform)_comps[0];
-        public GameObject gameObject => this;
         public string tag { get => _tag; set => _tag = value; }
         public bool CompareTag(string t) => _tag == t;
         public bool activeSelf => _active;
@@ -136,7 +127,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) { foreach (var c in _comps) if (type.IsInstanceOfType(c) && !c._gone) return c; return null; }
         public T[] GetComponents<T>() { var r = new List<T>(); GetComponents(r); return r.ToArray(); }
         public void GetComponents<T>(List<T> results) { results.Clear(); foreach (var c in _comps) if (c is T t && !c._gone) results.Add(t); }
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive)
         {
             if (!includeInactive && !activeInHierarchy) return default;
@@ -149,10 +139,7 @@ namespace UnityEngine
             }
             return default;
         }
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) { var r = new List<T>(); Collect(r, includeInactive); return r.ToArray(); }
-        public void GetComponentsInChildren<T>(List<T> results) { results.Clear(); Collect(results, false); }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); Collect(results, includeInactive); }
         void Collect<T>(List<T> r, bool inactive)
         {
             if (!inactive && !activeInHierarchy) return;
@@ -160,7 +147,6 @@ namespace UnityEngine
             foreach (var ch in transform._children.ToArray()) ch.gameObject.Collect(r, inactive);
         }
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Array.FindAll(GetComponentsInChildren<Component>(includeInactive), type.IsInstanceOfType);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) { var a = GetComponentsInChildren(type, includeInactive); return a.Length > 0 ? a[0] : null; }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
@@ -171,17 +157,6 @@ namespace UnityEngine
                 if (t != null) return t;
             }
             return default;
-        }
-
-        public static GameObject Find(string name)
-        {
-            foreach (var go in StandIn.Objects)
-            {
-                if (!go.activeInHierarchy) continue;
-                string p = StandIn.Path(go.transform);
-                if (name.StartsWith("/") ? p == name.Substring(1) : name.Contains("/") ? p == name || p.EndsWith("/" + name) : go.name == name) return go;
-            }
-            return null;
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -208,22 +183,12 @@ namespace UnityEngine
         internal bool _awake, _started;
         public GameObject gameObject => _go;
         public Transform transform => _go?.transform;
-        public string tag { get => _go.tag; set => _go.tag = value; }
         public bool CompareTag(string t) => _go.CompareTag(t);
         public T GetComponent<T>() => _go.GetComponent<T>();
-        public Component GetComponent(Type type) => _go.GetComponent(type);
-        public T[] GetComponents<T>() => _go.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => _go.GetComponents(results);
         public T GetComponentInChildren<T>() => _go.GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => _go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => _go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _go.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => _go.GetComponentsInChildren(results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => _go.GetComponentsInChildren(includeInactive, results);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => _go.GetComponentsInChildren(type, includeInactive);
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => _go.GetComponentInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => _go.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => _go.GetComponentInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -244,13 +209,11 @@ namespace UnityEngine
 
     public class YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal float _s; public WaitForSeconds(float seconds) { _s = seconds; } }
-    public sealed class WaitForSecondsRealtime : YieldInstruction { internal float _s; public WaitForSecondsRealtime(float time) { _s = time; } }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour _owner;
-        internal IEnumerator _root;
         internal readonly Stack<IEnumerator> _stack = new Stack<IEnumerator>();
         internal object _wait;
         internal float _until;
@@ -275,7 +238,6 @@ namespace UnityEngine
                 if (y is IEnumerator nested) { _stack.Push(nested); continue; }
                 _wait = y;
                 if (y is WaitForSeconds w) _until = Time.time + w._s;
-                if (y is WaitForSecondsRealtime r) _until = Time.unscaledTime + r._s;
                 return;
             }
         }
@@ -287,7 +249,6 @@ namespace UnityEngine
                 case WaitForEndOfFrame _: return endOfFrame;
                 case WaitForSeconds _: return !endOfFrame && Time.time >= _until;
                 case Coroutine c: return c._done;
-                case WaitForSecondsRealtime _: return !endOfFrame && Time.unscaledTime >= _until;
                 default: return !endOfFrame;
             }
         }
@@ -305,14 +266,12 @@ namespace UnityEngine
                 Debug.LogError("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
                 return null;
             }
-            var c = new Coroutine { _owner = this, _root = routine };
+            var c = new Coroutine { _owner = this };
             c._stack.Push(routine);
             StandIn.Routines.Add(c);
             c.Advance();
             return c;
         }
-        public void StopCoroutine(Coroutine routine) { routine?.Finish(); }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in StandIn.Routines.ToArray()) if (c._owner == (object)this && c._root == routine) c.Finish(); }
         public void StopAllCoroutines() { foreach (var c in StandIn.Routines.ToArray()) if (c._owner == (object)this) c.Finish(); }
     }
 
@@ -351,13 +310,11 @@ namespace UnityEngine
             get => _parent == null ? _lr : _parent.rotation * _lr;
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 lossyScale => _parent == null ? LS : Vector3.Scale(_parent.lossyScale, LS);
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public Vector3 forward => rotation * Vector3.forward;
 
-        public Transform parent { get => _parent; set => SetParent(value, true); }
+        public Transform parent => _parent;
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
@@ -375,7 +332,6 @@ namespace UnityEngine
             return Vector3.Scale(Inv(LS), Quaternion.Inverse(_lr) * (p - LP));
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == _parent || _gone) return;
@@ -400,8 +356,6 @@ namespace UnityEngine
             if (space == Space.Self) localRotation = _lr * q;
             else rotation = q * rotation;
         }
-        public void LookAt(Transform target) => LookAt(target.position);
-        public void LookAt(Vector3 target) { var d = target - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d); }
 
         public Transform Find(string n)
         {

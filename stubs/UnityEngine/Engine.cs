@@ -72,8 +72,6 @@ namespace UnityEngine
             foreach (var ch in t._children.ToArray()) Walk(ch, on, false);
         }
 
-        internal static string Path(Transform t) => t._parent == null ? t.name : Path(t._parent) + "/" + t.name;
-
         internal static void Doom(Object o, float t)
         {
             if (t > 0f) Timed.Add(new KeyValuePair<float, Object>(Time.time + t, o));

@@ -61,7 +61,7 @@ namespace UnityEngine
         Joystick8Button18 = 508, Joystick8Button19 = 509
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {
@@ -75,23 +75,20 @@ namespace UnityEngine
         internal static readonly HashSet<KeyCode> NextDown = new HashSet<KeyCode>(), NextUp = new HashSet<KeyCode>();
         internal static readonly Dictionary<string, float> Axes = new Dictionary<string, float>();
         internal static Vector2 Scroll, NextScroll, Move, NextMove;
-        internal static string Typed = "", NextTyped = "";
-        internal static string[] Joysticks = new string[0];
 
         public static Vector3 mousePosition { get; internal set; }
         public static Vector2 mouseScrollDelta => Scroll;
-        public static string inputString => Typed;
         public static bool anyKey => Held.Count > 0;
         public static bool GetKey(KeyCode k) => Held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => Down.Contains(k);
         public static bool GetKeyUp(KeyCode k) => Up.Contains(k);
         public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
-        public static bool GetMouseButtonUp(int b) => GetKeyUp(KeyCode.Mouse0 + b);
         public static float GetAxis(string name) => GetAxisRaw(name);
         // "Mouse X"/"Mouse Y" also carry the pointer's movement this frame, 0.1 per pixel as Unity's axes have it.
         public static float GetAxisRaw(string name) => (Axes.TryGetValue(name, out float v) ? v : 0f) + (name == "Mouse X" ? Move.x : name == "Mouse Y" ? Move.y : 0f);
-        public static string[] GetJoystickNames() => (string[])Joysticks.Clone();
+        // No joystick is plugged in: the example's gamepad is its buttons and axes.
+        public static string[] GetJoystickNames() => new string[0];
 
         internal static void BeginFrame()
         {
@@ -99,20 +96,18 @@ namespace UnityEngine
             Up.Clear(); Up.UnionWith(NextUp); NextUp.Clear();
             Scroll = NextScroll; NextScroll = Vector2.zero;
             Move = NextMove; NextMove = Vector2.zero;
-            Typed = NextTyped; NextTyped = "";
         }
 
         internal static void EndFrame()
         {
-            Down.Clear(); Up.Clear(); Scroll = Move = Vector2.zero; Typed = "";
+            Down.Clear(); Up.Clear(); Scroll = Move = Vector2.zero;
         }
 
         internal static void Reset()
         {
             Held.Clear(); NextDown.Clear(); NextUp.Clear(); Axes.Clear();
             EndFrame();
-            NextScroll = NextMove = Vector2.zero; NextTyped = ""; mousePosition = Vector3.zero;
-            Joysticks = new string[0];
+            NextScroll = NextMove = Vector2.zero; mousePosition = Vector3.zero;
             Cursor.visible = true; Cursor.lockState = CursorLockMode.None;
         }
     }

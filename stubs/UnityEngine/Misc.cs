@@ -34,7 +34,8 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static bool isBatchMode => StandIn.Headless;
+        // The example is a player with a graphics device (nothing is drawn).
+        public static bool isBatchMode => false;
         public static string persistentDataPath => StandIn.DataPath;
         public static void Quit() => StandIn.Quit();
     }
@@ -47,7 +48,7 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static GraphicsDeviceType graphicsDeviceType => StandIn.Headless ? GraphicsDeviceType.Null : GraphicsDeviceType.OpenGLCore;
+        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.OpenGLCore;
     }
 
     public static class Resources
@@ -59,7 +60,6 @@ namespace UnityEngine
             if (typeof(T) == typeof(Font) && path == "LegacyRuntime.ttf") return (T)(Object)(_font ? _font : (_font = new Font("LegacyRuntime")));
             throw new ArgumentException("The resource " + path + " could not be loaded from the resource file!");
         }
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
     }
 
     public class Camera : Behaviour
@@ -196,5 +196,5 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum GraphicsDeviceType { Null = 4, OpenGLCore = 17 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }

@@ -3,10 +3,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10 }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemRenderMode { Billboard, Stretch }
+    public enum ParticleSystemScalingMode { Hierarchy, Local }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4 }
+    public enum ParticleSystemSimulationSpace { Local, World }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
     public sealed class ParticleSystemRenderer : Renderer
@@ -29,7 +29,6 @@ namespace UnityEngine
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
         public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(this);
         public void Play() { }
-        public void Stop() { }
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior = ParticleSystemStopBehavior.StopEmitting) { }
 
         public struct Burst
@@ -56,8 +55,7 @@ namespace UnityEngine
             public MinMaxGradient(Color c) : this() { colorMin = colorMax = c; }
             public MinMaxGradient(Color min, Color max) : this() { colorMin = min; colorMax = max; }
             public MinMaxGradient(Gradient g) : this() { gradient = g; }
-            public Color color { get => colorMax; set => colorMin = colorMax = value; }
-            public static implicit operator MinMaxGradient(Color c) => new MinMaxGradient(c);
+            public Color color => colorMax;
         }
 
         public struct MainModule

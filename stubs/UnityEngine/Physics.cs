@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public struct RaycastHit
     {
@@ -12,7 +12,6 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider => _collider;
-        public Transform transform => _collider ? _collider.transform : null;
     }
 
     public struct LayerMask
@@ -28,12 +27,6 @@ namespace UnityEngine
             Array.Copy(n, Names, n.Length);
         }
         public static int NameToLayer(string name) => Array.IndexOf(Names, name);
-        public static int GetMask(params string[] names)
-        {
-            int m = 0;
-            foreach (var n in names) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-            return m;
-        }
     }
 
     public class Collider : Component
@@ -42,7 +35,6 @@ namespace UnityEngine
         public bool isTrigger;
         internal float Scale { get { var s = transform.lossyScale; return Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z))); } }
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-        public Vector3 ClosestPoint(Vector3 p) => Shape.Closest(this, p);
     }
 
     public class SphereCollider : Collider
@@ -207,33 +199,6 @@ namespace UnityEngine
             normal = (tr.rotation * n).normalized;
             return tmin;
         }
-
-        internal static Vector3 Closest(Collider c, Vector3 p)
-        {
-            switch (c)
-            {
-                case SphereCollider s:
-                {
-                    Vector3 ctr = s.transform.TransformPoint(s.center);
-                    float r = s.radius * s.Scale;
-                    return (p - ctr).sqrMagnitude <= r * r ? p : ctr + (p - ctr).normalized * r;
-                }
-                case CapsuleCollider cc:
-                {
-                    cc.Segment(out var a, out var b, out float r);
-                    var q = OnSegment(a, b, p);
-                    return (p - q).sqrMagnitude <= r * r ? p : q + (p - q).normalized * r;
-                }
-                case BoxCollider bx:
-                {
-                    var tr = bx.transform;
-                    Vector3 l = tr.InverseTransformPoint(p) - bx.center, h = bx.size * 0.5f;
-                    for (int i = 0; i < 3; i++) l[i] = Mathf.Clamp(l[i], -h[i], h[i]);
-                    return tr.TransformPoint(l + bx.center);
-                }
-            }
-            return c.bounds.ClosestPoint(p);
-        }
     }
 
     public static class Physics
@@ -279,28 +244,14 @@ namespace UnityEngine
         static bool First(List<RaycastHit> l, out RaycastHit hit) { hit = l.Count > 0 ? l[0] : default; return l.Count > 0; }
         static int Fill(List<RaycastHit> l, RaycastHit[] results) { int n = Math.Min(l.Count, results.Length); l.CopyTo(0, results, 0, n); return n; }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Raycast(origin, direction, out _, maxDistance, layerMask, q);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => First(Cast(origin, 0f, direction, maxDistance, layerMask, q, false), out hit);
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray.origin, ray.direction, out hit, maxDistance, layerMask, q);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Cast(origin, 0f, direction, maxDistance, layerMask, q, false).ToArray();
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Fill(Cast(ray.origin, 0f, ray.direction, maxDistance, layerMask, q, false), results);
 
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => First(Cast(origin, radius, direction, maxDistance, layerMask, q, false), out hit);
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Fill(Cast(origin, radius, direction, maxDistance, layerMask, q, true), results);
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-        {
-            var r = new List<Collider>();
-            foreach (var c in Object.FindObjectsOfType<Collider>())
-                if (Takes(c, layerMask, q) && (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius) r.Add(c);
-            return r.ToArray();
-        }
     }
 }

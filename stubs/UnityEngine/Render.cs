@@ -4,13 +4,13 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum FilterMode { Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4 }
     public enum SpriteMeshType { FullRect, Tight }
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
+    public enum LightType { Point }
+    public enum LightShadows { None }
+    public enum LineTextureMode { Stretch }
     public enum RenderTextureFormat { ARGB32 }
 
     public class Texture : Object
@@ -36,8 +36,8 @@ namespace UnityEngine
             for (int i = 0; i < _px.Length; i++) _px[i] = Color.white;
         }
 
-        public override int width { get => _w; set { } }
-        public override int height { get => _h; set { } }
+        public override int width => _w;
+        public override int height => _h;
 
         static Texture2D _white;
         public static Texture2D whiteTexture => _white ? _white : (_white = new Texture2D(4, 4) { name = "UnityWhite" });
@@ -190,13 +190,12 @@ namespace UnityEngine
         public bool enabled = true;
         public Rendering.ShadowCastingMode shadowCastingMode = Rendering.ShadowCastingMode.On;
         public bool receiveShadows = true;
-        public int sortingOrder;
 
         public Material sharedMaterial { get => _mats.Length > 0 ? _mats[0] : null; set { _mats = new[] { value }; _own = false; } }
-        public Material[] sharedMaterials { get => (Material[])_mats.Clone(); set { _mats = (Material[])(value ?? new Material[0]).Clone(); _own = false; } }
+        public Material[] sharedMaterials => (Material[])_mats.Clone();
         // Reading material gives this renderer its own copies, as Unity does.
         public Material material { get { Own(); return sharedMaterial; } set { _mats = new[] { value }; _own = true; } }
-        public Material[] materials { get { Own(); return (Material[])_mats.Clone(); } set { _mats = (Material[])value.Clone(); _own = true; } }
+        public Material[] materials { get { Own(); return (Material[])_mats.Clone(); } }
         void Own()
         {
             if (_own) return;
@@ -221,7 +220,6 @@ namespace UnityEngine
         public LineTextureMode textureMode;
         public int positionCount { get => _pts.Length; set => Array.Resize(ref _pts, Math.Max(0, value)); }
         public void SetPosition(int i, Vector3 p) { if (i >= 0 && i < _pts.Length) _pts[i] = p; }
-        public Vector3 GetPosition(int i) => _pts[i];
     }
 
     public class TrailRenderer : Renderer
@@ -249,7 +247,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
             => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
         public bool SetData(float[] data, int offset) { Array.Copy(data, 0, _data, offset, Math.Min(data.Length, _data.Length - offset)); return true; }
@@ -259,11 +256,10 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         public AudioClip clip;
-        public float volume = 1f, pitch = 1f, spatialBlend, time;
-        public bool loop, playOnAwake = true, ignoreListenerPause;
+        public float volume = 1f, pitch = 1f, spatialBlend;
+        public bool playOnAwake = true, ignoreListenerPause;
         public Audio.AudioMixerGroup outputAudioMixerGroup;
         public void Play() { }
-        public void Stop() { }
         public void PlayOneShot(AudioClip c, float volumeScale) { }
     }
 }

@@ -8,8 +8,6 @@ namespace UnityEngine
 {
     public static partial class StandIn
     {
-        // No graphics device: Application.isBatchMode and SystemInfo.graphicsDeviceType say so.
-        public static bool Headless { get; set; }
         // Where the game keeps its saves (Application.persistentDataPath).
         public static string DataPath { get; set; } = System.IO.Path.GetFullPath("save");
 
@@ -48,8 +46,6 @@ namespace UnityEngine
         }
         public static void SetAxis(string name, float v) => Input.Axes[name] = v;
         public static void SetScroll(float v) => Input.NextScroll = new Vector2(0f, v);
-        public static void Type(string chars) => Input.NextTyped += chars;
-        public static void SetJoysticks(params string[] names) => Input.Joysticks = names ?? new string[0];
 
         static bool Shown(Component c) => c && c.gameObject.activeInHierarchy && (!(c is Behaviour b) || b.enabled) && Visible(c.transform);
 

@@ -9,10 +9,9 @@ namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, MidlineLeft = 4609, Midline = 4610, MidlineRight = 4612
+        TopLeft = 257, Center = 514, BottomLeft = 1025, MidlineLeft = 4609, MidlineRight = 4612
     }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+    public enum TextOverflowModes { Overflow }
 
     public struct TMP_CharacterInfo { public char character; public int index; }
     public struct TMP_LineInfo { public int characterCount, firstCharacterIndex; public float ascender, descender; }

@@ -162,7 +162,6 @@ public class HitData
     public HitData Clone() { return (HitData)MemberwiseClone(); }
     public float GetTotalDamage() { return m_damage.GetTotalDamage(); }
     public void ApplyArmor(float ac) { m_damage.ApplyArmor(ac); }
-    public void ApplyModifier(float m) { m_damage.Modify(m); }
     public void ApplyResistance(DamageModifiers mods, out DamageModifier significant) { significant = m_damage.ApplyResistance(mods); }
     public void SetAttacker(Character attacker) { m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None; }
 
@@ -211,7 +210,7 @@ public class Character : MonoBehaviour, Hoverable
     public string m_defeatSetGlobalKey = "";
     public float m_health = 10f;
     public HitData.DamageModifiers m_damageModifiers;
-    public float m_walkSpeed = 1.6f, m_speed = 2f, m_runSpeed = 4f, m_swimSpeed = 2f, m_crouchSpeed = 2f, m_turnSpeed = 300f;
+    public float m_walkSpeed = 1.6f, m_speed = 2f, m_runSpeed = 4f, m_swimSpeed = 2f, m_crouchSpeed = 2f;
     public Transform m_eye, m_head;
     public EffectList m_hitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
@@ -224,8 +223,6 @@ public class Character : MonoBehaviour, Hoverable
     protected bool m_dead;
     protected Vector3 m_moveDir, m_lookDir = Vector3.forward;
     protected bool m_run;
-    protected float m_noiseRange;
-    public HitData m_lastHit;
 
     public static List<Character> GetAllCharacters() { return s_characters; }
     public static bool InInterior(Vector3 pos) { return pos.y > 3000f; }
@@ -238,7 +235,7 @@ public class Character : MonoBehaviour, Hoverable
         m_nview = GetComponent<ZNetView>();
         m_zanim = GetComponent<ZSyncAnimation>();
         m_baseAI = GetComponent<BaseAI>();
-        m_seman = new SEMan(this, m_nview);
+        m_seman = new SEMan(this);
         m_lookDir = transform.forward;
         if (m_nview == null || m_nview.GetZDO() == null) return;
         m_level = m_nview.GetZDO().GetInt("level", 1);
@@ -255,7 +252,6 @@ public class Character : MonoBehaviour, Hoverable
         if (m_nview == null || !m_nview.IsOwner() || IsDead()) return;
         float dt = Time.deltaTime;
         m_seman.Update(dt);
-        m_noiseRange = Mathf.Max(0f, m_noiseRange - dt * 5f);
         if (m_moveDir.sqrMagnitude > 0.0001f)
         {
             float speed = IsSwimming() ? m_swimSpeed : m_run ? m_runSpeed : m_speed;
@@ -271,7 +267,6 @@ public class Character : MonoBehaviour, Hoverable
     public virtual bool IsPlayer() { return false; }
     public bool IsBoss() { return m_boss; }
     public virtual bool IsDead() { return m_dead; }
-    public bool IsOwner() { return m_nview != null && m_nview.IsOwner(); }
     public Faction GetFaction() { return m_faction; }
     public string GetGroup() { return m_group; }
     public int GetLevel() { return m_level; }
@@ -283,16 +278,13 @@ public class Character : MonoBehaviour, Hoverable
     public Vector3 GetTopPoint() { return transform.position + Vector3.up * GetHeight(); }
     public Vector3 GetHeadPoint() { return m_head != null ? m_head.position : transform.position + Vector3.up * (GetHeight() * 0.9f); }
     public void SetMoveDir(Vector3 dir) { m_moveDir = dir; }
-    public Vector3 GetMoveDir() { return m_moveDir; }
     public void SetRun(bool run) { m_run = run; }
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir.sqrMagnitude > 0.0001f) m_lookDir = dir.normalized; }
     public Vector3 GetLookDir() { return m_lookDir; }
-    public void AddNoise(float range) { m_noiseRange = Mathf.Max(m_noiseRange, range); }
-    public float GetNoiseRange() { return m_noiseRange; }
+    public void AddNoise(float range) { }   // no creature here listens for noise
     public bool InWater() { return transform.position.y < (ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : -1f); }
     public bool IsSwimming() { return InWater(); }
     public bool IsStaggering() { return false; }
-    public virtual bool InAttack() { return false; }
     public ZSyncAnimation GetZAnim() { return m_zanim; }
 
     public virtual float GetHealth()
@@ -317,8 +309,6 @@ public class Character : MonoBehaviour, Hoverable
         m_nview.GetZDO().Set("max_health", health);
         if (GetHealth() > health) SetHealth(health);
     }
-
-    public float GetHealthPercentage() { return GetHealth() / Mathf.Max(1f, GetMaxHealth()); }
 
     public void SetLevel(int level)
     {
@@ -411,7 +401,6 @@ public class Character : MonoBehaviour, Hoverable
         if (showDamageText && DamageText.instance != null && (total > 0f || mod == HitData.DamageModifier.Immune))
             DamageText.instance.ShowText(mod, hit.m_point, total, IsPlayer());
         if (total <= 0f) return;
-        m_lastHit = hit;
         SetHealth(GetHealth() - total);
         if (triggerEffects) m_hitEffects.Create(hit.m_point, Quaternion.identity, transform);
         if (GetHealth() <= 0f) OnDeath();
@@ -475,9 +464,7 @@ public class Humanoid : Character
     protected virtual void OnInventoryChanged() { }
 
     public Inventory GetInventory() { return m_inventory; }
-    public ItemDrop.ItemData GetRightItem() { return m_rightItem; }
-    public ItemDrop.ItemData GetLeftItem() { return m_leftItem; }
-    public override bool InAttack() { return m_currentAttack != null && Time.time < m_attackEnd; }
+    public bool InAttack() { return m_currentAttack != null && Time.time < m_attackEnd; }
 
     public ItemDrop.ItemData GetCurrentWeapon()
     {
@@ -629,7 +616,6 @@ public class Player : Humanoid
 {
     public class Food
     {
-        public string m_name;
         public ItemDrop.ItemData m_item;
         public float m_time, m_health, m_stamina, m_eitr;
     }
@@ -695,7 +681,6 @@ public class Player : Humanoid
     public bool IsPVPEnabled() { return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("pvp", false); }
     public void SetPVP(bool enabled) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("pvp", enabled); }
     public bool HaveSeenTutorial(string name) { return m_shownTutorials.Contains(name); }
-    public void AddUniqueKey(string name) { m_uniques.Add(name); }
     bool HaveUniqueKey(string name) { return m_uniques.Contains(name); }
 
     // What the player profile keeps of the character: custom data, tutorials seen, skills.
@@ -808,7 +793,7 @@ public class Player : Humanoid
         var sh = item.m_shared;
         m_foods.Add(new Food
         {
-            m_name = item.m_dropPrefab != null ? item.m_dropPrefab.name : sh.m_name, m_item = item.Clone(),
+            m_item = item.Clone(),
             m_time = sh.m_foodBurnTime, m_health = sh.m_food, m_stamina = sh.m_foodStamina, m_eitr = sh.m_foodEitr
         });
         return true;
@@ -946,30 +931,18 @@ public class Player : Humanoid
         m_deathEffects.Create(transform.position, transform.rotation, null);
         Message(MessageHud.MessageType.Center, "$msg_youdied");
     }
-
-    public void Respawn(Vector3 pos)
-    {
-        m_dead = false;
-        m_nview.GetZDO().Set("dead", false);
-        transform.position = pos;
-        SetHealth(GetMaxHealth());
-        m_stamina = GetMaxStamina();
-    }
 }
 
 public class SEMan
 {
     readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     readonly Character m_character;
-    readonly ZNetView m_nview;
 
-    public SEMan(Character character, ZNetView nview) { m_character = character; m_nview = nview; }
+    public SEMan(Character character) { m_character = character; }
 
     public List<StatusEffect> GetStatusEffects() { return m_statusEffects; }
     public StatusEffect GetStatusEffect(int nameHash) { return m_statusEffects.Find(s => s.NameHash() == nameHash); }
     public bool HaveStatusEffect(int nameHash) { return GetStatusEffect(nameHash) != null; }
-    public bool HaveStatusEffect(string name) { return HaveStatusEffect(name.GetStableHashCode()); }
-    public bool HaveStatusEffectCategory(string cat) { return cat.Length > 0 && m_statusEffects.Exists(s => s.m_category == cat); }
 
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
     {
@@ -1003,11 +976,6 @@ public class SEMan
         if (se == null || !m_statusEffects.Remove(se)) return false;
         se.Stop();
         return true;
-    }
-
-    public void RemoveAllStatusEffects(bool quiet = false)
-    {
-        foreach (var se in m_statusEffects.ToArray()) RemoveStatusEffect(se, quiet);
     }
 
     public void Update(float dt)
@@ -1051,9 +1019,7 @@ public class StatusEffect : ScriptableObject
 
     public StatusEffect Clone() { return (StatusEffect)MemberwiseClone(); }
     public int NameHash() { return name.GetStableHashCode(); }
-    public Character GetCharacter() { return m_character; }
     public void ResetTime() { m_time = 0f; }
-    public float GetDuration() { return m_time; }
     public float GetRemaningTime() { return m_ttl - m_time; }
     public virtual bool IsDone() { return m_ttl > 0f && m_time > m_ttl; }
 
@@ -1198,8 +1164,6 @@ public class BaseAI : MonoBehaviour
         return fa == Character.Faction.Players || fb == Character.Faction.Players || fa == Character.Faction.PlayerSpawned || fb == Character.Faction.PlayerSpawned;
     }
 
-    public Character GetTargetCreature() { return m_targetCreature; }
-    public void SetTargetCreature(Character c) { m_targetCreature = c; }
     public virtual void OnDamaged(Character attacker) { if (IsEnemy(m_character, attacker)) m_targetCreature = attacker; }
 
     protected Character FindEnemy()
@@ -1259,7 +1223,7 @@ public class CharacterDrop : MonoBehaviour
         public GameObject m_prefab;
         public int m_amountMin = 1, m_amountMax = 1;
         public float m_chance = 1f;
-        public bool m_onePerPlayer, m_levelMultiplier = true;
+        public bool m_levelMultiplier = true;
     }
 
     public List<Drop> m_drops = new List<Drop>();
@@ -1280,16 +1244,12 @@ public class CharacterDrop : MonoBehaviour
 
 public class VisEquipment : MonoBehaviour
 {
-    public Transform m_rightHand, m_leftHand;
+    public Transform m_rightHand;
 }
 
 public class ZSyncAnimation : MonoBehaviour
 {
     public readonly List<string> m_triggers = new List<string>();
-    readonly Dictionary<string, float> m_values = new Dictionary<string, float>();
 
     public void SetTrigger(string name) { m_triggers.Add(name); }
-    public void SetBool(string name, bool v) { m_values[name] = v ? 1f : 0f; }
-    public void SetFloat(string name, float v) { m_values[name] = v; }
-    public float GetFloat(string name) { return m_values.TryGetValue(name, out float v) ? v : 0f; }
 }

@@ -1,11 +1,9 @@
 // Stand-in for the game's start-up: what Valheim's scenes hold, made in code for the example and the tests.
-using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
 public static class GameHost
 {
-    public static GameObject Gui;
     static GameObject s_hud;
 
     // The menu scene: prefabs in ObjectDB and ZNetScene, the console, the HUD parts and the main menu shown.
@@ -35,7 +33,6 @@ public static class GameHost
     static void BuildGui()
     {
         var canvas = GameUi.Canvas("GUI", 0).transform;
-        Gui = canvas.gameObject;
         var msg = canvas.gameObject.AddComponent<MessageHud>();
         msg.m_messageText = GameUi.Label("TopLeftMessage", canvas, new Vector2(-700f, 450f), new Vector2(500f, 40f), "");
         msg.m_messageCenterText = GameUi.Label("CenterMessage", canvas, new Vector2(0f, 200f), new Vector2(800f, 60f), "", 24);
@@ -108,7 +105,7 @@ public static class GameHost
         menu.m_root = dialog.gameObject;
         menu.m_continueButton = GameUi.Button("Continue", dialog, new Vector2(0f, 100f), "Continue");
         menu.SetSettingsButton(GameUi.Button("Settings", dialog, new Vector2(0f, 50f), "Settings"));
-        menu.m_logoutButton = GameUi.Button("Logout", dialog, new Vector2(0f, 0f), "Logout");
+        GameUi.Button("Logout", dialog, new Vector2(0f, 0f), "Logout");
 
         var holder = new GameObject("_MenuPrefabs");
         holder.SetActive(false);
@@ -176,57 +173,4 @@ public static class GameHost
         hit.SetAttacker(Player.m_localPlayer);
         c.Damage(hit);
     }
-
-    // Turns the local player to look at a thing, as a person would before using it.
-    public static void Face(GameObject target)
-    {
-        var p = Player.m_localPlayer;
-        if (p == null || target == null) return;
-        var col = target.GetComponentInChildren<Collider>();
-        var at = col != null ? col.bounds.center : target.transform.position;
-        var from = p.m_eye != null ? p.m_eye.position : p.transform.position + Vector3.up * 1.6f;
-        p.SetLookDir(at - from);
-        var yaw = Quaternion.LookRotation(new Vector3(at.x - from.x, 0f, at.z - from.z)).eulerAngles.y;
-        p.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
-        // The controller rebuilds the look from its yaw and pitch every frame, so both are set there.
-        float pitch = -Mathf.Asin(Mathf.Clamp((at - from).normalized.y, -1f, 1f)) * Mathf.Rad2Deg;
-        p.GetComponent<PlayerController>()?.SetLook(yaw, pitch);
-    }
-
-    public static GameObject Find(string prefab)
-    {
-        GameObject best = null;
-        var p = Player.m_localPlayer;
-        foreach (var v in ZNetScene.instance.GetInstances())
-            if (v != null && Utils.GetPrefabName(v.gameObject) == prefab
-                && (best == null || p == null || Vector3.Distance(v.transform.position, p.transform.position) < Vector3.Distance(best.transform.position, p.transform.position)))
-                best = v.gameObject;
-        return best;
-    }
-
-    public static ItemDrop.ItemData Give(string prefab, int amount = 1)
-    {
-        var p = Player.m_localPlayer;
-        return p != null ? p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), amount) : null;
-    }
-
-    public static bool Build(string piece, Vector3 pos)
-    {
-        var pf = ZNetScene.instance.GetPrefab(piece);
-        var p = Player.m_localPlayer;
-        return p != null && pf != null && pf.GetComponent<Piece>() != null && p.PlacePiece(pf.GetComponent<Piece>(), pos, Quaternion.identity);
-    }
-
-    public static List<string> RunConsole(string line)
-    {
-        var c = global::Console.instance;
-        int from = c.m_chatBuffer.Count;
-        c.TryRunCommand(line);
-        return c.m_chatBuffer.GetRange(from, c.m_chatBuffer.Count - from);
-    }
-
-    public static List<string> Messages() { return MessageHud.instance != null ? MessageHud.instance.m_log : new List<string>(); }
-    public static List<DamageText.WorldTextInstance> DamageTexts() { return DamageText.instance != null ? DamageText.instance.m_log : new List<DamageText.WorldTextInstance>(); }
-    public static List<Tutorial.TutorialText> Tutorials() { return Tutorial.instance != null ? Tutorial.instance.m_shown : new List<Tutorial.TutorialText>(); }
-    public static List<string> Texts() { return TextViewer.instance != null ? TextViewer.instance.m_log : new List<string>(); }
 }

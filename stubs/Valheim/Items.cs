@@ -8,7 +8,6 @@ public struct Vector2i
 {
     public int x, y;
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
-    public override string ToString() { return "(" + x + ", " + y + ")"; }
 }
 
 public class ItemDrop : MonoBehaviour, Hoverable, Interactable
@@ -30,11 +29,11 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public string m_description = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
-            public int m_maxStackSize = 1, m_maxQuality = 1, m_value, m_toolTier, m_setSize;
-            public float m_weight = 1f, m_movementModifier, m_armor, m_armorPerLevel = 1f, m_maxDurability = 100f;
-            public bool m_teleportable = true, m_useDurability;
+            public int m_maxStackSize = 1, m_maxQuality = 1, m_value, m_toolTier;
+            public float m_weight = 1f, m_movementModifier, m_armor, m_armorPerLevel = 1f;
+            public bool m_teleportable = true;
             public float m_food, m_foodStamina, m_foodEitr, m_foodBurnTime, m_foodRegen;
-            public StatusEffect m_consumeStatusEffect, m_equipStatusEffect, m_setStatusEffect, m_fullAdrenalineSE;
+            public StatusEffect m_consumeStatusEffect, m_equipStatusEffect, m_fullAdrenalineSE;
             public string m_setName = "";
             public float m_maxAdrenaline, m_blockAdrenaline, m_perfectBlockAdrenaline;
             public HitData.DamageTypes m_damages, m_damagesPerLevel;
@@ -45,9 +44,9 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         }
 
         public SharedData m_shared = new SharedData();
-        public int m_stack = 1, m_quality = 1, m_variant, m_worldLevel;
+        public int m_stack = 1, m_quality = 1, m_variant;
         public float m_durability = 100f;
-        public bool m_equipped, m_pickedUp;
+        public bool m_equipped;
         public Vector2i m_gridPos;
         public long m_crafterID;
         public string m_crafterName = "";
@@ -63,7 +62,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
         public Sprite GetIcon() { return m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null; }
         public float GetArmor() { return m_shared.m_armor + Mathf.Max(0, m_quality - 1) * m_shared.m_armorPerLevel; }
-        public float GetWeight() { return m_shared.m_weight * m_stack; }
 
         public HitData.DamageTypes GetDamage()
         {
@@ -87,7 +85,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     }
 
     public ItemData m_itemData = new ItemData();
-    public bool m_autoPickup = true, m_autoDestroy = true;
+    public bool m_autoDestroy = true;
     ZNetView m_nview;
 
     void Awake()
@@ -179,22 +177,16 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
 public class Inventory
 {
-    readonly string m_name;
     readonly int m_width, m_height;
     readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
-    public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_width = w; m_height = h; }
+    public Inventory(string name, Sprite bkg, int w, int h) { m_width = w; m_height = h; }
 
-    public string GetName() { return m_name; }
-    public int GetWidth() { return m_width; }
-    public int GetHeight() { return m_height; }
     public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
     public List<ItemDrop.ItemData> GetEquippedItems() { return m_inventory.FindAll(i => i.m_equipped); }
-    public int NrOfItems() { return m_inventory.Count; }
     public bool ContainsItem(ItemDrop.ItemData item) { return m_inventory.Contains(item); }
     public ItemDrop.ItemData GetItem(string name) { return m_inventory.Find(i => i.m_shared.m_name == name); }
-    public bool HaveItem(string name) { return GetItem(name) != null; }
     public ItemDrop.ItemData GetItemAt(int x, int y) { return m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y); }
     public int GetEmptySlots() { return m_width * m_height - m_inventory.Count; }
 
@@ -272,24 +264,6 @@ public class Inventory
         return m_inventory.Contains(item) ? item : m_inventory.FindLast(i => i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality);
     }
 
-    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName, bool pickedUp = false)
-    {
-        var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
-        var item = AddItem(prefab, stack);
-        if (item == null) return null;
-        item.m_quality = quality;
-        item.m_variant = variant;
-        item.m_crafterID = crafterID;
-        item.m_crafterName = crafterName;
-        item.m_pickedUp = pickedUp;
-        return item;
-    }
-
-    public void RemoveItem(ItemDrop.ItemData item)
-    {
-        if (m_inventory.Remove(item)) Changed();
-    }
-
     public bool RemoveItem(ItemDrop.ItemData item, int amount)
     {
         if (!m_inventory.Contains(item)) return false;
@@ -314,7 +288,6 @@ public class Inventory
     }
 
     public bool RemoveOneItem(ItemDrop.ItemData item) { return RemoveItem(item, 1); }
-    public void RemoveAll() { m_inventory.Clear(); Changed(); }
 }
 
 public class ObjectDB : MonoBehaviour
@@ -352,7 +325,6 @@ public class ObjectDB : MonoBehaviour
     public GameObject GetItemPrefab(string name) { return GetItemPrefab(name.GetStableHashCode()); }
     public GameObject GetItemPrefab(int hash) { return m_itemByHash.TryGetValue(hash, out GameObject g) ? g : null; }
     public StatusEffect GetStatusEffect(int nameHash) { return m_StatusEffects.Find(s => s != null && s.NameHash() == nameHash); }
-    public Recipe GetRecipe(ItemDrop.ItemData item) { return m_recipes.Find(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name); }
 }
 
 public class Recipe : ScriptableObject
@@ -370,7 +342,7 @@ public class Piece : MonoBehaviour
     public class Requirement
     {
         public ItemDrop m_resItem;
-        public int m_amount = 1, m_amountPerLevel = 1, m_extraAmountOnlyOneIngredient;
+        public int m_amount = 1, m_amountPerLevel = 1;
         public bool m_recover = true;
     }
 
@@ -658,8 +630,6 @@ public class EffectList
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
-
-    public bool HasEffects() { return Array.Exists(m_effectPrefabs, e => e != null && e.m_enabled && e.m_prefab != null); }
 
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID? source = null)
     {

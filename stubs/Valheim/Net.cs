@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using UnityEngine;
 
 public static class StringExtensionMethods
@@ -31,24 +30,19 @@ public class ZPackage
 
     public ZPackage() { m_writer = new BinaryWriter(m_stream); m_reader = new BinaryReader(m_stream); }
     public ZPackage(byte[] data) : this() { Load(data); }
-    public ZPackage(string base64) : this() { if (!string.IsNullOrEmpty(base64)) Load(Convert.FromBase64String(base64)); }
 
     public void Load(byte[] data) { Clear(); m_stream.Write(data, 0, data.Length); m_stream.Position = 0; }
     public void Clear() { m_writer.Flush(); m_stream.SetLength(0); m_stream.Position = 0; }
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
-    public string GetBase64() { return Convert.ToBase64String(GetArray()); }
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
     public int GetPos() { return (int)m_stream.Position; }
-    public void SetPos(int pos) { m_writer.Flush(); m_stream.Position = pos; }
 
     public void Write(int v) { m_writer.Write(v); }
     public void Write(uint v) { m_writer.Write(v); }
     public void Write(long v) { m_writer.Write(v); }
-    public void Write(ulong v) { m_writer.Write(v); }
     public void Write(float v) { m_writer.Write(v); }
     public void Write(double v) { m_writer.Write(v); }
     public void Write(bool v) { m_writer.Write(v); }
-    public void Write(byte v) { m_writer.Write(v); }
     public void Write(short v) { m_writer.Write(v); }
     public void Write(string v) { m_writer.Write(v ?? ""); }
     public void Write(byte[] v) { m_writer.Write(v.Length); m_writer.Write(v); }
@@ -60,11 +54,9 @@ public class ZPackage
     public int ReadInt() { return m_reader.ReadInt32(); }
     public uint ReadUInt() { return m_reader.ReadUInt32(); }
     public long ReadLong() { return m_reader.ReadInt64(); }
-    public ulong ReadULong() { return m_reader.ReadUInt64(); }
     public float ReadSingle() { return m_reader.ReadSingle(); }
     public double ReadDouble() { return m_reader.ReadDouble(); }
     public bool ReadBool() { return m_reader.ReadBoolean(); }
-    public byte ReadByte() { return m_reader.ReadByte(); }
     public short ReadShort() { return m_reader.ReadInt16(); }
     public string ReadString() { return m_reader.ReadString(); }
     public byte[] ReadByteArray() { return m_reader.ReadBytes(m_reader.ReadInt32()); }
@@ -155,7 +147,6 @@ public class ZDO
     public Quaternion GetRotation() { return m_rotation; }
     public void SetRotation(Quaternion r) { if (r != m_rotation) { m_rotation = r; DataRevision++; } }
     public long GetOwner() { return m_owner; }
-    public bool HasOwner() { return m_owner != 0L; }
     public void SetOwner(long uid) { m_owner = uid; }
     public bool IsOwner() { return m_owner == ZDOMan.GetSessionID(); }
 
@@ -167,31 +158,15 @@ public class ZDO
     public void Set(string name, long v) { Put(name.GetStableHashCode(), v); }
     public void Set(string name, bool v) { Put(name.GetStableHashCode(), v ? 1 : 0); }
     public void Set(string name, string v) { Put(name.GetStableHashCode(), v); }
-    public void Set(string name, Vector3 v) { Put(name.GetStableHashCode(), v); }
-    public void Set(string name, Quaternion v) { Put(name.GetStableHashCode(), v); }
-    public void Set(string name, byte[] v) { Put(name.GetStableHashCode(), v); }
-    public void Set(string name, ZDOID v) { Put(name.GetStableHashCode(), v); }
-    public void Set(int hash, int v) { Put(hash, v); }
-    public void Set(int hash, float v) { Put(hash, v); }
-    public void Set(int hash, long v) { Put(hash, v); }
-    public void Set(int hash, string v) { Put(hash, v); }
     public int GetInt(string name, int def = 0) { return Take(name.GetStableHashCode(), def); }
     public float GetFloat(string name, float def = 0f) { return Take(name.GetStableHashCode(), def); }
     public long GetLong(string name, long def = 0L) { return Take(name.GetStableHashCode(), def); }
     public bool GetBool(string name, bool def = false) { return Take(name.GetStableHashCode(), def ? 1 : 0) != 0; }
     public string GetString(string name, string def = "") { return Take(name.GetStableHashCode(), def); }
-    public Vector3 GetVec3(string name, Vector3 def) { return Take(name.GetStableHashCode(), def); }
-    public Quaternion GetQuaternion(string name, Quaternion def) { return Take(name.GetStableHashCode(), def); }
-    public byte[] GetByteArray(string name, byte[] def = null) { return Take(name.GetStableHashCode(), def); }
-    public ZDOID GetZDOID(string name) { return Take(name.GetStableHashCode(), ZDOID.None); }
-    public int GetInt(int hash, int def = 0) { return Take(hash, def); }
-    public float GetFloat(int hash, float def = 0f) { return Take(hash, def); }
     public long GetLong(int hash, long def = 0L) { return Take(hash, def); }
-    public string GetString(int hash, string def = "") { return Take(hash, def); }
-    public bool RemoveInt(string name) { return m_values.Remove(name.GetStableHashCode()); }
 
     // What crosses to the other peers: the object's header and every value with its type.
-    static readonly Type[] s_types = { typeof(int), typeof(float), typeof(long), typeof(string), typeof(Vector3), typeof(Quaternion), typeof(byte[]), typeof(ZDOID) };
+    static readonly Type[] s_types = { typeof(int), typeof(float), typeof(long), typeof(string) };
 
     public void Serialize(ZPackage pkg)
     {
@@ -355,10 +330,7 @@ public class ZNet : MonoBehaviour
     public struct PlayerInfo
     {
         public string m_name;
-        public string m_host;
         public ZDOID m_characterID;
-        public bool m_publicPosition;
-        public Vector3 m_position;
     }
 
     public static ZNet instance;
@@ -477,7 +449,6 @@ public class ZNet : MonoBehaviour
     }
 
     public bool IsServer() { return m_isServer; }
-    public bool IsDedicated() { return false; }
     public static long GetUID() { return ZDOMan.GetSessionID(); }
     public string GetWorldName() { return m_worldName; }
     public DateTime GetTime() { return new DateTime(2040, 1, 1).AddSeconds(m_netTime); }
@@ -485,7 +456,6 @@ public class ZNet : MonoBehaviour
     public void SetNetTime(double t) { m_netTime = t; }
     public List<ZNetPeer> GetPeers() { return m_peers; }
     public ZNetPeer GetServerPeer() { return m_isServer ? null : m_peers.Find(p => p.m_server); }
-    public ZNetPeer GetPeer(long uid) { return m_peers.Find(p => p.m_uid == uid); }
     public int GetNrOfPlayers() { return GetPlayerList().Count; }
     public void SetCharacterID(ZDOID id)
     {
@@ -498,9 +468,9 @@ public class ZNet : MonoBehaviour
         var list = new List<PlayerInfo>();
         var me = Player.m_localPlayer;
         if (me != null)
-            list.Add(new PlayerInfo { m_name = me.GetPlayerName(), m_characterID = m_characterID, m_position = me.transform.position, m_host = "local" });
+            list.Add(new PlayerInfo { m_name = me.GetPlayerName(), m_characterID = m_characterID });
         foreach (var p in m_peers)
-            if (!p.m_characterID.IsNone()) list.Add(new PlayerInfo { m_name = p.m_playerName, m_characterID = p.m_characterID, m_position = p.m_refPos, m_host = "peer" });
+            if (!p.m_characterID.IsNone()) list.Add(new PlayerInfo { m_name = p.m_playerName, m_characterID = p.m_characterID });
         return list;
     }
 }
@@ -528,7 +498,6 @@ public class ZRoutedRpc
     public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T, U>(string name, Action<long, T, U> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) { m_functions[name.GetStableHashCode()] = f; }
-    public void Unregister(string name) { m_functions.Remove(name.GetStableHashCode()); }
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters) { InvokeRoutedRPC(GetServerPeerID(), methodName, parameters); }
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) { InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters); }
@@ -592,7 +561,6 @@ public class ZNetView : MonoBehaviour
     public static bool m_forceDisableInit;
     public bool m_persistent = true;
     public ZDO.ObjectType m_type;
-    public bool m_syncInitialScale;
     ZDO m_zdo;
     readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
 
@@ -625,10 +593,8 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() { return m_zdo; }
     public bool IsValid() { return m_zdo != null && m_zdo.IsValid(); }
     public bool IsOwner() { return IsValid() && m_zdo.IsOwner(); }
-    public bool HasOwner() { return IsValid() && m_zdo.HasOwner(); }
     public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void ResetZDO() { m_zdo = null; }
-    public void Destroy() { ZNetScene.instance.Destroy(gameObject); }
 
     public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = f; }
     public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = f; }
@@ -640,11 +606,6 @@ public class ZNetView : MonoBehaviour
     public void InvokeRPC(string method, params object[] parameters)
     {
         if (IsValid()) ZRoutedRpc.instance.InvokeRoutedRPC(m_zdo.GetOwner(), m_zdo.m_uid, method, parameters);
-    }
-
-    public void InvokeRPC(long target, string method, params object[] parameters)
-    {
-        if (IsValid()) ZRoutedRpc.instance.InvokeRoutedRPC(target, m_zdo.m_uid, method, parameters);
     }
 
     public void HandleRoutedRPC(int hash, long sender, ZPackage args)
@@ -692,7 +653,6 @@ public class ZNetScene : MonoBehaviour
     public void AddInstance(ZDO zdo, ZNetView view) { m_instances[zdo] = view; m_made.Add(zdo); }
     public void RemoveInstance(ZDO zdo) { m_instances.Remove(zdo); }
     public ZNetView FindInstance(ZDO zdo) { return zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) ? v : null; }
-    public IEnumerable<ZNetView> GetInstances() { return m_instances.Values; }
 
     public GameObject FindInstance(ZDOID id)
     {

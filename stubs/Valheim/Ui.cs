@@ -72,12 +72,10 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Context = context;
             Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         }
@@ -91,7 +89,7 @@ public class Terminal : MonoBehaviour
     public class ConsoleCommand
     {
         public string Command, Description;
-        public bool IsCheat, IsNetwork, OnlyServer, IsSecret;
+        public bool IsCheat, OnlyServer, IsSecret;
         readonly ConsoleEvent m_action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false,
@@ -101,7 +99,6 @@ public class Terminal : MonoBehaviour
             Description = description;
             m_action = action;
             IsCheat = isCheat;
-            IsNetwork = isNetwork;
             OnlyServer = onlyServer;
             IsSecret = isSecret;
             commands[Command] = this;
@@ -165,7 +162,6 @@ public class Terminal : MonoBehaviour
     }
 
     public bool HasFocus() { return m_focused; }
-    public void SetFocus(bool on) { m_focused = on; }
 
     public virtual void AddString(string text)
     {
@@ -200,7 +196,6 @@ public class Console : Terminal
     }
 
     public static bool IsVisible() { return instance != null && instance.m_visible; }
-    public void Show(bool on) { m_visible = on; m_focused = on; }
 }
 
 public class Chat : Terminal
@@ -212,8 +207,6 @@ public class Chat : Terminal
         instance = this;
         base.Awake();
     }
-
-    public void SendText(string text) { AddString((Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "?") + ": " + text); }
 }
 
 public static class TextInput
@@ -251,7 +244,6 @@ public class Localization
     }
 
     public string GetSelectedLanguage() { return m_language; }
-    public void SetLanguage(string language) { m_language = language; }
     public void AddWord(string key, string value) { m_translations[key] = value; }
     public bool TryTranslate(string word, out string translated) { return m_translations.TryGetValue(word.TrimStart('$'), out translated); }
     public string Translate(string word) { return TryTranslate(word, out string t) ? t : "[" + word + "]"; }
@@ -409,19 +401,14 @@ public class TextViewer : MonoBehaviour
 public class UITooltip : MonoBehaviour
 {
     public GameObject m_tooltipPrefab;
-    public string m_topic = "", m_text = "";
+    public string m_topic = "";
 
-    public void Set(string topic, string text, RectTransform anchor = null, Vector2 fixedPosition = default)
-    {
-        m_topic = topic;
-        m_text = text;
-    }
+    public void Set(string topic, string text, RectTransform anchor = null, Vector2 fixedPosition = default) { m_topic = topic; }
 }
 
 public class GuiScaler : MonoBehaviour
 {
     static float m_largeGuiScale = 1f;
-    public static void SetScale(float scale) { m_largeGuiScale = scale; }
 }
 
 public class GuiBar : MonoBehaviour
@@ -435,7 +422,6 @@ public class GuiBar : MonoBehaviour
     public void SetValue(float value) { m_value = value; Apply(); }
     public void SetMaxValue(float max) { m_maxValue = Mathf.Max(0.001f, max); Apply(); }
     public void SetWidth(float width) { m_width = width; Apply(); }
-    public float GetValue() { return m_value; }
 
     public void SetColor(Color c)
     {
@@ -467,7 +453,6 @@ public class ButtonSfx : MonoBehaviour
 
 public class TombStone : MonoBehaviour
 {
-    public string m_text = "";
 }
 
 public class InventoryGrid : MonoBehaviour
@@ -598,7 +583,7 @@ public class Menu : MonoBehaviour
 {
     public static Menu instance;
     public GameObject m_root, m_settingsPrefab;
-    public Button m_continueButton, m_logoutButton;
+    public Button m_continueButton;
     Button m_settingsButton;
     GameObject m_settingsInstance;
 

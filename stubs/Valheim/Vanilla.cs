@@ -129,17 +129,14 @@ public static class Vanilla
 
     static HitData.DamageTypes Damage(string spec)
     {
-        var d = new HitData.DamageTypes();
-        if (string.IsNullOrEmpty(spec) || spec == "-") return d;
+        object boxed = new HitData.DamageTypes();
+        if (string.IsNullOrEmpty(spec) || spec == "-") return (HitData.DamageTypes)boxed;
         foreach (var part in spec.Split('/'))
         {
             var kv = part.Split(':');
-            var f = typeof(HitData.DamageTypes).GetField("m_" + kv[0]);
-            object boxed = d;
-            f.SetValue(boxed, float.Parse(kv[1], System.Globalization.CultureInfo.InvariantCulture));
-            d = (HitData.DamageTypes)boxed;
+            typeof(HitData.DamageTypes).GetField("m_" + kv[0]).SetValue(boxed, F(kv[1]));
         }
-        return d;
+        return (HitData.DamageTypes)boxed;
     }
 
     static HitData.DamageModifiers Mods(string spec)
@@ -234,7 +231,7 @@ public static class Vanilla
         foreach (var line in Items) db.m_items.Add(Item(line, types));
 
         foreach (var line in Creatures) Creature(line, db);
-        Player(db);
+        Player();
         Pieces(db);
 
         foreach (var go in s_prefabs.Values) scene.m_prefabs.Add(go);
@@ -287,10 +284,10 @@ public static class Vanilla
         return go;
     }
 
-    static GameObject Body(string name, float height, bool net = true)
+    static GameObject Body(string name, float height)
     {
         var go = Make(name);
-        if (net) go.AddComponent<ZNetView>();
+        go.AddComponent<ZNetView>();
         go.AddComponent<ZSyncAnimation>();
         var col = go.AddComponent<CapsuleCollider>();
         col.height = height;
@@ -356,7 +353,7 @@ public static class Vanilla
         h.m_defaultItems = new[] { weapon };
     }
 
-    static void Player(ObjectDB db)
+    static void Player()
     {
         var go = Body("Player", 1.8f);
         var p = go.AddComponent<global::Player>();

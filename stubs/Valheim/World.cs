@@ -170,7 +170,7 @@ public class WorldGenerator
 public class EnvSetup
 {
     public string m_name = "";
-    public bool m_isWet, m_isCold, m_isFreezing, m_alwaysDark;
+    public bool m_isWet, m_isCold, m_alwaysDark;
 }
 
 // Weather: a forced environment (console "env"), else the biome's own around the local player; days of 30 minutes.
@@ -186,11 +186,11 @@ public class EnvMan : MonoBehaviour
         new EnvSetup { m_name = "ThunderStorm", m_isWet = true },
         new EnvSetup { m_name = "Misty" },
         new EnvSetup { m_name = "SwampRain", m_isWet = true },
-        new EnvSetup { m_name = "Snow", m_isCold = true, m_isFreezing = true },
-        new EnvSetup { m_name = "SnowStorm", m_isCold = true, m_isFreezing = true },
+        new EnvSetup { m_name = "Snow", m_isCold = true },
+        new EnvSetup { m_name = "SnowStorm", m_isCold = true },
         new EnvSetup { m_name = "Mistlands_clear", m_alwaysDark = false },
         new EnvSetup { m_name = "Ashlands_ashrain" },
-        new EnvSetup { m_name = "Twilight_Snow", m_isCold = true, m_isFreezing = true },
+        new EnvSetup { m_name = "Twilight_Snow", m_isCold = true },
     };
     public string m_forceEnv = "";
 
@@ -224,7 +224,6 @@ public class EnvMan : MonoBehaviour
 
     public static bool IsWet() { return instance != null && instance.GetCurrentEnvironment().m_isWet; }
     public static bool IsCold() { return instance != null && instance.GetCurrentEnvironment().m_isCold; }
-    public static bool IsFreezing() { return instance != null && instance.GetCurrentEnvironment().m_isFreezing; }
     public static bool IsDaylight() { return instance != null && !instance.GetCurrentEnvironment().m_alwaysDark && !IsNight(); }
 
     public static bool IsNight()
@@ -240,14 +239,12 @@ public class ZoneSystem : MonoBehaviour
     public class ZoneLocation
     {
         public string m_prefabName = "";
-        public bool m_enable = true;
     }
 
     public struct LocationInstance
     {
         public ZoneLocation m_location;
         public Vector3 m_position;
-        public bool m_placed;
     }
 
     public static ZoneSystem instance;
@@ -270,12 +267,11 @@ public class ZoneSystem : MonoBehaviour
     public void AddLocation(string prefabName, Vector3 pos)
     {
         var key = new Vector2i(Mathf.FloorToInt(pos.x / 64f), Mathf.FloorToInt(pos.z / 64f));
-        m_locationInstances[key] = new LocationInstance { m_location = new ZoneLocation { m_prefabName = prefabName }, m_position = pos, m_placed = true };
+        m_locationInstances[key] = new LocationInstance { m_location = new ZoneLocation { m_prefabName = prefabName }, m_position = pos };
     }
 
     public bool GetGlobalKey(string name) { return m_globalKeys.Contains(name.ToLowerInvariant()); }
     public bool GetGlobalKey(GlobalKeys key) { return GetGlobalKey(key.ToString()); }
-    public List<string> GetGlobalKeys() { return new List<string>(m_globalKeys); }
     public void SetGlobalKey(GlobalKeys key) { SetGlobalKey(key.ToString()); }
 
     // Keys live on the server, which tells every peer the new list.
@@ -324,8 +320,6 @@ public class ZoneSystem : MonoBehaviour
 
 public class PrivateArea : MonoBehaviour
 {
-    public string m_name = "Ward";
-    public float m_radius = 32f;
 }
 
 public class RuneStone : MonoBehaviour, Hoverable, Interactable
@@ -333,11 +327,11 @@ public class RuneStone : MonoBehaviour, Hoverable, Interactable
     [Serializable]
     public class RandomRuneText
     {
-        public string m_topic = "", m_label = "", m_text = "";
+        public string m_topic = "", m_text = "";
     }
 
     public string m_name = "$piece_lore";
-    public string m_topic = "", m_label = "", m_text = "";
+    public string m_topic = "", m_text = "";
     public List<RandomRuneText> m_randomTexts = new List<RandomRuneText>();
 
     public string GetHoverText() { return GetHoverName() + "\n[E] $piece_rune_read"; }
@@ -374,7 +368,6 @@ public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
     public float m_shake;
-    public Vector3 m_shakePoint;
 
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
@@ -385,7 +378,6 @@ public class GameCamera : MonoBehaviour
         float d = p != null ? Vector3.Distance(point, p.transform.position) : 0f;
         if (d > range) return;
         m_shake = Mathf.Max(m_shake, strength * (1f - d / range));
-        m_shakePoint = point;
     }
 
     void LateUpdate()
@@ -452,9 +444,6 @@ public class PlayerController : MonoBehaviour
         if (ZInput.GetButtonDown("Use") || ZInput.GetButtonDown("JoyUse"))
             m_character.Interact(m_character.GetHoverObject(), false, ZInput.GetButton("AltPlace") || ZInput.GetButton("JoyAltPlace"));
     }
-
-    // Turns the view as the mouse would: yaw about the up axis, pitch down (+) or up (-).
-    public void SetLook(float yaw, float pitch) { m_yaw = yaw; m_pitch = Mathf.Clamp(pitch, -80f, 80f); }
 }
 
 public enum GamepadType { None, Xbox, PS4, PS5, SteamDeck }
@@ -464,7 +453,6 @@ public class ZInput
 {
     public class ButtonDef
     {
-        public string m_name;
         public KeyCode m_key;
         public string m_path, m_padPath;
         public string GetActionPath(bool gamepad) { return gamepad ? m_padPath : m_path; }
@@ -499,7 +487,7 @@ public class ZInput
 
     void Add(string name, KeyCode key, string path, string padPath)
     {
-        m_buttons[name] = new ButtonDef { m_name = name, m_key = key, m_path = path ?? "", m_padPath = padPath ?? "" };
+        m_buttons[name] = new ButtonDef { m_key = key, m_path = path ?? "", m_padPath = padPath ?? "" };
     }
 
     public ButtonDef GetButtonDef(string name) { return m_buttons.TryGetValue(name, out ButtonDef d) ? d : null; }
@@ -551,11 +539,7 @@ public class ZInput
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetKey(KeyCode key, bool logWarning = true) { return Input.GetKey(key); }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool GetKeyDown(KeyCode key, bool logWarning = true) { return Input.GetKeyDown(key); }
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool GetMouseButton(int button) { return Input.GetMouseButton(button); }
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool GetMouseButtonDown(int button) { return Input.GetMouseButtonDown(button); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static Vector2 GetMouseDelta() { return new Vector2(Input.GetAxis("Mouse X"), Input.GetAxis("Mouse Y")); }
     [MethodImpl(MethodImplOptions.NoInlining)]
