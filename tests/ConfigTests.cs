@@ -40,25 +40,24 @@ namespace Galdr.Tests
                 Assert.Contains("\n[" + s, cfg);
         }
 
-        // J30: the settings window sets the keys, strictness, noise gate, toggles and listen mode, and
-        // copies a report of them.
+        // J30: the settings window sets the keys, strictness, noise gate, toggles and listen mode.
         [Fact]
         public void SettingsWindowChangesSettings()
         {
             string game = Play.NewGame();
             string o = Play.Run("key K tap; click Voice & keys; click Change near Cast button; key G tap; click Change near Galdr window; key Escape tap; "
                 + "click › near Strictness; click › near Noise gate; click Toggle near Show what; click Toggle near Word bar; click › near Hold to listen; "
-                + "click Copy report; screen", game);
+                + "screen", game);
             string cfg = File.ReadAllText(CfgPath(game));
             Assert.Equal("G", Value(cfg, "1. Controls", "CastKey"));
             Assert.Equal("K", Value(cfg, "1. Controls", "GaldrWindowKey"));
             Assert.Equal("toggle", Value(cfg, "1. Controls", "ListenMode"));
             Assert.Equal("false", Value(cfg, "1. Controls", "WordBar"));
             Assert.Equal("false", Value(cfg, "2. Voice", "ShowHeard"));
-            Assert.Contains("Thresholds: match 0.78, instant 0.90, gate 0.012", o);
-            Assert.Contains("Listen mode: toggle (G)", o);
+            Assert.Equal("0.78", Value(cfg, "2. Voice", "MatchThreshold"));
+            Assert.Equal("0.9", Value(cfg, "2. Voice", "InstantThreshold"));
+            Assert.Equal("0.012", Value(cfg, "2. Voice", "NoiseGate"));
             var screen = o.Substring(o.LastIndexOf("status:"));
-            Assert.Contains("text: The report is on the clipboard", screen);
             Assert.Contains("text: Press to listen", screen);
             Assert.Contains("text: normal", screen);
         }

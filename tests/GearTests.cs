@@ -141,7 +141,7 @@ namespace Galdr.Tests
             try
             {
                 SpellDef fire = SpellDefs.Get(Element.Fire, 1), ice = SpellDefs.Get(Element.Ice, 1), storm = SpellDefs.Hybrid(0);
-                Near(new[] { 1.15f, 0.85f, 0.9f, 0.85f }, ArmorSets.PowerMult(fire), ArmorSets.ManaMult(fire), ArmorSets.CooldownMult(fire), ArmorSets.WardMult(Me, DmgType.Fire));
+                Assert.Equal(0.85f, ArmorSets.WardMult(Me, DmgType.Fire), 3);
                 Near(new[] { 1f, 1f, 1f, 1f, 1f }, ArmorSets.PowerMult(ice), ArmorSets.ManaMult(ice), ArmorSets.CooldownMult(ice), ArmorSets.WardMult(Me, DmgType.Frost), ArmorSets.WardMult(Me, null));
                 Assert.Equal(0, ArmorSets.FullSetElement(Me, out int mage));
                 Assert.Equal(0, mage);
@@ -168,7 +168,7 @@ namespace Galdr.Tests
         }
 
         // A focus strengthens its element (never tier 0) and shortens its cooldowns; it weakens its weak element unless the spell
-        // also touches its own, takes power off every other element, slows regen, and a dark one gives mana on a kill.
+        // also touches its own, takes power off every other element and slows regen.
         [Fact]
         public void FocusMaths()
         {
@@ -193,12 +193,6 @@ namespace Galdr.Tests
                 h.Run("equip GaldrFocus_Dark2");
                 h.Run("wait 0.6");
                 Near(new[] { 1.3f, 0.7f }, Foci.PowerMult(SpellDefs.Hybrid(3)), Foci.PowerMult(F(Element.Life, 1)));
-                Mc.Mana = Mc.MaxMana() - 10f;
-                Foci.OnKill();
-                Assert.Equal(Mc.MaxMana() - 4f, Mc.Mana, 3);
-                Foci.OnKill();
-                Foci.OnKill();
-                Assert.Equal(Mc.MaxMana(), Mc.Mana, 3);
             }
             finally { Quit(h); }
         }

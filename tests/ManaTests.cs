@@ -51,11 +51,11 @@ namespace Galdr.Tests
                 Step("equip HelmetMage");
                 Is(96f, 1.15f * 1.5f);
                 p.GetSEMan().AddStatusEffect("Rested".GetStableHashCode());
-                Step("build galdr_runealtar");
-                Is(96f, 1.15f * 1.5f * 1.5f * 2f);
+                Step("wait 0");
+                Is(96f, 1.15f * 1.5f * 1.5f);
                 Step("give MagicallyStuffedShroom");
                 Step("use MagicallyStuffedShroom");
-                Is(156f, 1.15f * 1.5f * 1.5f * 2f);
+                Is(156f, 1.15f * 1.5f * 1.5f);
 
                 // Regen fills the pool frame by frame, a quarter as fast for 1.5 s after a cast.
                 float r = mc.ManaRegen(p);
