@@ -5,8 +5,9 @@ using UnityEngine.UI;
 namespace Galdr;
 
 // The gamepad's pointer in the plug-in's windows. An open window calls Ensure each frame; the
-// pointer shows while the pad is in use (not the mouse), the left stick moves it and A clicks
-// what it points at. Moving the mouse or closing the window hides it.
+// pointer shows while the pad is in use (not the mouse), the right stick moves it (the left one
+// pans the tree's map) and A clicks what it points at. Moving the mouse or closing the window
+// hides it.
 public class PadCursor : MonoBehaviour
 {
     const int Order = 32700;        // above every window
@@ -33,7 +34,7 @@ public class PadCursor : MonoBehaviour
             // It appears where the mouse was left.
             if (!was) _pos = Input.mousePosition;
             if (_dot == null) Make();
-            Vector2 s = Pad.Stick(true);
+            Vector2 s = Pad.Stick(false);
             float m = s.magnitude;
             // The same dead zone as the tree's map: 0.2, the rest rescaled to 0..1.
             if (m > 0.2f)

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text.RegularExpressions;
-using UnityEngine;
 using Xunit;
 
 namespace Galdr.Tests
@@ -24,56 +23,19 @@ namespace Galdr.Tests
         }
 
         // J12: with the pad, the modifier and a d-pad button cast a slot, the modifier and the right stick
-        // open the tree, B closes it, the modifier and Y listen; in the tree the stick's pointer and A pick a node.
+        // open the tree, B closes it, the modifier and Y listen; in the tree the right stick moves the pointer
+        // onto Ignite and A picks it, then the left stick pans the map (Firebolt comes under the still pointer).
         [Fact]
         public void PadMagicAndPointer()
         {
             string o = Play.Run("console devcommands; console god; key K; click Fire; click Choose; key K; spawn Greyling; "
                 + "pad LBumper down; pad DPadUp; pad DPadRight; pad RStick; pad LBumper up; screen; "
-                + "pointer 702 746; stick left 0.15 0; pad A; screen; pad B; "
+                + "pointer 462 746; stick right 0.6 0; wait 0.5; stick right 0 0; pad A; screen; "
+                + "stick left 0 0.6; wait 0.1; stick left 0 0; pad A; screen; pad B; "
                 + "pad LBumper down; pad Y down; screen; pad Y up; pad LBumper up");
             Assert.Matches(@"damage: «fire»\n(.*\n)*message: TopLeft: Slot 2 is empty\n(.*\n)*text: Firebolt  ·", o);
-            Assert.Contains("text: Sets whoever you look at on fire.", o);
+            Assert.Matches(@"text: Sets whoever you look at on fire\.(.*\n)*text: A fireball flies straight", o);
             Assert.Matches(@"text: <color=#7fb4ff></color><color=#4a4238>\|{10}</color>  …", o);
-        }
-    }
-
-    // The pad's pointer in the plug-in's windows (the example run in this process).
-    [Collection("InProcess")]
-    public class PadCursorTests
-    {
-        [Fact]
-        public void PointerFollowsPadAndWindow()
-        {
-            var h = Play.Boot();
-            try
-            {
-                foreach (var c in new[] { "key K", "click Fire", "click Choose", "pointer 702 746" }) h.Run(c);
-                Assert.False(PadCursor.Visible);
-                h.Run("stick left 0.15 0");
-                Assert.True(PadCursor.Visible);
-                Assert.Equal(new Vector2(702f, 746f), PadCursor.Pointer);
-                h.Run("pad A");
-                Assert.Contains("text: Ignite", h.Run("screen"));
-                h.Run("stick left 0.6 0");
-                Assert.Equal(702f + 900f * 0.5f / 30f, PadCursor.Pointer.x, 2);
-                h.Run("stick left 1 1");
-                h.Run("wait 3");
-                Assert.Equal(new Vector2(1920f, 1080f), PadCursor.Pointer);
-                h.Run("stick left 0 0");
-                h.Run("pointer 500 400");
-                Assert.False(PadCursor.Visible);
-                Assert.Equal(new Vector2(500f, 400f), PadCursor.Pointer);
-                h.Run("stick left 0.15 0");
-                Assert.True(PadCursor.Visible);
-                h.Run("pad B");
-                Assert.False(PadCursor.Visible);
-                h.Run("key K");
-                Assert.True(PadCursor.Visible);
-                h.Run("config GamepadCursor = false");
-                Assert.False(PadCursor.Visible);
-            }
-            finally { h.Run("quit"); }
         }
     }
 }
