@@ -256,7 +256,8 @@ namespace Galdr
                    + Mathf.RoundToInt(share * 100f) + Lang.T("% за вещь", "% per piece");
         }
 
-        // After a language change: cut the old bonus text and write it again.
+        // After a language change: cut the old bonus text from armour and write it again (the
+        // staves' own text starts with the same mark, and Staves.Relocalize writes it).
         public static void Relocalize()
         {
             var db = ObjectDB.instance;
@@ -266,7 +267,7 @@ namespace Galdr
             {
                 var drop = go != null ? go.GetComponent<ItemDrop>() : null;
                 var sh = drop != null && drop.m_itemData != null ? drop.m_itemData.m_shared : null;
-                if (sh == null || sh.m_description == null)
+                if (sh == null || sh.m_description == null || !IsArmor(sh))
                     continue;
                 int i = sh.m_description.IndexOf("\n\n" + MarkRu);
                 if (i < 0)

@@ -28,16 +28,20 @@ namespace Galdr.Tests
             Assert.Matches("Chest: .*Old Notes", o);
         }
 
-        // J20: the game's staffs become Galdr staffs, their own recipes are off, and a staff in hand does not swing.
+        // J20: the game's staffs become Galdr staffs, their own recipes are off, and a staff in hand does not swing;
+        // a staff's description keeps its Galdr lines, in the language chosen.
         [Fact]
         public void VanillaStavesConvertedAndSilent()
         {
-            string o = Play.Run("console devcommands; console god; craft StaffFireball; give StaffLightning; equip StaffLightning; inventory; attack Greydwarf");
+            string o = Play.Run("console devcommands; console god; craft StaffFireball; give StaffLightning; equip StaffLightning; inventory; attack Greydwarf; "
+                + "tooltip Galdr_StaffFireball; config Язык = ru; tooltip Galdr_StaffFireball");
             Assert.Contains("the recipe for StaffFireball is not offered", o);
             Assert.Contains("Galdr_StaffFireball (Staff fireball) x1", o);
             Assert.Contains("Galdr_StaffLightning (Staff lightning) x1 equipped", o);
             Assert.Contains("A Galdr staff does not strike, it listens.", o);
             Assert.Contains("Greydwarf: hp 40", o);
+            Assert.Contains("<color=#ffca5e>Galdr:</color> Fire spells <color=orange>+20%</color> power while in hand\nIt does not strike.", o);
+            Assert.Contains("<color=#ffca5e>Гальдр:</color> стихия «Огонь»: сила <color=orange>+20%</color>, пока посох в руках", o);
         }
 
         // J24: the altar is built with the hammer and opens the tree; trophies pay by biome, ten times for the first of a kind,
