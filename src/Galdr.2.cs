@@ -404,12 +404,9 @@ namespace Galdr
             st.Pos = c.transform.position;
             st.Tamed = c.IsTamed();
             st.Biome = MobBiome.Of(c);   // до смерти: клиенту приходит уже битый объект.
-            // -1 means not a boss, or a boss whose m_name matches no BossTokens entry. Otherwise
-            // Boss is the index of the match.
-            st.Boss = -1;
-            if (c.IsBoss())
-                for (int i = 0; i < GaldrConfig.BossTokens.Length; i++)
-                    if (c.m_name == GaldrConfig.BossTokens[i]) { st.Boss = i; break; }
+            // The boss's slot: 0-6 for the first seven, after them the bosses other mods add, -1 for
+            // a creature that is no boss or a boss Bosses doesn't know.
+            st.Boss = Bosses.IndexOf(c);
         }
 
         public static void After(Character c, HitData hit, DamageState st)

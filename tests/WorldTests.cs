@@ -58,13 +58,15 @@ namespace Galdr.Tests
         }
 
         // J27: bosses that other mods add are found (phases merged, another form of a known one and an early one without
-        // a trophy left out); a tier gate set to such a boss opens when it falls.
+        // a trophy left out); a tier gate set to such a boss opens when it falls, and it pays the eighth boss's reward,
+        // more the first time.
         [Fact]
         public void ModdedBossesAndGates()
         {
             string o = Play.Run("modboss Jotunn_p1 defeated_jotunn_p1 8; modboss Jotunn_p2 defeated_jotunn 8 TrophyJotunn; modboss Frostbeast defeated_frostbeast 3; "
                 + "modboss ElderTwin defeated_eldertwin 9 TrophyTheElder; world; " + Tree.Start + "console god; " + Tree.Open("Ignite", "Blast")
-                + "key K; click Blast; screen; key K; spawn Jotunn_p2; aim Jotunn_p2; " + Bolt + "kill Jotunn_p2; key K; " + Tree.Open("Blast"),
+                + "key K; click Blast; screen; key K; spawn Jotunn_p2; aim Jotunn_p2; " + Bolt + "kill Jotunn_p2; key K; " + Tree.Open("Blast")
+                + "wait 2; spawn Jotunn_p2; aim Jotunn_p2; console galdr cd; " + Bolt + "kill Jotunn_p2; wait 2",
                 args: "--menu " + Tree.Args + " --set \"4. Prices/BossForT3=defeated_jotunn\"");
             Assert.Contains("Bosses beyond the first seven: Jotunn_p2 (defeated_jotunn_p1, defeated_jotunn, TrophyJotunn, order 8) (last known order 7)", o);
             Assert.Contains("Boss Frostbeast (defeated_frostbeast, order 3) has no trophy and comes before the last Forsaken — not counted", o);
@@ -72,6 +74,7 @@ namespace Galdr.Tests
             Assert.Contains("text: Jotunn p2", o);
             Assert.Single(Regex.Matches(o, "message: Unlock: New spell - Blast"));
             Assert.True(o.IndexOf("New spell - Blast") > o.IndexOf("killed Jotunn_p2"));
+            Assert.Matches(@"message: TopLeft: \+1200 Knowledge \(Jotunn p2, first victory\)\n(.*\n)*message: TopLeft: \+300 Knowledge \(Jotunn p2\)\n", o);
         }
 
         // J43: a cast's effects go out as Galdr_Fx and are played: the bolt's light in flight, then the staff's explosion and
