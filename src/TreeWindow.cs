@@ -401,8 +401,8 @@ namespace Galdr
               .Append(Progression.NearAltar()).Append('|')
               .Append(Lang.Version).Append('|')
               .Append(D.passive).Append('|');
-            // Altar distance, respec items and max mana appear only on the core page, so only that
-            // page rebuilds when they change.
+            // Altar distance, respec items, max mana and regen appear only on the core page, so only
+            // that page rebuilds when they change.
             if (_selCore)
             {
                 var p = Player.m_localPlayer;
@@ -410,7 +410,8 @@ namespace Galdr
                 {
                     sb.Append(Altar.Near(p.transform.position, 6f))
                       .Append(CountItems(p, GaldrConfig.RespecItem.Value))
-                      .Append(Mathf.FloorToInt(_mc.MaxMana()));
+                      .Append(Mathf.FloorToInt(_mc.MaxMana())).Append('|')
+                      .Append(GaldrConfig.Fmt(_mc.ManaRegen(p)));
                 }
             }
             var bind = _mc.Bind;

@@ -5,15 +5,17 @@ namespace Galdr.Tests
     public class ManaTests
     {
         // J14: the mana bar beside the health bar fills from the regen (quicker at the altar, which the status
-        // line says), a mana food raises the pool, and the spell tiles above it name the loadout.
+        // line says), a mana food raises the pool, and the spell tiles above it name the loadout; the tree's core
+        // page shows the regen that a charm put on while it is open brings.
         [Fact]
         public void ManaBarStatusAndTiles()
         {
             string o = Play.Run("console devcommands; key K; click Fire; click Choose; key K; screen; give GaldrFood_Meadows; use GaldrFood_Meadows; "
-                + "console galdr mana 0; build galdr_runealtar; wait 5; screen");
+                + "console galdr mana 0; build galdr_runealtar; wait 5; screen; key K; click Core; give GaldrCharm; equip GaldrCharm; screen");
             Assert.Contains("text: 60\ntext: 1 fire\n", o);
             Assert.Contains("Mana: 0 / 80", o);
             Assert.Matches(@"text: 11\ntext: <color=#7fb4ff>the altar hastens your mana</color>\ntext: 1 fire\n", o);
+            Assert.Contains("text: Mana <color=orange>80</color>   ·   regen <color=orange>2.5/s</color>", o);
         }
     }
 
