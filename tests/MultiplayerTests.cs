@@ -109,7 +109,7 @@ namespace Galdr.Tests
         public void EffectAppliedByTargetsOwner()
         {
             using var d = new Duo();
-            d.Join.Send(Duo.Choose("Ice Holds") + "move 10 0 8; aim Greydwarf; " + Duo.Cast);
+            d.Join.Send(Duo.Choose("Ice") + "move 10 0 8; aim Greydwarf; " + Duo.Cast);
             d.Host.Expect("damage:");
             d.Host.Send("creatures 40");
             d.Join.Send("creatures 40");

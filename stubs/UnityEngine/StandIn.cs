@@ -1,6 +1,7 @@
 // Stand-in API for the example and tests: steps frames, sets input, reads and clicks the UI.
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine.UI;
 
@@ -91,11 +92,13 @@ namespace UnityEngine
             return at;
         }
 
-        // The shown, interactable button whose label is the given text (any case), else the first that contains it.
+        // The shown, interactable button whose label is the given text (any case), else the first with a word that starts
+        // with it, else the first that contains it.
         // With near: of the buttons so labelled, the one closest to the text that contains near (its own row first).
         public static bool Click(string label, string near = null)
         {
             Button hit = null;
+            int rank = 3;
             Vector3? at = near != null ? TextAt(near) : null;
             if (near != null && at == null) return false;
             float best = float.MaxValue;
@@ -111,7 +114,8 @@ namespace UnityEngine
                     continue;
                 }
                 if (string.Equals(l, label, StringComparison.OrdinalIgnoreCase)) { hit = b; break; }
-                if (hit == null && l.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0) hit = b;
+                int r = Regex.IsMatch(l, @"(?<!\w)" + Regex.Escape(label), RegexOptions.IgnoreCase) ? 1 : l.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0 ? 2 : 3;
+                if (r < rank) { hit = b; rank = r; }
             }
             if (hit == null) return false;
             try { hit.onClick.Invoke(); }
