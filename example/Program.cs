@@ -9,6 +9,7 @@ namespace Example
         // Example [player name] [--dir game folder] [--menu] [--stats-port N (the statistics receiver's; 0 or none: a free one)]
         // [--set "Section/Key=Value" (a config value set before the start; --dir must come first)]
         // [--host PORT | --join 127.0.0.1:PORT (two games over TCP; the game then runs in real time)] [--no-galdr (the plug-in left out)]
+        // [--game-lang LANGUAGE (the game's language, e.g. Russian; English by default)]
         public static int Main(string[] args)
         {
             string name = "Bjorn", dir = Path.Combine(Directory.GetCurrentDirectory(), "game");
@@ -27,6 +28,7 @@ namespace Example
                 }
                 else if (args[i] == "--no-galdr") Host.WithoutPlugin = true;
                 else if (args[i] == "--stats-port" && i + 1 < args.Length) statsPort = int.Parse(args[++i]);
+                else if (args[i] == "--game-lang" && i + 1 < args.Length) Localization.instance.SetLanguage(args[++i]);
                 else if (args[i] == "--set" && i + 1 < args.Length)
                 {
                     // --set "Section/Key=Value": the plug-in's config file edited before the game starts.

@@ -9,7 +9,8 @@ namespace Galdr.Tests
     {
         static string Screen(string o, int n) => o.Split("status:")[n];
 
-        // J3: switching the interface language relabels the open rune tree and the open settings window.
+        // J3: switching the interface language relabels the open rune tree and the open settings window; auto
+        // follows the game's language.
         [Fact]
         public void LanguageSettingRelabelsWindows()
         {
@@ -22,9 +23,9 @@ namespace Galdr.Tests
             Assert.Contains("text: Строгость", Screen(o, 3));
             Assert.Contains("text: Strictness", Screen(o, 4));
             Assert.DoesNotContain("Строгость", Screen(o, 4));
-            o = Play.Run("screen; config Язык = ru; wait 1; screen", args: "--menu");
-            Assert.Contains("button: [Galdr]", Screen(o, 1));
-            Assert.Contains("button: [Гальдр]", Screen(o, 2));
+            o = Play.Run("screen; config Язык = en; wait 1; screen", args: "--menu --game-lang Russian");
+            Assert.Contains("button: [Гальдр]", Screen(o, 1));
+            Assert.Contains("button: [Galdr]", Screen(o, 2));
         }
 
         // J39: Hugin's tips come once per character (also after a restart); the new pages of a read

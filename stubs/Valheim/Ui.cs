@@ -244,6 +244,7 @@ public class Localization
     }
 
     public string GetSelectedLanguage() { return m_language; }
+    public void SetLanguage(string language) { m_language = language; }
     public void AddWord(string key, string value) { m_translations[key] = value; }
     public bool TryTranslate(string word, out string translated) { return m_translations.TryGetValue(word.TrimStart('$'), out translated); }
     public string Translate(string word) { return TryTranslate(word, out string t) ? t : "[" + word + "]"; }
