@@ -386,10 +386,10 @@ namespace Example
         string ConsoleLine(string line)
         {
             var c = global::Console.instance ?? throw new ArgumentException("no console");
-            object last = c.m_chatBuffer.LastOrDefault();
             c.TryRunCommand(line);
             Step();
-            return string.Join("\n", Since(c.m_chatBuffer, last).Skip(1));
+            // The lines after the command's own echo (this very string; a reply may be the same string as the one before).
+            return string.Join("\n", c.m_chatBuffer.Skip(c.m_chatBuffer.FindLastIndex(x => ReferenceEquals(x, line)) + 1));
         }
 
         static bool Named(GameObject go, string name)

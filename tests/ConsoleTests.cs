@@ -33,8 +33,8 @@ namespace Galdr.Tests
             Assert.True(File.Exists(Path.Combine(game, "game/BepInEx/Galdr-scan.txt")));
             Assert.Contains("text: Galdrabók", o);
 
-            o = Play.Run("console devcommands; console galdr mana; console galdrscan", args: "--menu");
-            Assert.Contains("Galdr: enter a world first", o);
+            o = Play.Run("console devcommands; console galdr mana; console galdr knowledge 5; console galdrscan", args: "--menu");
+            Assert.Equal(2, o.Split("Galdr: enter a world first").Length - 1);
             Assert.Contains("Scan done: ", o);
         }
     }
