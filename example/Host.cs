@@ -63,6 +63,8 @@ namespace Example
                 ["creatures"] = a => Creatures(a.Length > 1 ? F(a[1]) : 30f),
                 ["aim"] = a => AimAt(Rest(a, 1)),
                 ["status"] = a => Status(),
+                // As after sleeping or by a fire: the game's Rested status effect, given through the player's status effects.
+                ["rest"] = a => { Me.GetSEMan().AddStatusEffect("Rested".GetStableHashCode(), true); Step(); return "rested"; },
                 ["modboss"] = a => ModBoss(a[1], a[2], int.Parse(a[3], Inv), a.Length > 4 ? a[4] : null),
                 ["config"] = a => SetLive(Rest(a, 1).Split('=')[0].Trim(), Rest(a, 1).Split('=', 2)[1].Trim()),
                 ["peers"] = a => Peers(a.Skip(1)),

@@ -50,7 +50,7 @@ namespace Galdr.Tests
                 Step("give HelmetMage");
                 Step("equip HelmetMage");
                 Is(96f, 1.15f * 1.5f);
-                p.GetSEMan().AddStatusEffect("Rested".GetStableHashCode());
+                Step("rest");
                 Step("build galdr_runealtar");
                 Is(96f, 1.15f * 1.5f * 1.5f * 2f);
                 Step("give MagicallyStuffedShroom");
