@@ -65,6 +65,8 @@ namespace Example
                 ["status"] = a => Status(),
                 // As after sleeping or by a fire: the game's Rested status effect, given through the player's status effects.
                 ["rest"] = a => { Me.GetSEMan().AddStatusEffect("Rested".GetStableHashCode(), true); Step(); return "rested"; },
+                // The game's PvP toggle.
+                ["pvp"] = a => { Me.SetPVP(a[1] == "on"); Step(); return "PvP " + (Me.IsPVPEnabled() ? "on" : "off"); },
                 ["modboss"] = a => ModBoss(a[1], a[2], int.Parse(a[3], Inv), a.Length > 4 ? a[4] : null),
                 ["config"] = a => SetLive(Rest(a, 1).Split('=')[0].Trim(), Rest(a, 1).Split('=', 2)[1].Trim()),
                 ["peers"] = a => Peers(a.Skip(1)),

@@ -138,7 +138,7 @@ namespace Galdr.Tests
                 var mine = Summons.Spawn(me, new[] { "Skeleton" }, new UnityEngine.Vector3(2f, 0f, 2f), 0f, 2f);
                 Assert.Equal(77, Summons.OwnerOf(theirs));
                 Assert.False(Combat.IsEnemy(theirs, me));
-                me.SetPVP(true);
+                h.Run("pvp on");
                 Assert.False(Summons.Hostile(theirs, me));
                 other.SetPVP(true);
                 Assert.True(Summons.Hostile(theirs, me) && Combat.IsEnemy(theirs, me) && BaseAI.IsEnemy(theirs, me));
