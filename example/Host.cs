@@ -63,6 +63,10 @@ namespace Example
                 ["creatures"] = a => Creatures(a.Length > 1 ? F(a[1]) : 30f),
                 ["aim"] = a => AimAt(Rest(a, 1)),
                 ["status"] = a => Status(),
+                // As after sleeping or by a fire: the game's Rested status effect, given through the player's status effects.
+                ["rest"] = a => { Me.GetSEMan().AddStatusEffect("Rested".GetStableHashCode(), true); Step(); return "rested"; },
+                // The game's PvP toggle.
+                ["pvp"] = a => { Me.SetPVP(a[1] == "on"); Step(); return "PvP " + (Me.IsPVPEnabled() ? "on" : "off"); },
                 ["modboss"] = a => ModBoss(a[1], a[2], int.Parse(a[3], Inv), a.Length > 4 ? a[4] : null),
                 ["config"] = a => SetLive(Rest(a, 1).Split('=')[0].Trim(), Rest(a, 1).Split('=', 2)[1].Trim()),
                 ["peers"] = a => Peers(a.Skip(1)),
@@ -386,10 +390,10 @@ namespace Example
         string ConsoleLine(string line)
         {
             var c = global::Console.instance ?? throw new ArgumentException("no console");
-            object last = c.m_chatBuffer.LastOrDefault();
             c.TryRunCommand(line);
             Step();
-            return string.Join("\n", Since(c.m_chatBuffer, last).Skip(1));
+            // The lines after the command's own echo (this very string; a reply may be the same string as the one before).
+            return string.Join("\n", c.m_chatBuffer.Skip(c.m_chatBuffer.FindLastIndex(x => ReferenceEquals(x, line)) + 1));
         }
 
         static bool Named(GameObject go, string name)

@@ -52,8 +52,7 @@ namespace Galdr.Tests
                 Step("give HelmetMage");
                 Step("equip HelmetMage");
                 Is(96f, 1.15f * 1.5f);
-                p.GetSEMan().AddStatusEffect("Rested".GetStableHashCode());
-                Step("wait 0");
+                Step("rest");
                 Is(96f, 1.15f * 1.5f * 1.5f);
                 Step("give MagicallyStuffedShroom");
                 Step("use MagicallyStuffedShroom");
