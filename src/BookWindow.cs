@@ -230,6 +230,9 @@ namespace Galdr
                 // Landa bladet exakt som innehållet som nu syns under.
                 if (_forward) Fill(_left, _spread * 2, true);
                 else Fill(_right, _spread * 2 + 1, false);
+                if (_pages != null)
+                    for (int i = _spread * 2; i <= _spread * 2 + 1 && i < _pages.Count; i++)
+                        if (_pages[i].Key != null) Stats.OnSeen("b", _pages[i].Key);
                 _flip.gameObject.SetActive(false);
                 _castShadow.gameObject.SetActive(false);
             }

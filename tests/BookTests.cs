@@ -14,11 +14,13 @@ namespace Galdr.Tests
         static string[] Screens(string o) => o.Split("status: ");
 
         // J28: the book opens from the item, the tree's button and the console; keys, wheel, corner clicks and the pad turn it; Esc and B close it.
+        // A page shown by turning counts as seen in the statistics.
         [Fact]
         public void BookOpensTurnsAndCloses()
         {
+            string game = Play.NewGame();
             string o = Play.Run("give GaldrBook; use GaldrBook; screen; key RightArrow; wait 1; wheel -1; wait 1; click ›; wait 1; pad RBumper; wait 1; screen; "
-                + "wheel 1; wait 1; key A; wait 1; screen; key Escape; screen; key K; click Galdrabók; screen; pad B; screen; console devcommands; console galdr book; screen");
+                + "wheel 1; wait 1; key A; wait 1; screen; key Escape; screen; key K; click Galdrabók; screen; pad B; screen; console devcommands; console galdr book; screen; wait 61", game);
             var s = Screens(o);
             Assert.Contains("— 1 —", s[1]);
             Assert.Contains("Whoever finds it shall read it", s[1]);
@@ -30,6 +32,7 @@ namespace Galdr.Tests
             Assert.Contains("— 5 —", s[5]);
             Assert.DoesNotMatch("— \\d+ —", s[6]);
             Assert.Contains("— 5 —", s[7]);
+            Assert.Contains("\"b.how_to_cast\"", File.ReadAllText(Path.Combine(game, "game/BepInEx/config/Galdr/stats-session.txt")));
         }
 
         // J29: a new player without a book gets one by raven, picks it up, and the world's ledger names both.
