@@ -417,7 +417,6 @@ namespace Galdr
                     if (p != null && p.CanWrite && p.PropertyType.IsInstanceOfType(hand)) { p.SetValue(c, hand, null); }
                 }
                 catch (Exception) { }
-                break;
             }
         }
     }
