@@ -106,9 +106,9 @@ namespace Galdr
         /// These are postfixes, so the ZInput method still runs and only its returned value is
         /// replaced.
         /// </summary>
-        private static void BlockBool(ref bool __result) { if (InputBlocked) __result = false; }
-        private static void BlockFloat(ref float __result) { if (InputBlocked) __result = 0f; }
-        private static void BlockVector2(ref Vector2 __result) { if (InputBlocked) __result = Vector2.zero; }
+        private static void BlockBool(ref bool __result) { if (InputBlocked && !Pad.Reading) __result = false; }
+        private static void BlockFloat(ref float __result) { if (InputBlocked && !Pad.Reading) __result = 0f; }
+        private static void BlockVector2(ref Vector2 __result) { if (InputBlocked && !Pad.Reading) __result = Vector2.zero; }
 
         /// <summary>Решает, пропускать ли ванильный тик урона через ApplyDamage.</summary>
         private static bool ApplyDamagePrefix(Character __instance, object[] __args)
