@@ -18,6 +18,7 @@ namespace Galdr
     public static class UiKit
     {
         private static bool _searched;
+        private static InventoryGui _searchedGui;
 
         /// <summary>Colour tag for highlighted words.</summary>
         public const string OrangeTag = "<color=orange>";
@@ -66,7 +67,7 @@ namespace Galdr
         {
             get
             {
-                // Asking triggers the one-time template search; only the body text template is
+                // Asking triggers the template search; only the body text template is
                 // checked.
                 Find();
                 return _textTemplate != null;
@@ -83,15 +84,18 @@ namespace Galdr
             return fi.GetValue(obj);
         }
 
-        /// <summary>Takes the templates from the game's inventory window and settings menu, once.</summary>
+        /// <summary>Takes the templates from the game's inventory window and settings menu, once for each inventory window.</summary>
         public static void Find()
         {
-            if (_searched) return;
+            if (_searched && _searchedGui != null) return;
             InventoryGui gui = InventoryGui.instance;
             if (gui == null) return;
+            _searchedGui = gui;
+            _buttonTemplate = _textTemplate = _titleTemplate = _headerTemplate = null;
+            _slotPrefab = _reqTemplate = _tooltipPrefab = null;
             // The search is marked done only after the inventory window exists, so calls made
             // before then return early and try again later. After this line a failed lookup is
-            // never repeated, and any template not found stays null.
+            // not repeated while this inventory window lives, and any template not found stays null.
             _searched = true;
 
             try
