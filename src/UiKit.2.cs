@@ -27,6 +27,7 @@ namespace Galdr
         public static readonly Color Engrave = new Color(0.86f, 0.76f, 0.58f);
 
         private static bool _searched;
+        private static InventoryGui _searchedGui;
         private static Sprite _panelSprite;
         private static Image.Type _panelType = Image.Type.Sliced;
         private static Color _panelColor = Color.white;
@@ -78,11 +79,14 @@ namespace Galdr
         {
             // Nothing is marked as searched until InventoryGui exists, so calls made before the
             // inventory window is created simply return and the search runs again on a later call.
-            // Once the flag is set, the search never repeats, even if it failed partway with an
-            // exception.
-            if (_searched) return;
+            // Once the flag is set, the search does not repeat while this inventory window lives,
+            // even if it failed partway with an exception.
+            if (_searched && _searchedGui != null) return;
             InventoryGui gui = InventoryGui.instance;
             if (gui == null) return;
+            _searchedGui = gui;
+            _buttonTemplate = _textTemplate = _titleTemplate = _headerTemplate = null;
+            _slotPrefab = _reqTemplate = _tooltipPrefab = null;
             _searched = true;
             try
             {
