@@ -198,9 +198,9 @@ namespace Galdr
                     sb.Append(Red).Append(Roman(t)).Append(". ").Append(d.Name).Append(End).Append('\n').Append(d.Desc).Append("\n\n");
                 }
                 // Tier 0 holds the charm, which is shown only once a native element exists.
-                SpellDef critter = SpellDefs.Get(e, 0);
-                if (critter != null && native >= 0 && Progression.Visible(critter))
-                    sb.Append(Red).Append(Lang.T("progression.charm")).Append(End).Append('\n').Append(critter.Desc).Append("\n\n");
+                SpellDef charm = SpellDefs.Get(e, 0);
+                if (charm != null && native >= 0 && Progression.Visible(charm))
+                    sb.Append(Red).Append(Lang.T("progression.charm")).Append(End).Append('\n').Append(charm.Desc).Append("\n\n");
                 if (hidden) sb.Append(Lang.T("booktext.the_next_pages_are_stuck"));
 
                 // Of these keys, only element_0 has marks in Marks.ByPage.

@@ -473,19 +473,19 @@ namespace Galdr
                 BookFont.Apply(body);
 
                 // The text flows around the obstacles of the page's marks.
-                var rail = Marks.Obstacles(p.Key, left, index, PageW, PageH, false);
+                var obstacles = Marks.Obstacles(p.Key, left, index, PageW, PageH, false);
                 bool fits = false;
                 // Wrapping is tried only when there are obstacles. If it throws, the body is reset
                 // to the plain text so no margin tags from a half-done pass remain.
-                if (rail.Count > 0)
-                    try { fits = BookWrap.Fit(body, p.Body, rail, M, y, textW, bodyH, fitSize, minSize); }
+                if (obstacles.Count > 0)
+                    try { fits = BookWrap.Fit(body, p.Body, obstacles, M, y, textW, bodyH, fitSize, minSize); }
                     catch (Exception e) { Plugin.Log.LogWarning("Galdrabok wrap: " + e.Message); UiKit.SetText(body, p.Body); }
                 if (!fits) UiKit.Shrink(body, minSize);
 
-                float prefW = UiKit.PreferredHeight(body);
+                float prefH = UiKit.PreferredHeight(body);
                 // A preferred height of zero or less counts as the whole body area, and the text
                 // is never taken as taller than bodyH.
-                float used = prefW > 0f ? Mathf.Min(bodyH, prefW) : bodyH;
+                float used = prefH > 0f ? Mathf.Min(bodyH, prefH) : bodyH;
 
                 marksAt = y + used;
                 if (Marks.Misses(p.Key, index, PageH, marksAt))
@@ -493,14 +493,14 @@ namespace Galdr
                     // The text reaches into the marks' space: wrap again around
                     // the wider obstacles with the same sizes.
                     wrapped = true;
-                    rail = Marks.Obstacles(p.Key, left, index, PageW, PageH, true);
+                    obstacles = Marks.Obstacles(p.Key, left, index, PageW, PageH, true);
                     fits = false;
-                    try { fits = BookWrap.Fit(body, p.Body, rail, M, y, textW, bodyH, fitSize, minSize); }
+                    try { fits = BookWrap.Fit(body, p.Body, obstacles, M, y, textW, bodyH, fitSize, minSize); }
                     catch (Exception e) { Plugin.Log.LogWarning("Galdrabok wrap: " + e.Message); UiKit.SetText(body, p.Body); }
                     if (!fits) UiKit.Shrink(body, minSize);
 
-                    prefW = UiKit.PreferredHeight(body);
-                    used = prefW > 0f ? Mathf.Min(bodyH, prefW) : bodyH;
+                    prefH = UiKit.PreferredHeight(body);
+                    used = prefH > 0f ? Mathf.Min(bodyH, prefH) : bodyH;
                     marksAt = y + used;
                 }
             }

@@ -453,11 +453,11 @@ namespace Galdr
             Character unused;
             Vector3 c = Combat.Aim(p, Range, out unused);
             // drop the centre onto the ground below the aim point
-            RaycastHit cam;
+            RaycastHit ground;
             // Mask -5 hits every layer except layer 2, the Ignore Raycast layer. If nothing is hit
             // the centre stays at the aim point.
-            if (Physics.Raycast(c + Vector3.up * 2f, Vector3.down, out cam, Range, -5, QueryTriggerInteraction.Ignore))
-                c = cam.point;
+            if (Physics.Raycast(c + Vector3.up * 2f, Vector3.down, out ground, Range, -5, QueryTriggerInteraction.Ignore))
+                c = ground.point;
 
             // The radius breathes by 6% either way, about once a second: 1.504 m to 1.696 m.
             float pulse = 1f + 0.06f * Mathf.Sin(Time.time * 6f);

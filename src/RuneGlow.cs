@@ -21,19 +21,19 @@ namespace Galdr
             {
                 if (p == null) continue;
                 // Stays 0, meaning no glow, for a dead player, an invalid view or a failed read.
-                int hand = 0;
+                int flag = 0;
                 try
                 {
                     var nv = p.GetComponent<ZNetView>();
                     if (nv != null && nv.IsValid() && !p.IsDead())
-                        hand = nv.GetZDO().GetInt(WeaponRunes.ZdoKey, 0);
+                        flag = nv.GetZDO().GetInt(WeaponRunes.ZdoKey, 0);
                 }
                 catch { }
 
                 Light glow;
                 Lights.TryGetValue(p, out glow);
                 // Only flags 1 to 5 map to elements; any other value removes the glow.
-                if (hand >= 1 && hand <= 5)
+                if (flag >= 1 && flag <= 5)
                 {
                     if (glow == null)
                     {
@@ -54,7 +54,7 @@ namespace Galdr
                     }
                     // The colour is set on every tick, so a new rune on the same player recolours
                     // the existing light.
-                    glow.color = SpellDefs.ElementColor((Element)(hand - 1));
+                    glow.color = SpellDefs.ElementColor((Element)(flag - 1));
                 }
                 else if (glow != null)
                 {

@@ -890,10 +890,10 @@ namespace Galdr
                 {
                     // Both counts are at least 1 and capped at 5 in the key, so "party.w5" means
                     // five or more. Each key grows by 1/60 per look, which is minutes.
-                    int nearby = ZNet.instance != null ? Mathf.Max(1, ZNet.instance.GetNrOfPlayers()) : 1;
-                    int awake = Mathf.Max(1, Player.GetPlayersInRangeXZ(p.transform.position, 50f));
-                    Act("party.w" + Mathf.Min(nearby, 5), 1f / 60f);
-                    Act("party.n" + Mathf.Min(awake, 5), 1f / 60f);
+                    int inWorld = ZNet.instance != null ? Mathf.Max(1, ZNet.instance.GetNrOfPlayers()) : 1;
+                    int inRange = Mathf.Max(1, Player.GetPlayersInRangeXZ(p.transform.position, 50f));
+                    Act("party.w" + Mathf.Min(inWorld, 5), 1f / 60f);
+                    Act("party.n" + Mathf.Min(inRange, 5), 1f / 60f);
                 }
                 catch { }
             }

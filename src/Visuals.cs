@@ -117,19 +117,19 @@ namespace Galdr
                     if (attach != null)
                     {
                         var hand = Combat.Hand(attach);
-                        var npcTarget = a + b.normalized * Mathf.Max(1f, f2);
+                        var aimEnd = a + b.normalized * Mathf.Max(1f, f2);
                         // f2 / f1 is range over speed, i.e. seconds of flight. The re-aimed shot
                         // keeps that time. With range 30 and speed 20 it is 1.5 s, so a 30.5 m
                         // path from the hand gets speed 30.5 / 1.5 ≈ 20.3. The 0.01 floor keeps
                         // the division below away from zero.
-                        var apparentSpeed = f2 / Mathf.Max(1f, f1);
+                        var flightTime = f2 / Mathf.Max(1f, f1);
                         // Only re-aim from the hand when it is within 2 m of the given start
                         // (squared distance under 4). A farther hand means the start point was not
                         // the caster's own, so it is kept.
-                        if ((hand - a).sqrMagnitude < 4f && apparentSpeed > 0.01f)
+                        if ((hand - a).sqrMagnitude < 4f && flightTime > 0.01f)
                         {
-                            from = hand; dir = (npcTarget - hand).normalized;
-                            speed = (npcTarget - hand).magnitude / apparentSpeed;
+                            from = hand; dir = (aimEnd - hand).normalized;
+                            speed = (aimEnd - hand).magnitude / flightTime;
                         }
                     }
                     ElementFx.Muzzle(def, from);
