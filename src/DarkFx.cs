@@ -95,7 +95,7 @@ namespace Galdr
                 // the star and the last one ends on the first point.
                 float a = -Mathf.PI * 0.5f + i * Mathf.PI * 4f / 5f;
                 float b = -Mathf.PI * 0.5f + (i + 1) * Mathf.PI * 4f / 5f;
-                cv.Both(C + Mathf.Cos(a) * 92f, C + Mathf.Sin(a) * 92f,
+                cv.Line(C + Mathf.Cos(a) * 92f, C + Mathf.Sin(a) * 92f,
                         C + Mathf.Cos(b) * 92f, C + Mathf.Sin(b) * 92f, 2f, 0.9f);
             }
             _sigil = cv.Bake(Color.white);
@@ -258,7 +258,7 @@ namespace Galdr
                 float x2 = x + Mathf.Cos(ang) * len, y2 = y + Mathf.Sin(ang) * len;
                 // Width falls with depth: 2.6 at depth 3, then 2.0 and 1.4, and 0.8 is raised to
                 // the 1-pixel floor.
-                cv.Both(x, y, x2, y2, Mathf.Max(1f, 2.6f - (3 - depth) * 0.6f), 1f);
+                cv.Line(x, y, x2, y2, Mathf.Max(1f, 2.6f - (3 - depth) * 0.6f), 1f);
                 if (depth <= 0) return;
                 // Two or three children per joint, under a depth of 3, give 15 to 40 segments per
                 // root.

@@ -21,10 +21,10 @@ namespace Galdr
         static string Names(EffectList e)
         {
             if (e == null || e.m_effectPrefabs == null) return "-";
-            var sb = new List<string>();
+            var names = new List<string>();
             foreach (var d in e.m_effectPrefabs)
-                if (d != null && d.m_prefab != null) sb.Add(d.m_prefab.name);
-            return sb.Count > 0 ? string.Join(",", sb.ToArray()) : "-";
+                if (d != null && d.m_prefab != null) names.Add(d.m_prefab.name);
+            return names.Count > 0 ? string.Join(",", names.ToArray()) : "-";
         }
 
         /// <summary>what an effect prefab is made of, one line, so the bolt can be told
