@@ -18,11 +18,7 @@ namespace Galdr
         /// here.
         /// </summary>
         private static readonly Dictionary<Character, float> RootedByMe = new Dictionary<Character, float>();
-        /// <summary>
-        /// This value is reused with different meanings: the meteor fall delay in both the effect
-        /// and MeteorRoutine, the FrostCone root time, a factor in Curse damage, and the Curse aura
-        /// size. Changing it changes all of them at once.
-        /// </summary>
+        /// <summary>The curse's damage over its whole 8 s, per point of power.</summary>
         private const float CurseDot = 1.5f;
 
         /// <summary>
@@ -288,7 +284,7 @@ namespace Galdr
         private static bool Meteor(CastContext c)
         {
             var point = Ground(AimPoint(c, 40f, 10f));
-            Net.Fx(FxType.Meteor, c.Id, point, Vector3.zero, CurseDot, 6f);
+            Net.Fx(FxType.Meteor, c.Id, point, Vector3.zero, 1.5f, 6f);
             Host.StartCoroutine(MeteorRoutine(c, point, 6f, 1f));
             if (Tricks.Has(SpellKind.Meteor))
             {
@@ -298,7 +294,7 @@ namespace Galdr
                     // The trick adds two side meteors 6 m left and right and 2 m further forward,
                     // each with radius 4 and half damage.
                     var p = Ground(point + side * 6f * s + Combat.FlatForward(c.P) * 2f);
-                    Net.Fx(FxType.Meteor, c.Id, p, Vector3.zero, CurseDot, 4f);
+                    Net.Fx(FxType.Meteor, c.Id, p, Vector3.zero, 1.5f, 4f);
                     Host.StartCoroutine(MeteorRoutine(c, p, 4f, 0.5f));
                 }
             }
@@ -307,7 +303,7 @@ namespace Galdr
 
         private static IEnumerator MeteorRoutine(CastContext c, Vector3 point, float radius, float mult)
         {
-            yield return new WaitForSeconds(CurseDot);
+            yield return new WaitForSeconds(1.5f);
             if (c.P == null) yield break;
             foreach (var x in Combat.InRadius(point, radius, Enemy(c)))
             {
@@ -447,10 +443,10 @@ namespace Galdr
             for (int i = 0; i < 6; i++)
             {
                 if (c.P == null) yield break;
-                var txits = Combat.InRadius(c.P.transform.position, 15f, Enemy(c));
-                if (txits.Count > 0)
+                var targets = Combat.InRadius(c.P.transform.position, 15f, Enemy(c));
+                if (targets.Count > 0)
                 {
-                    var t = txits[Random.Range(0, txits.Count)];
+                    var t = targets[Random.Range(0, targets.Count)];
                     var from = t.transform.position + new Vector3(Random.Range(-2f, 2f), 20f, Random.Range(-2f, 2f));
                     Net.Fx(FxType.Bolt, c.Id, from, t.GetCenterPoint());
                     Combat.Damage(c, t, c.Power, DmgType.Lightning, Vector3.down, 10f, 2f);
@@ -482,8 +478,8 @@ namespace Galdr
                 Net.Effect(x, EffectType.Slow, 4f, 0.6f);
                 if (chilled && !x.IsBoss())
                 {
-                    Net.Effect(x, EffectType.Root, CurseDot, 0f);
-                    MarkRooted(x, CurseDot);
+                    Net.Effect(x, EffectType.Root, 1.5f, 0f);
+                    MarkRooted(x, 1.5f);
                     Reactions.SetMark(x, Reactions.Frozen, 2.5f);
                 }
             }
@@ -555,16 +551,16 @@ namespace Galdr
             if (t == null) return NoTarget();
             // This is the total for the whole 8 s, not a per-second rate. Power 20 with a
             // multiplier of 1 gives 30, dealt as 3.75 each second. Nearby enemies get half.
-            float dps = c.Power * CurseDot * Progression.DamageMult(c.D);
+            float total = c.Power * CurseDot * Progression.DamageMult(c.D);
             Net.Effect(t, EffectType.Curse, 8f, c.Power / 100f);
-            Host.StartCoroutine(Dot(c, t, DmgType.Spirit, dps, 8f, 8));
+            Host.StartCoroutine(Dot(c, t, DmgType.Spirit, total, 8f, 8));
             c.OnEnemyHit();
-            Net.Fx(FxType.Aura, c.Id, Vector3.zero, Vector3.zero, CurseDot, 8f, 0f, t);
+            Net.Fx(FxType.Aura, c.Id, Vector3.zero, Vector3.zero, 1.5f, 8f, 0f, t);
             foreach (var x in Combat.InRadius(t.transform.position, 5f, Enemy(c)))
             {
                 if (x == t) continue;
                 Net.Effect(x, EffectType.Curse, 8f, c.Power / 200f);
-                Host.StartCoroutine(Dot(c, x, DmgType.Spirit, dps * 0.5f, 8f, 8));
+                Host.StartCoroutine(Dot(c, x, DmgType.Spirit, total * 0.5f, 8f, 8));
                 Net.Fx(FxType.Aura, c.Id, Vector3.zero, Vector3.zero, 1.1f, 8f, 0f, x);
             }
             return true;
@@ -673,12 +669,12 @@ namespace Galdr
         {
             var t = AllyOrSelf(c);
             Combat.Heal(c.P, t, c.Power);
-            bool tight = Tricks.Has(SpellKind.Heal);
+            bool wide = Tricks.Has(SpellKind.Heal);
             // The trick doubles the radius and gives other allies full power instead of half.
-            foreach (var x in Combat.InRadius(t.transform.position, tight ? 8f : 4f, Ally(c)))
+            foreach (var x in Combat.InRadius(t.transform.position, wide ? 8f : 4f, Ally(c)))
             {
                 if (x == t) continue;
-                Combat.Heal(c.P, x, tight ? c.Power : c.Power * 0.5f);
+                Combat.Heal(c.P, x, wide ? c.Power : c.Power * 0.5f);
             }
             Net.Fx(FxType.Burst, c.Id, t.GetCenterPoint(), Vector3.zero, 1.2f, 0.5f);
             return true;
