@@ -109,7 +109,7 @@ namespace Galdr
             Section(sb, "CREATURES", creatures);
 
             var staves = new List<string>();
-            var swords = new List<string>();
+            var weapons = new List<string>();
             var armor = new List<string>();
             var food = new List<string>();
             var cons = new List<string>();
@@ -142,7 +142,7 @@ namespace Galdr
                 }
 
                 else if (IsWeapon(sh))
-                    swords.Add(row + " | " + sh.m_skillType + " | " + Dmg(sh.m_damages)
+                    weapons.Add(row + " | " + sh.m_skillType + " | " + Dmg(sh.m_damages)
                         + " | per level " + Mathf.RoundToInt(sh.m_damagesPerLevel.GetTotalDamage())
                         + " | stamina " + (sh.m_attack != null ? sh.m_attack.m_attackStamina : 0f)
                         + (sh.m_attack != null && sh.m_attack.m_attackChainLevels > 1
@@ -169,7 +169,7 @@ namespace Galdr
             }
 
             Section(sb, "MAGIC STAVES", staves);
-            Section(sb, "WEAPONS", swords);
+            Section(sb, "WEAPONS", weapons);
             Section(sb, "ARMOR", armor);
             Section(sb, "FOOD", food);
             Section(sb, "CONSUMABLES", cons);

@@ -276,7 +276,7 @@ namespace Galdr
             RectTransform rt = _bar.GetComponent<RectTransform>();
             Vector2 gMin, gMax;
             Bounds(_src, out gMin, out gMax);
-            float staminaRight = gMax.x;
+            float rightEdge = gMax.x;
             // clear the Eitr bar too while it is visible
             Player lp = Player.m_localPlayer;
             // The Eitr bar is counted only when it is shown, the player has Eitr, and it shares
@@ -287,11 +287,11 @@ namespace Galdr
             {
                 Vector2 eMin, eMax;
                 Bounds(_eitrSrc, out eMin, out eMax);
-                staminaRight = Mathf.Max(staminaRight, eMax.x);
+                rightEdge = Mathf.Max(rightEdge, eMax.x);
             }
             Vector2 mMin, mMax;
             Bounds(rt, out mMin, out mMax);
-            float dx = staminaRight + 8f - mMin.x;
+            float dx = rightEdge + 8f - mMin.x;
             float dy = gMin.y - mMin.y;
             // The 0.5 threshold stops float noise from nudging the bar every frame.
             if (Mathf.Abs(dx) > 0.5f || Mathf.Abs(dy) > 0.5f)

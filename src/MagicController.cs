@@ -481,19 +481,19 @@ namespace Galdr
             }
 
             // True while the cast key is held, or while pad Y is held for a pad-started listen.
-            bool releaseCast = Input.GetKey(key) || (_padListen && Pad.AnyHeld("JoyButtonY"));
+            bool castHeld = Input.GetKey(key) || (_padListen && Pad.AnyHeld("JoyButtonY"));
 
             if (_keyHeld)
             {
                 // Hold mode, and a manual start in staff mode, end on release. An auto listen ends
                 // quietly.
-                if ((mode == 0 || (mode == 2 && !_auto)) && !releaseCast)
+                if ((mode == 0 || (mode == 2 && !_auto)) && !castHeld)
                     StopListen(_auto);
                 else if (mode != 0 && (GameUiBlocksInput() || p.IsDead()))
                     StopListen(true);
                 else if (mode == 1 && Time.time - Mathf.Max(_holdStart, _lastSpeech) > 30f)
                 { StopListen(true); Msg(Lang.T("listen.timeout")); }
-                else if (mode == 2 && _auto && Staves.InHand(p) == null && !releaseCast)
+                else if (mode == 2 && _auto && Staves.InHand(p) == null && !castHeld)
                     StopListen(true); // the staff is gone
             }
 

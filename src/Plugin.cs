@@ -39,10 +39,10 @@ namespace Galdr
             Patches.Apply(_harmony);
 
             // The book keeper outlives any scene
-            var rk = new GameObject("GaldrBooks");
+            var bookKeeper = new GameObject("GaldrBooks");
             // The book keeper is created even on headless machines, unlike the controller below.
-            DontDestroyOnLoad(rk);
-            rk.AddComponent<BookKeeper>();
+            DontDestroyOnLoad(bookKeeper);
+            bookKeeper.AddComponent<BookKeeper>();
 
             // Headless machines get no MagicController, so Instance stays null and input is never
             // blocked there.
