@@ -49,8 +49,7 @@ namespace Galdr
             try
             {
                 // The 2x2 size is a placeholder; LoadImage replaces it with the image's own size.
-                var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = resource, wrapMode = TextureWrapMode.Clamp };
-                cached = tex;
+                cached = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = resource, wrapMode = TextureWrapMode.Clamp };
                 // Passing true drops the CPU copy after upload, so these textures cannot be read
                 // back with GetPixels.
                 if (!Decode(cached, Bytes(resource), true))

@@ -78,7 +78,7 @@ namespace Galdr
             // only the commands that hand out free mana, knowledge or items cost anything.
             // opening a gui or scanning is none of these.
             if (sub == "mana" || sub == "infmana" || sub == "knowledge" || sub == "cd" || sub == "staves" || sub == "food")
-                Stats.Taint(2);
+                Stats.Taint(Stats.TaintGaldr);
 
             switch (sub)
             {

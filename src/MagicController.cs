@@ -1225,7 +1225,7 @@ namespace Galdr
         {
             if (Data == null) return;
             Data.knowledge += n;
-            Stats.Taint(2);
+            Stats.Taint(Stats.TaintGaldr);
             MarkDirty();
         }
 

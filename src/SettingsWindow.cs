@@ -262,7 +262,7 @@ namespace Galdr
 
         private void BuildRight()
         {
-            float w = W - RX - 46f;
+            float w = W - RX - Pad;
             UiKit.Box(_win, RX - 22, 128, 2, 760, new Color(1f, 1f, 1f, 0.08f));
             float y = 128;
 
@@ -384,7 +384,7 @@ namespace Galdr
             foreach (var g in _suggestRows) if (g != null) Destroy(g);
             _suggestRows.Clear();
 
-            float w = W - RX - 46f;
+            float w = W - RX - Pad;
             var items = VoiceHelp.Suggestions;
             if (items.Count == 0)
             {
