@@ -81,7 +81,7 @@ namespace Galdr
         {
             if (ZNet.instance == null || ZRoutedRpc.instance == null) return;
             if (ZNet.instance.IsServer()) return; // ourselves
-            const string mine = "1.0.0";
+            const string mine = Plugin.Version;
             var pkg = new ZPackage();
             pkg.Write(mine); // let the host see the version
             ZRoutedRpc.instance.InvokeRoutedRPC(0L, "Galdr_CfgReq", pkg);
@@ -92,9 +92,7 @@ namespace Galdr
             if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
             string theirsVer = "?";
             try { theirsVer = req.ReadString(); } catch { /* an old client with no version */ }
-            // Must stay equal to the copies in RequestFromServer and OnConfig, or every join logs
-            // a mismatch.
-            const string mine = "1.0.0";
+            const string mine = Plugin.Version;
             if (theirsVer != mine)
                 Plugin.Log.LogWarning($"A player joined with Galdr {theirsVer}, the server runs {mine}");
             var pkg = new ZPackage();
@@ -136,7 +134,7 @@ namespace Galdr
             // The version comes after the entries, so a package without it still yields every
             // value and only this read fails.
             try { theirsVer = pkg.ReadString(); } catch { /* an old host without version */ }
-            const string mine = "1.0.0";
+            const string mine = Plugin.Version;
             if (theirsVer != mine)
             {
                 Plugin.Log.LogWarning($"Galdr version differs: server {theirsVer}, you {mine}");

@@ -75,7 +75,7 @@ namespace Galdr
         static string Build()
         {
             var sb = new StringBuilder();
-            sb.Append("Galdr scan, Galdr ").Append("1.0.0").Append(", game ");
+            sb.Append("Galdr scan, Galdr ").Append(Plugin.Version).Append(", game ");
             // If the game version cannot be read, a "?" is written and the scan carries on.
             try { sb.Append(Version.CurrentVersion); } catch { sb.Append('?'); }
             sb.Append('\n');

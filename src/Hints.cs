@@ -74,7 +74,7 @@ namespace Galdr
             {
                 _warnedOldPack = true;
                 Plugin.Log.LogWarning("Language pack " + Lang.Ui.Code + " " + Lang.Ui.Version
-                    + " is older than Galdr 1.0.0: update Galdr_VoiceEN / Galdr_VoiceRU");
+                    + " is older than Galdr " + Plugin.Version + ": update Galdr_VoiceEN / Galdr_VoiceRU");
                 p.Message(MessageHud.MessageType.Center, Lang.T("hints.pack_outdated"), 0, null);
             }
             // Welcome hints: no voice language installed, then the first start.

@@ -15,7 +15,7 @@ public static class Report
         var sb = new StringBuilder();
         // Local time, to the minute.
         sb.Append("Galdr report ").Append(System.DateTime.Now.ToString("yyyy-MM-dd HH:mm")).Append('\n');
-        Line(sb, "Galdr", "1.0.0");
+        Line(sb, "Galdr", Plugin.Version);
         // Safe keeps one failing lookup from losing the whole report; that field shows "?
         // (ExceptionType)" instead.
         Line(sb, "Game", Safe(() => Version.CurrentVersion.ToString()));

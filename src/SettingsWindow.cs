@@ -142,7 +142,7 @@ namespace Galdr
 
             UiKit.Header(_win, Lang.T("treewindow.galdr"), Pad, 26, 400, Pad, 34, UiKit.Gold, UiKit.Align.TopLeft);
             UiKit.Text(_win, Lang.T("settingswindow.voice_and_buttons"), Pad + 2, 70, 400, 26, 17, UiKit.TextDim, UiKit.Align.TopLeft);
-            UiKit.Text(_win, Lang.T("treewindow.galdr") + " 1.0.0", W - Pad - 320, 44, 320, 26, 17, UiKit.TextDim, UiKit.Align.Right);
+            UiKit.Text(_win, Lang.T("treewindow.galdr") + " " + Plugin.Version, W - Pad - 320, 44, 320, 26, 17, UiKit.TextDim, UiKit.Align.Right);
             UiKit.Divider(_win, Pad, 104, W - 2 * Pad);
 
             float inner = LW - 2 * Pad;

@@ -94,7 +94,7 @@ namespace Galdr
                 string gameVer = "?";
                 try { gameVer = Version.CurrentVersion.ToString(); } catch {}
                 string lang = Lang.Ui != null ? Lang.Ui.Code : "-";
-                string body = "{\"id\":\"" + InstallId() + "\",\"v\":\"" + Esc("1.0.0") + "\",\"lang\":\"" + Esc(lang) + "\",\"game\":\"" + Esc(gameVer) + "\"}";
+                string body = "{\"id\":\"" + InstallId() + "\",\"v\":\"" + Esc(Plugin.Version) + "\",\"lang\":\"" + Esc(lang) + "\",\"game\":\"" + Esc(gameVer) + "\"}";
                 Status = "sending";
                 WatchErrors();
                 Plugin.Log.LogInfo("Anonymous launch statistics are on (SendStats in the config turns them off).");
@@ -1136,7 +1136,7 @@ namespace Galdr
         {
             CultureInfo inv = CultureInfo.InvariantCulture;
             StringBuilder sb = new StringBuilder();
-            sb.Append("{\"id\":\"").Append(InstallId()).Append("\",\"v\":\"").Append(Esc("1.0.0")).Append('"');
+            sb.Append("{\"id\":\"").Append(InstallId()).Append("\",\"v\":\"").Append(Esc(Plugin.Version)).Append('"');
             sb.Append(",\"min\":").Append(Mathf.RoundToInt(_minutes).ToString(inv));
             sb.Append(",\"mag\":").Append(Mathf.RoundToInt(_magic).ToString(inv));
             sb.Append(",\"wpn\":").Append(Mathf.RoundToInt(_weapon).ToString(inv));

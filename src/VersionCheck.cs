@@ -26,8 +26,8 @@ namespace Galdr
             var nv = me.GetComponent<ZNetView>();
             // Only the owner writes, and only when the stored value differs, so an unchanged
             // version causes no write each tick.
-            if (nv != null && nv.IsValid() && nv.IsOwner() && nv.GetZDO().GetString(Key, "") != "1.0.0")
-                nv.GetZDO().Set(Key, "1.0.0");
+            if (nv != null && nv.IsValid() && nv.IsOwner() && nv.GetZDO().GetString(Key, "") != Plugin.Version)
+                nv.GetZDO().Set(Key, Plugin.Version);
             foreach (var pl in Player.GetAllPlayers())
             {
                 if (pl == null || pl == me) continue;
@@ -42,16 +42,16 @@ namespace Galdr
                 // on.
                 if (!Seen.TryGetValue(id, out since)) { Seen[id] = Time.time; continue; }
                 string pv = v.GetZDO().GetString(Key, "");
-                if (pv == "1.0.0") { Warned.Add(id); continue; }
+                if (pv == Plugin.Version) { Warned.Add(id); continue; }
                 // An empty value is waited out during the grace period; a different non-empty
                 // value warns at once.
                 if (pv.Length == 0 && Time.time - since < Grace) continue;
                 Warned.Add(id);
                 string name = pl.GetPlayerName();
-                Plugin.Log.LogWarning($"Player {name} has Galdr {(pv.Length == 0 ? "(none or older than 0.8.7)" : pv)}, this client has 1.0.0");
+                Plugin.Log.LogWarning($"Player {name} has Galdr {(pv.Length == 0 ? "(none or older than 0.8.7)" : pv)}, this client has {Plugin.Version}");
                 MagicController.Msg(pv.Length == 0
-                    ? Lang.F("version.missing", name, "1.0.0")
-                    : Lang.F("version.other", name, pv, "1.0.0"));
+                    ? Lang.F("version.missing", name, Plugin.Version)
+                    : Lang.F("version.other", name, pv, Plugin.Version));
             }
         }
 
