@@ -77,14 +77,14 @@ namespace Galdr
             float lim = pageH - 66f;
             // Same seed as Draw and Misses, so the jitter reserved here is the jitter drawn there;
             // page 2 seeds 69.
-            System.Random ig = new System.Random(index * 31 + 7);
+            System.Random rng = new System.Random(index * 31 + 7);
             foreach (Mark mk in ms)
             {
                 // Three draws per mark, in Draw's order: x jitter, y jitter, rotation. The
                 // discarded third keeps later marks in step; dropping it would shift every
                 // following mark's jitter away from what Draw uses.
-                float jx = (float)(ig.NextDouble() - 0.5) * 16f, jy = (float)(ig.NextDouble() - 0.5) * 30f;
-                ig.NextDouble();
+                float jx = (float)(rng.NextDouble() - 0.5) * 16f, jy = (float)(rng.NextDouble() - 0.5) * 30f;
+                rng.NextDouble();
                 // The skip comes after the draws for the same reason.
                 if (!OnSide(mk, toSide)) continue;   // the rest were already in their place
                 float s = SizeOf(mk, toSide), y = mk.Y * pageH + jy;
@@ -114,13 +114,13 @@ namespace Galdr
             // too close under the text.
             if (key == null || !ByPage.TryGetValue(key, out Mark[] ms) || ArtPack.Doodle(0) == null) return false;
             float lim = pageH - 66f;
-            System.Random ig = new System.Random(index * 31 + 7);
+            System.Random rng = new System.Random(index * 31 + 7);
             foreach (Mark mk in ms)
             {
                 // Same seed and the same three draws as Draw; only the y jitter is used.
-                ig.NextDouble();
-                float jy = (float)(ig.NextDouble() - 0.5) * 30f;
-                ig.NextDouble();
+                rng.NextDouble();
+                float jy = (float)(rng.NextDouble() - 0.5) * 30f;
+                rng.NextDouble();
                 if (mk.Side || mk.OverText) continue;     // they go beside or ride the words: unchanged
                 float y = mk.Y * pageH + jy;
                 // Uses Size and ignores toSide. This matches Draw when toSide is false, since

@@ -574,13 +574,13 @@ namespace Galdr
             // The stamp is set before serializing so the file and the character copy carry the
             // same savedAt.
             data.savedAt = DateTime.UtcNow.Ticks;
-            string json = Serialize(data);
+            string text = Serialize(data);
             try
             {
                 // write to a temp file and swap it in — never leave the real one half-written
                 string path = _currentPath;
                 string tmp = path + ".tmp";
-                File.WriteAllText(tmp, json);
+                File.WriteAllText(tmp, text);
                 // File.Move throws when the target exists, so the old file is deleted first.
                 if (File.Exists(path)) File.Delete(path);
                 File.Move(tmp, path);
@@ -594,7 +594,7 @@ namespace Galdr
             try
             {
                 Dictionary<string, string> d = p != null ? Dict(p) : null;
-                if (d != null) d[Key] = json;
+                if (d != null) d[Key] = text;
             }
             catch (Exception e) { Plugin.Log.LogWarning("Couldn't write progress to the character: " + e.Message); }
         }

@@ -219,16 +219,15 @@ namespace Galdr
             {
                 _nativePanel = best.sprite;
                 _nativePanelType = best.type;
-                Color pc = best.color;
-                _nativePanelColor = pc;
+                _nativePanelColor = best.color;
                 _nativePanelPpum = best.pixelsPerUnitMultiplier;
                 Material panelMat = best.material;
                 // A panel drawn plain white takes its colour from another image with the same sprite;
                 // if there is none, a fixed tint is used.
-                bool dimmed = best.color.r > 0.9f && best.color.g > 0.9f && best.color.b > 0.9f;
-                // Here "dimmed" means the chosen panel is near white (every channel above 0.9), so
-                // its own colour says nothing about the intended tint.
-                if (dimmed)
+                bool plainWhite = best.color.r > 0.9f && best.color.g > 0.9f && best.color.b > 0.9f;
+                // The chosen panel is near white (every channel above 0.9), so its own colour says
+                // nothing about the intended tint.
+                if (plainWhite)
                 {
                     Image[] all2 = settings.GetComponentsInChildren<Image>(true);
                     for (int i = 0; i < all2.Length; i++)
@@ -238,12 +237,12 @@ namespace Galdr
                         if (p.color.r >= 0.9f && p.color.g >= 0.9f && p.color.b >= 0.9f) continue;
                         if (p.color.a <= 0.5f) continue;
                         _nativePanelColor = p.color;
-                        dimmed = false;
+                        plainWhite = false;
                         break;
                     }
                 }
                 // The fallback tint keeps the chosen image's own alpha.
-                if (dimmed) _nativePanelColor = new Color(NativePanelTint.r, NativePanelTint.g, NativePanelTint.b, best.color.a);
+                if (plainWhite) _nativePanelColor = new Color(NativePanelTint.r, NativePanelTint.g, NativePanelTint.b, best.color.a);
                 Plugin.Log.LogInfo("UI: settings background " + best.name + " color " + best.color
                                    + " material " + (panelMat != null ? panelMat.name : "-") + " → color " + _nativePanelColor);
             }
@@ -299,8 +298,7 @@ namespace Galdr
                 if (r.width < 300f || r.height < 200f) continue;
                 _nativeFrame = im.sprite;
                 _nativeFrameType = im.type;
-                Color frameCol = im.color;
-                _nativeFrameColor = frameCol;
+                _nativeFrameColor = im.color;
                 _nativeFramePpum = im.pixelsPerUnitMultiplier;
                 break;
             }
