@@ -247,16 +247,16 @@ namespace Galdr
             // nothing.
             if (x == null || x.native >= 0) return;
             x.native = (int)e;
-            var second = SpellDefs.Get(e, 1);
-            var secSt = x.Get(second.Id, true);
-            secSt.unlocked = true;
+            var first = SpellDefs.Get(e, 1);
+            var firstSt = x.Get(first.Id, true);
+            firstSt.unlocked = true;
             // Starter words come from each language pack, folded to the
             // recognizer's spelling.
-            var starter = GiveStarterWords(secSt, e);
-            AutoAdd(second); // the free word is worn by default
+            var starter = GiveStarterWords(firstSt, e);
+            AutoAdd(first); // the free word is worn by default
             MagicController.Instance.MarkDirty();
             if (!string.IsNullOrEmpty(starter))
-                Hugin("galdr_bind", Lang.T("progression.element"), Lang.F("progression.starter_word", starter, second.Name, BookText.Key(GaldrConfig.CastKey.Value)));
+                Hugin("galdr_bind", Lang.T("progression.element"), Lang.F("progression.starter_word", starter, first.Name, BookText.Key(GaldrConfig.CastKey.Value)));
             else
                 Hugin("galdr_bind", Lang.T("progression.element"), Lang.F("progression.bind_first", BookText.Key(GaldrConfig.CastKey.Value)));
         }
