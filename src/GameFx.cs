@@ -209,8 +209,7 @@ namespace Galdr
         public static List<Material> Tint(GameObject go, Color tint)
         {
             var made = new List<Material>();
-            ParticleSystem[] all = go.GetComponentsInChildren<ParticleSystem>(true);
-            foreach (var ps in all)
+            foreach (var ps in go.GetComponentsInChildren<ParticleSystem>(true))
             {
                 var main = ps.main;
                 // Whatever mode startColor had, it becomes a random pick between two colours. If

@@ -408,7 +408,7 @@ namespace Galdr
                 var p = Player.m_localPlayer;
                 if (p != null)
                 {
-                    sb.Append(Altar.Near(p.transform.position, 6f))
+                    sb.Append(Altar.Near(p.transform.position, Progression.AltarRadius))
                       .Append(CountItems(p, GaldrConfig.RespecItem.Value))
                       .Append(Mathf.FloorToInt(_mc.MaxMana())).Append('|')
                       .Append(GaldrConfig.Fmt(_mc.ManaRegen(p)));
@@ -776,7 +776,7 @@ namespace Galdr
             string tip = "";
             for (int i = 0; i < 3; i++)
             {
-                tip = tip + Progression.CoreNames[i] + ": <color=orange>" + D.core[i] + "/" + 10 + "</color>\n";
+                tip = tip + Progression.CoreNames[i] + ": <color=orange>" + D.core[i] + "/" + Progression.MaxRank + "</color>\n";
             }
             // The trailing newline of the last line is trimmed from the tip.
             UiKit.SetTip(core, Lang.T("treewindow.core"), tip.TrimEnd('\n'));
@@ -1156,14 +1156,14 @@ namespace Galdr
             }
             // Ten pips 17 pixels apart, with the first `rank` of them filled.
             float px = 220f;
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < Progression.MaxRank; i++)
             {
                 UiKit.Box(_p, px + i * 17f + 7.5f, y + 18f, 15f, 15f,
                     i < rank ? new Color(1f, 0.66f, 0.2f, 1f) : new Color(0.3f, 0.26f, 0.2f, 0.9f), true).sprite = GameArt.Pip();
             }
             float bx = 380f;
             // At 10 ranks the row shows the max label and no button, and cost is ignored.
-            if (rank >= 10)
+            if (rank >= Progression.MaxRank)
             {
                 UiKit.Text(_p, Lang.T("treewindow.max"), bx, y + 6f, 92f, 26f, 17f, UiKit.Orange, UiKit.Align.Center, false, false);
                 return;
@@ -1330,7 +1330,7 @@ namespace Galdr
                 int stat = i;
                 // A maxed stat passes cost 0, so it counts as affordable and RankRow shows max
                 // instead.
-                int cost = D.core[i] >= 10 ? 0 : Progression.CoreCost(i);
+                int cost = D.core[i] >= Progression.MaxRank ? 0 : Progression.CoreCost(i);
                 RankRow(y, Progression.CoreNames[i], hints[i], D.core[i], cost, D.knowledge >= cost, () =>
                 {
                     if (Progression.TryBuyCore(stat))
@@ -1348,7 +1348,7 @@ namespace Galdr
             string token = GaldrConfig.RespecItem.Value;
             int need = Mathf.RoundToInt(GaldrConfig.RespecAmount.Value);
             int have = player != null ? CountItems(player, token) : 0;
-            bool atAltar = player != null && Altar.Near(player.transform.position, 6f);
+            bool atAltar = player != null && Altar.Near(player.transform.position, Progression.AltarRadius);
             UiKit.Requirement(_p, 24f, y, ItemIconByToken(token), Localize(token), have + "/" + need, have >= need, null);
             UiKit.Requirement(_p, 144f, y, Altar.Icon(), Lang.T("treewindow.rune_altar"), atAltar ? "" : Lang.T("treewindow.too_far"), atAltar, null);
             // Reset needs the altar, enough respec items and a nonzero refund.
@@ -1407,7 +1407,7 @@ namespace Galdr
             {
                 int stat = i;
                 int rank = Progression.Rank(d, i);
-                int cost = rank >= 10 ? 0 : Progression.RankCost(d, i);
+                int cost = rank >= Progression.MaxRank ? 0 : Progression.RankCost(d, i);
                 RankRow(y, Progression.StatNames[i], null, rank, cost, D.knowledge >= cost, () =>
                 {
                     if (Progression.TryBuyRank(d, stat))
@@ -1565,10 +1565,10 @@ namespace Galdr
         {
             // This shows the number of the sample being taken, capped at 3: "1 / 3" with none yet
             // and "3 / 3" once all are in.
-            SectionTitle(Lang.T("treewindow.new_word"), y, Mathf.Min(b.Samples.Count + 1, 3) + " / " + 3);
+            SectionTitle(Lang.T("treewindow.new_word"), y, Mathf.Min(b.Samples.Count + 1, BindSession.Needed) + " / " + BindSession.Needed);
             y += 38f;
             float cw = 144f;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < BindSession.Needed; i++)
             {
                 float x = 24f + i * (cw + 8f);
                 UiKit.Frame(_p, x, y, cw, 46f, 1f);
@@ -1587,7 +1587,7 @@ namespace Galdr
             {
                 UiKit.Text(_p, b.Error, 24f, y, 448f, 26f, 17f, UiKit.Bad, UiKit.Align.TopLeft, false, false);
             }
-            else if (b.Samples.Count < 3)
+            else if (b.Samples.Count < BindSession.Needed)
             {
                 UiKit.Text(_p, Lang.F("treewindow.hold_say", PadCursor.Visible ? Galdr.Pad.Name("JoyButtonY") : KeyName(GaldrConfig.CastKey.Value)),
                     24f, y, 448f, 26f, 16f, UiKit.TextDim, UiKit.Align.TopLeft, false, false);
@@ -1671,7 +1671,7 @@ namespace Galdr
             }
             // Altar and item count are checked again here, since the button state dates from the
             // last rebuild.
-            if (!Altar.Near(p.transform.position, 6f))
+            if (!Altar.Near(p.transform.position, Progression.AltarRadius))
             {
                 MagicController.Msg(Lang.T("treewindow.you_need_a_rune_altar"));
                 return;
