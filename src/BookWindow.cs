@@ -230,6 +230,9 @@ namespace Galdr
                 // Landa bladet exakt som innehållet som nu syns under.
                 if (_forward) Fill(_left, _spread * 2, true);
                 else Fill(_right, _spread * 2 + 1, false);
+                if (_pages != null)
+                    for (int i = _spread * 2; i <= _spread * 2 + 1 && i < _pages.Count; i++)
+                        if (_pages[i].Key != null) Stats.OnSeen("b", _pages[i].Key);
                 _flip.gameObject.SetActive(false);
                 _castShadow.gameObject.SetActive(false);
             }
@@ -470,19 +473,19 @@ namespace Galdr
                 BookFont.Apply(body);
 
                 // The text flows around the obstacles of the page's marks.
-                var rail = Marks.Obstacles(p.Key, left, index, PageW, PageH, false);
+                var obstacles = Marks.Obstacles(p.Key, left, index, PageW, PageH, false);
                 bool fits = false;
                 // Wrapping is tried only when there are obstacles. If it throws, the body is reset
                 // to the plain text so no margin tags from a half-done pass remain.
-                if (rail.Count > 0)
-                    try { fits = BookWrap.Fit(body, p.Body, rail, M, y, textW, bodyH, fitSize, minSize); }
+                if (obstacles.Count > 0)
+                    try { fits = BookWrap.Fit(body, p.Body, obstacles, M, y, textW, bodyH, fitSize, minSize); }
                     catch (Exception e) { Plugin.Log.LogWarning("Galdrabok wrap: " + e.Message); UiKit.SetText(body, p.Body); }
                 if (!fits) UiKit.Shrink(body, minSize);
 
-                float prefW = UiKit.PreferredHeight(body);
+                float prefH = UiKit.PreferredHeight(body);
                 // A preferred height of zero or less counts as the whole body area, and the text
                 // is never taken as taller than bodyH.
-                float used = prefW > 0f ? Mathf.Min(bodyH, prefW) : bodyH;
+                float used = prefH > 0f ? Mathf.Min(bodyH, prefH) : bodyH;
 
                 marksAt = y + used;
                 if (Marks.Misses(p.Key, index, PageH, marksAt))
@@ -490,14 +493,14 @@ namespace Galdr
                     // The text reaches into the marks' space: wrap again around
                     // the wider obstacles with the same sizes.
                     wrapped = true;
-                    rail = Marks.Obstacles(p.Key, left, index, PageW, PageH, true);
+                    obstacles = Marks.Obstacles(p.Key, left, index, PageW, PageH, true);
                     fits = false;
-                    try { fits = BookWrap.Fit(body, p.Body, rail, M, y, textW, bodyH, fitSize, minSize); }
+                    try { fits = BookWrap.Fit(body, p.Body, obstacles, M, y, textW, bodyH, fitSize, minSize); }
                     catch (Exception e) { Plugin.Log.LogWarning("Galdrabok wrap: " + e.Message); UiKit.SetText(body, p.Body); }
                     if (!fits) UiKit.Shrink(body, minSize);
 
-                    prefW = UiKit.PreferredHeight(body);
-                    used = prefW > 0f ? Mathf.Min(bodyH, prefW) : bodyH;
+                    prefH = UiKit.PreferredHeight(body);
+                    used = prefH > 0f ? Mathf.Min(bodyH, prefH) : bodyH;
                     marksAt = y + used;
                 }
             }

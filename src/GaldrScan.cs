@@ -75,7 +75,7 @@ namespace Galdr
         static string Build()
         {
             var sb = new StringBuilder();
-            sb.Append("Galdr scan, Galdr ").Append("1.0.0").Append(", game ");
+            sb.Append("Galdr scan, Galdr ").Append(Plugin.Version).Append(", game ");
             // If the game version cannot be read, a "?" is written and the scan carries on.
             try { sb.Append(Version.CurrentVersion); } catch { sb.Append('?'); }
             sb.Append('\n');
@@ -109,7 +109,7 @@ namespace Galdr
             Section(sb, "CREATURES", creatures);
 
             var staves = new List<string>();
-            var swords = new List<string>();
+            var weapons = new List<string>();
             var armor = new List<string>();
             var food = new List<string>();
             var cons = new List<string>();
@@ -142,7 +142,7 @@ namespace Galdr
                 }
 
                 else if (IsWeapon(sh))
-                    swords.Add(row + " | " + sh.m_skillType + " | " + Dmg(sh.m_damages)
+                    weapons.Add(row + " | " + sh.m_skillType + " | " + Dmg(sh.m_damages)
                         + " | per level " + Mathf.RoundToInt(sh.m_damagesPerLevel.GetTotalDamage())
                         + " | stamina " + (sh.m_attack != null ? sh.m_attack.m_attackStamina : 0f)
                         + (sh.m_attack != null && sh.m_attack.m_attackChainLevels > 1
@@ -169,7 +169,7 @@ namespace Galdr
             }
 
             Section(sb, "MAGIC STAVES", staves);
-            Section(sb, "WEAPONS", swords);
+            Section(sb, "WEAPONS", weapons);
             Section(sb, "ARMOR", armor);
             Section(sb, "FOOD", food);
             Section(sb, "CONSUMABLES", cons);

@@ -142,7 +142,7 @@ namespace Galdr
 
             UiKit.Header(_win, Lang.T("treewindow.galdr"), Pad, 26, 400, Pad, 34, UiKit.Gold, UiKit.Align.TopLeft);
             UiKit.Text(_win, Lang.T("settingswindow.voice_and_buttons"), Pad + 2, 70, 400, 26, 17, UiKit.TextDim, UiKit.Align.TopLeft);
-            UiKit.Text(_win, Lang.T("treewindow.galdr") + " 1.0.0", W - Pad - 320, 44, 320, 26, 17, UiKit.TextDim, UiKit.Align.Right);
+            UiKit.Text(_win, Lang.T("treewindow.galdr") + " " + Plugin.Version, W - Pad - 320, 44, 320, 26, 17, UiKit.TextDim, UiKit.Align.Right);
             UiKit.Divider(_win, Pad, 104, W - 2 * Pad);
 
             float inner = LW - 2 * Pad;
@@ -262,7 +262,7 @@ namespace Galdr
 
         private void BuildRight()
         {
-            float w = W - RX - 46f;
+            float w = W - RX - Pad;
             UiKit.Box(_win, RX - 22, 128, 2, 760, new Color(1f, 1f, 1f, 0.08f));
             float y = 128;
 
@@ -384,7 +384,7 @@ namespace Galdr
             foreach (var g in _suggestRows) if (g != null) Destroy(g);
             _suggestRows.Clear();
 
-            float w = W - RX - 46f;
+            float w = W - RX - Pad;
             var items = VoiceHelp.Suggestions;
             if (items.Count == 0)
             {

@@ -94,7 +94,7 @@ namespace Galdr
                 string gameVer = "?";
                 try { gameVer = Version.CurrentVersion.ToString(); } catch {}
                 string lang = Lang.Ui != null ? Lang.Ui.Code : "-";
-                string body = "{\"id\":\"" + InstallId() + "\",\"v\":\"" + Esc("1.0.0") + "\",\"lang\":\"" + Esc(lang) + "\",\"game\":\"" + Esc(gameVer) + "\"}";
+                string body = "{\"id\":\"" + InstallId() + "\",\"v\":\"" + Esc(Plugin.Version) + "\",\"lang\":\"" + Esc(lang) + "\",\"game\":\"" + Esc(gameVer) + "\"}";
                 Status = "sending";
                 WatchErrors();
                 Plugin.Log.LogInfo("Anonymous launch statistics are on (SendStats in the config turns them off).");
@@ -890,10 +890,10 @@ namespace Galdr
                 {
                     // Both counts are at least 1 and capped at 5 in the key, so "party.w5" means
                     // five or more. Each key grows by 1/60 per look, which is minutes.
-                    int nearby = ZNet.instance != null ? Mathf.Max(1, ZNet.instance.GetNrOfPlayers()) : 1;
-                    int awake = Mathf.Max(1, Player.GetPlayersInRangeXZ(p.transform.position, 50f));
-                    Act("party.w" + Mathf.Min(nearby, 5), 1f / 60f);
-                    Act("party.n" + Mathf.Min(awake, 5), 1f / 60f);
+                    int inWorld = ZNet.instance != null ? Mathf.Max(1, ZNet.instance.GetNrOfPlayers()) : 1;
+                    int inRange = Mathf.Max(1, Player.GetPlayersInRangeXZ(p.transform.position, 50f));
+                    Act("party.w" + Mathf.Min(inWorld, 5), 1f / 60f);
+                    Act("party.n" + Mathf.Min(inRange, 5), 1f / 60f);
                 }
                 catch { }
             }
@@ -1136,7 +1136,7 @@ namespace Galdr
         {
             CultureInfo inv = CultureInfo.InvariantCulture;
             StringBuilder sb = new StringBuilder();
-            sb.Append("{\"id\":\"").Append(InstallId()).Append("\",\"v\":\"").Append(Esc("1.0.0")).Append('"');
+            sb.Append("{\"id\":\"").Append(InstallId()).Append("\",\"v\":\"").Append(Esc(Plugin.Version)).Append('"');
             sb.Append(",\"min\":").Append(Mathf.RoundToInt(_minutes).ToString(inv));
             sb.Append(",\"mag\":").Append(Mathf.RoundToInt(_magic).ToString(inv));
             sb.Append(",\"wpn\":").Append(Mathf.RoundToInt(_weapon).ToString(inv));

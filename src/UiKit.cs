@@ -18,6 +18,7 @@ namespace Galdr
     public static class UiKit
     {
         private static bool _searched;
+        private static InventoryGui _searchedGui;
 
         /// <summary>Colour tag for highlighted words.</summary>
         public const string OrangeTag = "<color=orange>";
@@ -66,7 +67,7 @@ namespace Galdr
         {
             get
             {
-                // Asking triggers the one-time template search; only the body text template is
+                // Asking triggers the template search; only the body text template is
                 // checked.
                 Find();
                 return _textTemplate != null;
@@ -83,15 +84,18 @@ namespace Galdr
             return fi.GetValue(obj);
         }
 
-        /// <summary>Takes the templates from the game's inventory window and settings menu, once.</summary>
+        /// <summary>Takes the templates from the game's inventory window and settings menu, once for each inventory window.</summary>
         public static void Find()
         {
-            if (_searched) return;
+            if (_searched && _searchedGui != null) return;
             InventoryGui gui = InventoryGui.instance;
             if (gui == null) return;
+            _searchedGui = gui;
+            _buttonTemplate = _textTemplate = _titleTemplate = _headerTemplate = null;
+            _slotPrefab = _reqTemplate = _tooltipPrefab = null;
             // The search is marked done only after the inventory window exists, so calls made
             // before then return early and try again later. After this line a failed lookup is
-            // never repeated, and any template not found stays null.
+            // not repeated while this inventory window lives, and any template not found stays null.
             _searched = true;
 
             try
@@ -215,16 +219,15 @@ namespace Galdr
             {
                 _nativePanel = best.sprite;
                 _nativePanelType = best.type;
-                Color pc = best.color;
-                _nativePanelColor = pc;
+                _nativePanelColor = best.color;
                 _nativePanelPpum = best.pixelsPerUnitMultiplier;
                 Material panelMat = best.material;
                 // A panel drawn plain white takes its colour from another image with the same sprite;
                 // if there is none, a fixed tint is used.
-                bool dimmed = best.color.r > 0.9f && best.color.g > 0.9f && best.color.b > 0.9f;
-                // Here "dimmed" means the chosen panel is near white (every channel above 0.9), so
-                // its own colour says nothing about the intended tint.
-                if (dimmed)
+                bool plainWhite = best.color.r > 0.9f && best.color.g > 0.9f && best.color.b > 0.9f;
+                // The chosen panel is near white (every channel above 0.9), so its own colour says
+                // nothing about the intended tint.
+                if (plainWhite)
                 {
                     Image[] all2 = settings.GetComponentsInChildren<Image>(true);
                     for (int i = 0; i < all2.Length; i++)
@@ -234,12 +237,12 @@ namespace Galdr
                         if (p.color.r >= 0.9f && p.color.g >= 0.9f && p.color.b >= 0.9f) continue;
                         if (p.color.a <= 0.5f) continue;
                         _nativePanelColor = p.color;
-                        dimmed = false;
+                        plainWhite = false;
                         break;
                     }
                 }
                 // The fallback tint keeps the chosen image's own alpha.
-                if (dimmed) _nativePanelColor = new Color(NativePanelTint.r, NativePanelTint.g, NativePanelTint.b, best.color.a);
+                if (plainWhite) _nativePanelColor = new Color(NativePanelTint.r, NativePanelTint.g, NativePanelTint.b, best.color.a);
                 Plugin.Log.LogInfo("UI: settings background " + best.name + " color " + best.color
                                    + " material " + (panelMat != null ? panelMat.name : "-") + " → color " + _nativePanelColor);
             }
@@ -295,8 +298,7 @@ namespace Galdr
                 if (r.width < 300f || r.height < 200f) continue;
                 _nativeFrame = im.sprite;
                 _nativeFrameType = im.type;
-                Color frameCol = im.color;
-                _nativeFrameColor = frameCol;
+                _nativeFrameColor = im.color;
                 _nativeFramePpum = im.pixelsPerUnitMultiplier;
                 break;
             }
