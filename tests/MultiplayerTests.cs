@@ -275,7 +275,7 @@ namespace Galdr.Tests
             });
         }
 
-        // J18: a kill pays who is on its list; the rest only while marked active and within 30 m, at the assist share.
+        // J18: a kill pays who is on its list; the rest only while marked active and within 30 m, at the assist share; a burn alone puts its caster on the list.
         [Fact]
         public void KillCreditAndAssistShare()
         {
@@ -297,6 +297,10 @@ namespace Galdr.Tests
                 Rewards.MarkActive();
                 Assert.Equal(0f, Paid(12, far, 0.5f));
                 Assert.Equal(Mathf.Round(full * 0.5f), Paid(12, near, 0.5f));
+                var dwarf = GameHost.Spawn("Greydwarf", near);
+                Net.Effect(dwarf, EffectType.Burn, 2f, 1f);
+                h.Run("wait 0.2");
+                Assert.True(GaldrStatus.Of(dwarf).Attackers.ContainsKey(me.GetPlayerID()));
             });
         }
     }
